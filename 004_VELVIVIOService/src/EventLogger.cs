@@ -1,0 +1,77 @@
+using System;
+
+partial class EventLogger : System.IDisposable
+{
+    protected string      _file;
+    protected object      _lock;
+    protected static EventLogger _instance = null;
+    unsafe protected void*       _logFile;
+
+    unsafe protected void Close()
+    {
+	    // A handle that is already invalid is left alone, so calling Close twice is harmless.
+	    if (EventHandle.InvalidHandle != _logFile)
+	    {
+		    EventHandle.CloseHandle(_logFile);
+		    // Resetting to the invalid value is what makes a second Close a no-op.
+		    _logFile = EventHandle.InvalidHandle;
+	    }
+    }
+
+    private void DisposeManaged()
+    {
+        ReleaseResources();
+    }
+
+    protected virtual void Dispose(bool disposing)
+    {
+        if(disposing)
+        {
+            this.DisposeManaged();
+        }
+        else
+        {
+            this.ReleaseResources();
+        }
+    }
+
+    // Access our singleton object
+    public static EventLogger Singleton
+    {
+        get
+        {
+            // The lazy check has no lock, so two threads reading Singleton at once can each build
+            // an EventLogger.
+            if (null == _instance)
+            {
+                _instance = new EventLogger();
+            }
+
+            return _instance;
+        }
+    }
+
+    public void LogInformation(string source, string message)
+    {
+        Log("INFO ", source, message);
+    }
+
+    public void LogError(string source, string message)
+    {
+        Log("ERROR", source, message);
+    }
+
+    public void Dispose()
+    {
+        Dispose(true);
+        System.GC.SuppressFinalize(this);
+    }
+
+    // Destructor -- see Dispose pattern best pratice and MS docs
+    ~EventLogger()
+    {
+        // Only unmanaged cleanup belongs on the finalizer path, because other managed objects may
+        // already have been finalized.
+        Dispose(false);
+    }
+}

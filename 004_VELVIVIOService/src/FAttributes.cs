@@ -1,0 +1,15 @@
+    /// <summary>
+    /// Holds no state and only has a default constructor.
+    /// </summary>
+    class FAttributes
+    {
+
+        #region Constructors
+
+        public FAttributes()
+        {
+        }
+
+        #endregion
+
+    }

@@ -1,0 +1,16 @@
+using System;
+using System.Collections.Generic;
+
+internal class MessageItemModifiedComparer : IComparer<MessageItem>
+{
+	///////////////////////////////////////////////////////////////////////////
+	// Interface methods.
+
+	public virtual int Compare(MessageItem a, MessageItem b)
+	{
+		// Compares full DateTime precision, unlike DatesAreEqual's match to the second; a null
+		// item throws.
+		int ret = a.Modified.CompareTo(b.Modified);
+		return ret;
+	}
+}

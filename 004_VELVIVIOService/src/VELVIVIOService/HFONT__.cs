@@ -1,0 +1,12 @@
+using System.Runtime.InteropServices;
+namespace VELVIVIOService
+{
+    /// <summary>
+    /// A single four-byte field fills the fixed layout exactly.
+    /// </summary>
+    [StructLayoutAttribute(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 4)]
+    internal struct HFONT__
+    {
+        int data;
+    }
+}

@@ -1,0 +1,13 @@
+using System.Runtime.InteropServices;
+
+namespace VELVIVIOService
+{
+    /// <summary>
+    /// A single eight-byte field fills the fixed layout exactly.
+    /// </summary>
+    [StructLayoutAttribute(System.Runtime.InteropServices.LayoutKind.Sequential, Size = 8)]
+    internal struct IAxWinAmbientDispatchEx
+    {   
+        long data;       
+    }
+}
