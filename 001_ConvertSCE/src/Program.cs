@@ -196,9 +196,8 @@ namespace ConvertSCE
       long ParentID = -1;
 
       string Root = VELVIVIO.BackupRule.RootFromPath( Path );
-      // Replace removes every occurrence of Root in Path, not just the leading one. What remains
-      // is split into segments below.
-      string Residual = Path.Replace( Root, string.Empty );
+      // What follows the root is split into segments below.
+      string Residual = Path.Substring( Root.Length );
 
       StringBuilder ThePath = new StringBuilder( Root );
 
@@ -216,7 +215,7 @@ namespace ConvertSCE
         ParentID = SetDirectoryID( Root, ParentID, isSource );
       }
 
-      char[] separators = new char[] { System.IO.Path.DirectorySeparatorChar };
+      char[] separators = new char[] { Root[ Root.Length - 1 ] };
 
       // RemoveEmptyEntries drops the empty pieces produced by doubled or trailing separators, so
       // no empty-named directory row is created.
@@ -224,7 +223,7 @@ namespace ConvertSCE
       {
         // Each segment gets exactly one trailing separator, so the name matches the form already
         // stored and the lookup on the next run finds it instead of inserting a duplicate.
-        string sub = string.Format( "{0}{1}", split, split.EndsWith( System.IO.Path.DirectorySeparatorChar.ToString() ) ? string.Empty : System.IO.Path.DirectorySeparatorChar.ToString() );
+        string sub = string.Format( "{0}{1}", split, split.EndsWith( separators[ 0 ].ToString() ) ? string.Empty : separators[ 0 ].ToString() );
         ThePath.Append( sub );
         _getDirectoryIDNameParam.Value = sub;
         _getDirectoryIDParentParam.Value = ParentID;
