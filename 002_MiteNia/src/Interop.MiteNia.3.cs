@@ -8,6 +8,9 @@ namespace MiteNia
     using System.Runtime.InteropServices.ComTypes;
     using System.Security.Permissions;
 
+    // ApolloDrive2Class and DriveManager2Class stay out of the build: they implement IApolloDrive and
+    // IDriveManager with byte[] members, and the byte[] version of those interfaces is not here.
+#if BYTE_ARRAY_BASE_INTERFACES
     /// <summary>
     /// Runtime-callable wrapper for the coclass whose CLSID is this Guid; "new ApolloDrive2Class()"
     /// activates the COM object. The extern bodies are supplied by the runtime, which forwards each
@@ -113,6 +116,7 @@ namespace MiteNia
         [DispId(0x7d6), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         public virtual extern byte[] SetRaidControl([In] byte[] psaCommand);
     }
+#endif
 
     /// <summary>
     /// 0x10c0 combines the TypeLibTypeFlags FDispatchable, FNonExtensible and FDual. Because the

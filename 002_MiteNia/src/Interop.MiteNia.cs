@@ -279,6 +279,10 @@ namespace MiteNia
         [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.InternalCall)]
         [System.Runtime.InteropServices.DispIdAttribute(2006)]
         public virtual extern System.Array SetRaidControl([System.Runtime.InteropServices.InAttribute()] System.Array psaCommand);
+
+        public virtual extern event MiteNia._IDriveManagerEvents_ApolloDriveAddedEventHandler ApolloDriveAdded;
+
+        public virtual extern event MiteNia._IDriveManagerEvents_ApolloDriveRemovedEventHandler ApolloDriveRemoved;
     }
 
     /// <summary>
