@@ -281,14 +281,14 @@ internal partial class Backup : Throttle, IDisposable
 		{
 			_verifyQueue.Enqueue(volume);
 		}
-		Module1.SetEvent(_hVerifyEvent);
+		NativeMethods.SetEvent(_hVerifyEvent);
 	}
 
 	// Set an event from the configuration database to tell this service
 	// that the configured backup sources have changed.
 	public static unsafe void SetRulesChanged()
 	{
-		Module1.SetEvent(_hRulesChangedEvent);
+		NativeMethods.SetEvent(_hRulesChangedEvent);
 	}
 
 	// A device has arrived; its destination is available again.
@@ -420,10 +420,10 @@ internal partial class Backup : Throttle, IDisposable
 	static unsafe Backup()
 	{
 		_connection = null;
-		_hEvent = Module1.CreateEventW(null, 1, 0, null);
+		_hEvent = NativeMethods.CreateEventW(null, 1, 0, null);
 		// Unlike Tally, the rules event here is manual-reset, as are the queue and verify events.
-		_hRulesChangedEvent = Module1.CreateEventW(null, 1, 0, null);
-		_hVerifyEvent = Module1.CreateEventW(null, 1, 0, null);
+		_hRulesChangedEvent = NativeMethods.CreateEventW(null, 1, 0, null);
+		_hVerifyEvent = NativeMethods.CreateEventW(null, 1, 0, null);
 		_verifyQueue = new Queue<string>();
 	}
 }

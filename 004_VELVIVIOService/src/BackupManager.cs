@@ -15,7 +15,7 @@ using VELVIVIO;
 /// shared state below is guarded by Monitor or Interlocked.
 /// </summary>
 [ServiceBehavior( ConcurrencyMode = ConcurrencyMode.Reentrant, InstanceContextMode = InstanceContextMode.Single)]
-public class BackupManager: MarshalByRefObject, IBackupManager, IDisposable
+public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposable
 {
   private const int FACILITY_WIN32 = 7;
   private const int ERROR_FILE_NOT_FOUND = 2;
@@ -71,8 +71,8 @@ public class BackupManager: MarshalByRefObject, IBackupManager, IDisposable
     _hScanningEvent = NativeMethods.CreateEventW( null, 1, 0, null);
     _hTallyingEvent = NativeMethods.CreateEventW( null, 1, 0, null);
     _hBackingUpEvent = NativeMethods.CreateEventW( null, 1, 0, null);
-    // Manual-reset events, all created unsignalled, so BackupActive starts unsignalled whatever
-    // Paused says until IsBackupPaused changes.
+    // Manual-reset events, all created unsignalled; Controller.Run sets BackupActive at start
+    // unless the configuration says Paused.
     _hBackupActive = NativeMethods.CreateEventW( null, 1, 0, null);
     _configuration = new Configuration();
     _openEnumHandles = new List<long>();
@@ -92,7 +92,9 @@ public class BackupManager: MarshalByRefObject, IBackupManager, IDisposable
     streamWriter = File.CreateText( path);
     try
     {
-      streamWriter.Write( _configuration.ToString());
+      System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create( streamWriter, new System.Xml.XmlWriterSettings { Indent = true});
+      _configuration.WriteXml( writer);
+      writer.Flush();
     }
     finally
     {

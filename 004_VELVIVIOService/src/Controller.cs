@@ -5,7 +5,7 @@ using System.IO;
 using System.Collections.Generic;
 using VELVIVIO;
 
-class Controller : Throttle
+partial class Controller : Throttle
 {
     unsafe protected void*  _shutdownEvent;
 
@@ -150,12 +150,12 @@ class Controller : Throttle
                             // The manual-reset event is cleared only while holding the queue lock
                             // with the queue empty, so a SetEvent from EnqueueRules after that
                             // point is never lost.
-                            EventHandle.ResetEvent(_hEvent);
+                            NativeMethods.ResetEvent(_hEvent);
                         }
                     }
                     catch (System.InvalidOperationException)
                     {
-                        EventHandle.ResetEvent(_hEvent);
+                        NativeMethods.ResetEvent(_hEvent);
                         break;
                     }
                 }
@@ -333,12 +333,12 @@ class Controller : Throttle
                             // As in SetRules, the event is cleared only under the queue lock with
                             // the queue empty, so a later EnqueueVerify signal still wakes the
                             // loop.
-                            EventHandle.ResetEvent(_hVerifyEvent);
+                            NativeMethods.ResetEvent(_hVerifyEvent);
                         }
                     }
                     catch (System.InvalidOperationException)
                     {
-                        EventHandle.ResetEvent(_hVerifyEvent);
+                        NativeMethods.ResetEvent(_hVerifyEvent);
                         break;
                     }
                 }
@@ -372,7 +372,7 @@ class Controller : Throttle
     {
         // The event is reset first so a SetRemoveGlobalRules request that arrives during the
         // removal signals again rather than being cleared afterwards.
-        EventHandle.ResetEvent(_hRemoveGlobalEvent);
+        NativeMethods.ResetEvent(_hRemoveGlobalEvent);
         Settings.Singleton.RemoveGlobalRules();
         Settings.Singleton.CacheRules();
         Backup.SetRulesChanged();
@@ -413,7 +413,7 @@ class Controller : Throttle
                 _queue.Enqueue(rules[i]);
             }
         }
-        EventHandle.SetEvent(_hEvent);
+        NativeMethods.SetEvent(_hEvent);
     }
 
     unsafe public static void EnqueueVerify(string volume)
@@ -422,7 +422,7 @@ class Controller : Throttle
         {
             _verifyQueue.Enqueue(volume);
         }
-        EventHandle.SetEvent(_hVerifyEvent);
+        NativeMethods.SetEvent(_hVerifyEvent);
     }
 
     unsafe public Controller(void* shutdownEvent)
@@ -457,7 +457,8 @@ class Controller : Throttle
         {
             if (null == _dataPath)
             {
-                string temp = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
+                // Under Mono the common folder is /usr/share; there the data folder follows XDG_DATA_HOME or HOME.
+                string temp = System.Environment.GetFolderPath(null == Type.GetType("Mono.Runtime") ? System.Environment.SpecialFolder.CommonApplicationData : System.Environment.SpecialFolder.LocalApplicationData);
                 // A separator is added only when the folder path lacks one, so the path never
                 // holds a doubled separator.
                 string sep = temp.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()) ? string.Empty : System.IO.Path.DirectorySeparatorChar.ToString();
@@ -494,7 +495,7 @@ class Controller : Throttle
 
     unsafe public static void SetRemoveGlobalRules()
     {
-        EventHandle.SetEvent(_hRemoveGlobalEvent);
+        NativeMethods.SetEvent(_hRemoveGlobalEvent);
     }
 
     // Queue for accumulating backup rules to be applied between ticks
@@ -503,10 +504,10 @@ class Controller : Throttle
     /// Manual-reset events begin unsignalled; each stays set until its consumer explicitly resets
     /// it.
     /// </summary>
-    unsafe protected static void* _hEvent = EventHandle.CreateEvent(null, true, false, null);
+    unsafe protected static void* _hEvent = NativeMethods.CreateEventW(null, 1, 0, null);
     protected static Queue<string> _verifyQueue = new Queue<string>();
-    unsafe protected static void* _hVerifyEvent = EventHandle.CreateEvent(null, true, false, null);
-    unsafe protected static void* _hRemoveGlobalEvent = EventHandle.CreateEvent(null, true, false, null);
+    unsafe protected static void* _hVerifyEvent = NativeMethods.CreateEventW(null, 1, 0, null);
+    unsafe protected static void* _hRemoveGlobalEvent = NativeMethods.CreateEventW(null, 1, 0, null);
     protected Thread _scanner;
     protected Thread _watcher;
     protected Thread _tally;

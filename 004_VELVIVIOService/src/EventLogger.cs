@@ -10,11 +10,11 @@ partial class EventLogger : System.IDisposable
     unsafe protected void Close()
     {
 	    // A handle that is already invalid is left alone, so calling Close twice is harmless.
-	    if (EventHandle.InvalidHandle != _logFile)
+	    if (NativeMethods.InvalidHandle != _logFile)
 	    {
-		    EventHandle.CloseHandle(_logFile);
+		    NativeMethods.CloseHandle(_logFile);
 		    // Resetting to the invalid value is what makes a second Close a no-op.
-		    _logFile = EventHandle.InvalidHandle;
+		    _logFile = NativeMethods.InvalidHandle;
 	    }
     }
 

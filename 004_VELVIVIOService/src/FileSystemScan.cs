@@ -7,7 +7,7 @@ using VELVIVIO;
 
 // This class abstracts the file system scan.
 // Paths to be scanned are queued here for use by this class.
-class FileSystemScan : Throttle
+partial class FileSystemScan : Throttle
 {
 	protected static Queue<String> _queue;
 	protected static unsafe void* _hScanEvent;
@@ -29,7 +29,7 @@ class FileSystemScan : Throttle
 			}
 		}
 		// Set once after the whole array is queued, so one wake-up sees the full batch.
-		Module1.SetEvent(_hScanEvent);
+		NativeMethods.SetEvent(_hScanEvent);
 	}
 	// Enqueue path for scanning. We allow multiple threads to cause enqueues.
 	// The list of paths is assumed to contain subordinate files.
@@ -39,18 +39,18 @@ class FileSystemScan : Throttle
 		{
 			_queue.Enqueue(path);
 		}
-		Module1.SetEvent(_hScanEvent);
+		NativeMethods.SetEvent(_hScanEvent);
 	}
 
 	// Set an event from the configuration database to tell this service
 	// that the configured backup sources have changed.
 	public static unsafe void SetRulesChanged()
 	{
-		Module1.SetEvent(_hRulesChangedEvent);
+		NativeMethods.SetEvent(_hRulesChangedEvent);
 	}
 	public static unsafe void SetRetrieveFoldersChanged()
 	{
-		Module1.SetEvent(_hRetrieveFoldersChangedEvent);
+		NativeMethods.SetEvent(_hRetrieveFoldersChangedEvent);
 	}
 
 	// Constructor
@@ -66,8 +66,8 @@ class FileSystemScan : Throttle
 		// The scan event is manual-reset (second argument 1): it stays signalled until reset, so
 		// many enqueues before the scanner wakes collapse into one signal. The two change events
 		// are auto-reset and release one waiter per set.
-		_hScanEvent = Module1.CreateEventW(null, 1, 0, null);
-		_hRulesChangedEvent = Module1.CreateEventW(null, 0, 0, null);
-		_hRetrieveFoldersChangedEvent = Module1.CreateEventW(null, 0, 0, null);
+		_hScanEvent = NativeMethods.CreateEventW(null, 1, 0, null);
+		_hRulesChangedEvent = NativeMethods.CreateEventW(null, 0, 0, null);
+		_hRetrieveFoldersChangedEvent = NativeMethods.CreateEventW(null, 0, 0, null);
 	}
 }

@@ -5,7 +5,7 @@ using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
 using System.Threading;
 
-internal class FileSystemWatch : Throttle, IDisposable
+internal partial class FileSystemWatch : Throttle, IDisposable
 {
     protected List<string> _watchVolumes;
 

@@ -5,9 +5,10 @@ using System.Collections;
 using System.Net.Mail;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using VELVIVIO;
 
 
-class Scheduler : Throttle, IDisposable
+partial class Scheduler : Throttle, IDisposable
 {
 
     protected Controller _controller;

@@ -11,7 +11,7 @@ using VELVIVIO;
 /// Gathers queued file events into per-user statistics. _ExtensionToCategory is also the lock for
 /// the rule cache, the error tables and the pending-total maps.
 /// </summary>
-class Statistics : Throttle
+partial class Statistics : Throttle
 {
 	protected Statistics()
 	{
@@ -29,8 +29,8 @@ class Statistics : Throttle
         // The statistics event is created with manual reset, so it stays signalled until DoWork
         // resets it once the queue is empty. The rules-changed event is created with auto reset,
         // so a single wait consumes it.
-        _hStatisticsEvent = Module1.CreateEventW(null, 1, 0, null);
-        _hRulesChangedEvent = Module1.CreateEventW(null, 0, 0, null);
+        _hStatisticsEvent = NativeMethods.CreateEventW(null, 1, 0, null);
+        _hRulesChangedEvent = NativeMethods.CreateEventW(null, 0, 0, null);
         _queueBuildStatistics = new List<IManifest>();
         _queueStatistics = new Queue<StatisticsItem>();
     }
@@ -60,13 +60,13 @@ class Statistics : Throttle
                         _queueStatistics.TrimExcess();
                         // The event is reset under the same lock the producers use to enqueue and
                         // set it, so no wake-up can be lost between the empty check and the reset.
-                        Module1.ResetEvent(_hStatisticsEvent);
+                        NativeMethods.ResetEvent(_hStatisticsEvent);
                     }
                 }
                 catch (InvalidOperationException)
                 {
                     _queueStatistics.TrimExcess();
-                    Module1.ResetEvent(_hStatisticsEvent);
+                    NativeMethods.ResetEvent(_hStatisticsEvent);
                 }
             }
 
@@ -89,7 +89,7 @@ class Statistics : Throttle
 
             // A zero-timeout wait that returns 0 means the shutdown event is already signalled, so
             // the loop exits even if items remain queued.
-            if (0u == Module1.WaitForSingleObject(_controller.ShutdownEvent, 0u))
+            if (0u == NativeMethods.WaitForSingleObject(_controller.ShutdownEvent, 0u))
             {
                 break;
             }
@@ -135,7 +135,7 @@ class Statistics : Throttle
 
             // A signalled rules-changed event clears the cached path, so the rules are reloaded
             // even for the same path.
-            if (0u == Module1.WaitForSingleObject(_hRulesChangedEvent, 0u))
+            if (0u == NativeMethods.WaitForSingleObject(_hRulesChangedEvent, 0u))
             {
                 _lastPath = string.Empty;
             }
@@ -362,7 +362,7 @@ class Statistics : Throttle
         lock (_queueStatistics)
         {
             _queueStatistics.Enqueue(new StatisticsItem(item, VELVIVIO.StatisticType.Source));
-            Module1.SetEvent(_hStatisticsEvent);
+            NativeMethods.SetEvent(_hStatisticsEvent);
         }
 	}
 	public unsafe void AddPairBackupExtension(StatisticsItem item)
@@ -370,7 +370,7 @@ class Statistics : Throttle
         lock (_queueStatistics)
         {
             _queueStatistics.Enqueue(new StatisticsItem(item, StatisticType.Source));
-            Module1.SetEvent(_hStatisticsEvent);
+            NativeMethods.SetEvent(_hStatisticsEvent);
         }
 
 	}
@@ -379,7 +379,7 @@ class Statistics : Throttle
 		lock (_queueStatistics)
 		{
 			_queueStatistics.Enqueue(new StatisticsItem(item, StatisticType.Version));
-			Module1.SetEvent(_hStatisticsEvent);
+			NativeMethods.SetEvent(_hStatisticsEvent);
 		}
 	}
 	public unsafe void AddPairDeletedExtension(StatisticsItem item)
@@ -387,7 +387,7 @@ class Statistics : Throttle
 		lock (_queueStatistics)
 		{
 			_queueStatistics.Enqueue(new StatisticsItem(item, StatisticType.Deleted));
-			Module1.SetEvent(_hStatisticsEvent);
+			NativeMethods.SetEvent(_hStatisticsEvent);
 		}
 	}
 	public unsafe void AddPairBlacklistedExtension(StatisticsItem item)
@@ -395,7 +395,7 @@ class Statistics : Throttle
 		lock (_queueStatistics)
 		{
 			_queueStatistics.Enqueue(new StatisticsItem(item, StatisticType.Blacklisted));
-			Module1.SetEvent(_hStatisticsEvent);
+			NativeMethods.SetEvent(_hStatisticsEvent);
 		}
 	} 
 
@@ -621,7 +621,7 @@ class Statistics : Throttle
                 _userRules = new Dictionary<int, List<BackupRule>>();
             }
             
-            if (0u == Module1.WaitForSingleObject(_hRulesChangedEvent, 0u))
+            if (0u == NativeMethods.WaitForSingleObject(_hRulesChangedEvent, 0u))
             {
                 _lastPath = string.Empty;
             }
@@ -727,12 +727,12 @@ class Statistics : Throttle
         lock (_queueStatistics)
         {
             _queueStatistics.Enqueue(item);
-            Module1.SetEvent(_hStatisticsEvent);
+            NativeMethods.SetEvent(_hStatisticsEvent);
         }
     }
     public unsafe static void SetRulesChanged()
     {
-        Module1.SetEvent(_hRulesChangedEvent);
+        NativeMethods.SetEvent(_hRulesChangedEvent);
     }
     /// <summary>
     /// Returns a new table named "Errors" filled with a copy of the stored rows. An unknown user or

@@ -108,7 +108,7 @@ internal partial class Tally : Throttle
 	protected void InsertTally(MessageItem item, Manifest manifest)
 	{
 		string uid = null;
-		uid = Module1.bfb(item.file);
+		uid = Utility.CreateUID(item.file);
 		item.fileID = manifest.InsertFile(item.rootID, item.pathID, item.file, uid, item.hash, (int)item.attribs, item.bytes, item.Created, item.Modified);
 	}
 
@@ -116,7 +116,7 @@ internal partial class Tally : Throttle
 	protected void UpdateTally(MessageItem item, Manifest manifest)
 	{
 		string uid = null;
-		uid = Module1.bfb(item.file);
+		uid = Utility.CreateUID(item.file);
 		manifest.UpdateFile(item.pathID, item.fileID, item.file, uid, item.hash, item.bytes, item.Created, item.Modified);
 	}
 
@@ -216,12 +216,12 @@ internal partial class Tally : Throttle
 	// Set an event to tell this service that the configured backup sources have changed.
 	public static unsafe void SetRulesChanged()
 	{
-		Module1.SetEvent(_hRulesChangedEvent);
+		NativeMethods.SetEvent(_hRulesChangedEvent);
 	}
 
 	public static unsafe void SetRetrieveFoldersChanged()
 	{
-		Module1.SetEvent(_hRetrieveFoldersChangedEvent);
+		NativeMethods.SetEvent(_hRetrieveFoldersChangedEvent);
 	}
 
 	// A device has arrived; its destination is available again.
@@ -270,8 +270,8 @@ internal partial class Tally : Throttle
 	{
 		_connection = null;
 		// Queue event is manual-reset; rules and retrieve-folders events are auto-reset.
-		_hEvent = Module1.CreateEventW(null, 1, 0, null);
-		_hRulesChangedEvent = Module1.CreateEventW(null, 0, 0, null);
-		_hRetrieveFoldersChangedEvent = Module1.CreateEventW(null, 0, 0, null);
+		_hEvent = NativeMethods.CreateEventW(null, 1, 0, null);
+		_hRulesChangedEvent = NativeMethods.CreateEventW(null, 0, 0, null);
+		_hRetrieveFoldersChangedEvent = NativeMethods.CreateEventW(null, 0, 0, null);
 	}
 }

@@ -6,7 +6,7 @@ using System.Net.Mail;
 using System.Collections.Generic;
 using System.Data.SQLite;
 
-class TallyVerify : Throttle
+partial class TallyVerify : Throttle
 {
 
         protected static Queue<string> _queue = new Queue<string>();

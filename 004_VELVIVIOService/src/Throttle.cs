@@ -1,4 +1,4 @@
-class Throttle
+partial class Throttle
 {
     private const int THREAD_PRIORITY_IDLE = -15;
     private const int THREAD_PRIORITY_LOWEST = -2;
@@ -11,7 +11,7 @@ class Throttle
     {
         // Each Throttle starts its creating thread at normal priority, matching the Normal value
         // _currentLevel is initialised to.
-        EventHandle.SetThreadPriority(EventHandle.GetCurrentThread(), THREAD_PRIORITY_NORMAL);
+        NativeMethods.SetThreadPriority(NativeMethods.GetCurrentThread(), THREAD_PRIORITY_NORMAL);
     }
 
     protected VELVIVIO.ThrottleLevel _currentLevel = VELVIVIO.ThrottleLevel.Normal;
@@ -38,27 +38,27 @@ class Throttle
                             // Low maps to the highest priority and MaximumLow to idle, so Low here
                             // means the least throttling; ordered by rising priority: MaximumLow,
                             // MinimumLow, Idle, Normal, High, Low.
-                            EventHandle.SetThreadPriority(EventHandle.GetCurrentThread(), THREAD_PRIORITY_HIGHEST);
+                            NativeMethods.SetThreadPriority(NativeMethods.GetCurrentThread(), THREAD_PRIORITY_HIGHEST);
                         break;
 
                     case VELVIVIO.ThrottleLevel.High:
-                            EventHandle.SetThreadPriority(EventHandle.GetCurrentThread(), THREAD_PRIORITY_ABOVE_NORMAL);
+                            NativeMethods.SetThreadPriority(NativeMethods.GetCurrentThread(), THREAD_PRIORITY_ABOVE_NORMAL);
                         break;
 
                     case VELVIVIO.ThrottleLevel.Normal:
-                            EventHandle.SetThreadPriority(EventHandle.GetCurrentThread(), THREAD_PRIORITY_NORMAL);
+                            NativeMethods.SetThreadPriority(NativeMethods.GetCurrentThread(), THREAD_PRIORITY_NORMAL);
                         break;
 
                     case VELVIVIO.ThrottleLevel.Idle:
-                            EventHandle.SetThreadPriority(EventHandle.GetCurrentThread(), THREAD_PRIORITY_BELOW_NORMAL);
+                            NativeMethods.SetThreadPriority(NativeMethods.GetCurrentThread(), THREAD_PRIORITY_BELOW_NORMAL);
                         break;
 
                     case VELVIVIO.ThrottleLevel.MinimumLow:
-                            EventHandle.SetThreadPriority(EventHandle.GetCurrentThread(), THREAD_PRIORITY_LOWEST);
+                            NativeMethods.SetThreadPriority(NativeMethods.GetCurrentThread(), THREAD_PRIORITY_LOWEST);
                         break;
 
                     case VELVIVIO.ThrottleLevel.MaximumLow:
-                            EventHandle.SetThreadPriority(EventHandle.GetCurrentThread(), THREAD_PRIORITY_IDLE);
+                            NativeMethods.SetThreadPriority(NativeMethods.GetCurrentThread(), THREAD_PRIORITY_IDLE);
                         break;
                 }
             }

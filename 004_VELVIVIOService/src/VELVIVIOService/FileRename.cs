@@ -34,7 +34,7 @@ namespace VELVIVIOService
         /// </summary>
         public override void UpdateManifest(MessageItem item)
         {
-            VELVIVIOService.Manifest m = null;
+            Manifest m = null;
             String d = null;
             try
             {

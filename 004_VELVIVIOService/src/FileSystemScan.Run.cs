@@ -1,0 +1,35 @@
+/// <summary>
+/// The scanner's thread: it takes the queued paths until shutdown. Scanning a path and reloading
+/// the rules and retrieve folders belong to the backup pipeline.
+/// </summary>
+partial class FileSystemScan
+{
+	public unsafe void Run()
+	{
+		string path;
+		for (;;)
+		{
+			switch (WaitAny(new void*[] { _controller.ShutdownEvent, _hScanEvent, _hRulesChangedEvent, _hRetrieveFoldersChangedEvent }))
+			{
+				case 1:
+					while (Take(_queue, _hScanEvent, out path))
+					{
+						Scan(path);
+					}
+					break;
+				case 2:
+					RulesChanged();
+					break;
+				case 3:
+					RetrieveFoldersChanged();
+					break;
+				default:
+					return;
+			}
+		}
+	}
+
+	partial void Scan(string path);
+	partial void RulesChanged();
+	partial void RetrieveFoldersChanged();
+}

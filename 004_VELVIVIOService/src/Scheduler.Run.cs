@@ -1,0 +1,49 @@
+using System.Threading;
+
+/// <summary>
+/// The scheduler's thread: a timer ticks its event once a minute, and it runs until shutdown.
+/// What it does on a tick (plans to remove, destinations to check, disk-full notices) belongs to
+/// the scheduler work; a request to refresh the statistics is passed on to RefreshStatistics.
+/// </summary>
+partial class Scheduler
+{
+    protected const int TickInterval = 60000;
+
+    public Scheduler(Controller controller)
+    {
+        _controller = controller;
+        _timer = new Timer(OnTick, null, TickInterval, TickInterval);
+    }
+
+    public unsafe void Run()
+    {
+        try
+        {
+            for (;;)
+            {
+                switch (WaitAny(new void*[] { _controller.ShutdownEvent, _hEvent, _hRefreshStatisticsEvent, _hRulesChangedEvent }))
+                {
+                    case 1:
+                        NativeMethods.ResetEvent(_hEvent);
+                        Tick();
+                        break;
+                    case 2:
+                        RefreshStatistics();
+                        break;
+                    case 3:
+                        RulesChanged();
+                        break;
+                    default:
+                        return;
+                }
+            }
+        }
+        finally
+        {
+            _timer.Dispose();
+        }
+    }
+
+    partial void Tick();
+    partial void RulesChanged();
+}
