@@ -73,6 +73,7 @@ partial class Controller
             }
             BackupManager.Singleton.CloseWCF();
             UserStatisticsManager.CloseAll();
+            ManifestManager.CloseAll();
             Settings.Singleton.Dispose();
             EventLogger.Singleton.LogInformation("Controller", "Stopped");
         }

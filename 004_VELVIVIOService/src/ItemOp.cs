@@ -4,5 +4,7 @@
 /// </summary>
 enum ItemOp
 {
-    delete
+    delete,
+    // The file is there: tally compares it with the manifest (new, changed or the same).
+    update
 }

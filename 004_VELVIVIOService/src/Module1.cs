@@ -30,11 +30,54 @@ static class Module1
   }
 
   /// <summary>
-  /// Whether a user's rules for a path take in the file path\file with the given attributes.
-  /// The rule matching belongs with the statistics of the backup pipeline (issue 6).
+  /// Whether a user's rules for a path take in the file path\file with the attributes flag. A rule
+  /// applies to its own path, and to the paths below it when it includes sub-paths. It selects a
+  /// file by its attribute masks (IncludeAttributes: one of them must be set, ExcludeAttributes:
+  /// none may be) and its extensions: a listed extension (or "*.*") selects by its own Include and
+  /// masks; an extension not listed is not selected when the rule lists an included extension.
+  /// The file is taken when an enabled rule with Include that applies selects it, and no enabled
+  /// rule without Include (an exclusion) that applies selects it.
   /// </summary>
   public static bool FilterRule( List<BackupRule> rules, string path, string file, uint flag)
   {
-    throw new System.NotImplementedException( "Module1.FilterRule comes with the backup pipeline");
+    bool taken = false;
+    foreach ( BackupRule rule in rules)
+    {
+      if ( !rule.Enabled || !path.StartsWith( rule.Path, System.StringComparison.OrdinalIgnoreCase)
+        || ( !rule.IncludeSubPaths && path.Length != rule.Path.Length))
+      {
+        continue;
+      }
+      bool include = Attributes( flag, rule.IncludeAttributes, rule.ExcludeAttributes);
+      bool listsIncluded = false;
+      FileExtension listed = null;
+      foreach ( FileExtension extension in rule.Extensions ?? new FileExtension[ 0])
+      {
+        listsIncluded |= extension.Include;
+        if ( 0 == string.Compare( extension.Extension, FileHelpers.GetExtension( file), true) || ( null == listed && "*.*" == extension.Extension))
+        {
+          listed = extension;
+        }
+      }
+      if ( null != listed)
+      {
+        include = include && listed.Include && Attributes( flag, (int) listed.IncludeAttributes, (int) listed.ExcludeAttributes);
+      }
+      else if ( listsIncluded)
+      {
+        include = false;
+      }
+      if ( include && !rule.Include)
+      {
+        return false;
+      }
+      taken |= include;
+    }
+    return taken;
+  }
+
+  static bool Attributes( uint flag, int includeAttributes, int excludeAttributes)
+  {
+    return ( 0 == includeAttributes || 0 != ( flag & (uint) includeAttributes)) && 0 == ( flag & (uint) excludeAttributes);
   }
 }

@@ -755,7 +755,7 @@ partial class Statistics : Throttle
             _userStatistics = new Dictionary<int, DataSet>();
         }
 
-        table = string.Format("Errors+{0}+{1}", source, destination);
+        table = string.Format("Errors+{0}+{1}", SourceID(source), DestinationID(destination));
         t = CreateErrorTable(tableError);
 
         lock (_ExtensionToCategory)

@@ -82,12 +82,24 @@ namespace VELVIVIO
 		}
 
 		/// <summary>
-		/// Schedules message items to be sent no earlier than due (a time_t value); the schedule
-		/// comes with the backup pipeline.
+		/// Schedules message items to be sent no earlier than due (a time_t value), in the
+		/// Schedule table of their source volume's manifest.
 		/// </summary>
 		public void Schedule(MessageItem[] items, Int64 due)
 		{
-			throw new NotImplementedException("The schedule comes with the backup pipeline");
+			foreach (MessageItem item in items)
+			{
+				Manifest manifest = null;
+				try
+				{
+					manifest = ManifestManager.Singleton.Lock(item.root);
+					manifest.Schedule(item.fileID, due);
+				}
+				finally
+				{
+					ManifestManager.Singleton.Unlock(manifest);
+				}
+			}
 		}
 	}
 }

@@ -1016,6 +1016,12 @@ namespace VELVIVIO
 				{
 					rule = _rules[i];
 					rule.Path = GetPath(rule.SourceID);
+					// The join above names only the destination's last folder; a folder destination
+					// ("/media/usb/backup/") is its whole chain.
+					if (-1 != rule.DestinationID)
+					{
+						rule.Destination = GetPath(rule.DestinationID);
+					}
 					if (!_ruleCacheSource.ContainsKey(rule.UserID))
 					{
 						_ruleCacheSource.Add(rule.UserID, new Dictionary<string, List<BackupRule>>(StringComparer.InvariantCultureIgnoreCase));
