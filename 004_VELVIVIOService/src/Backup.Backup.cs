@@ -12,7 +12,8 @@ using VELVIVIOService;
 /// hex digits) on the way. The hash goes to the source manifest, the copy into the destination
 /// manifest as its new instance, an earlier error of the file is cleared and the copy is counted.
 /// A copy that fails is recorded as the file's error, with its HRESULT, and the next item follows;
-/// a destination folder that is not there is reported removed.
+/// a destination folder that is not there is reported removed. A version the destination's
+/// manifest holds already is not copied again.
 /// </summary>
 internal partial class Backup
 {
@@ -58,6 +59,10 @@ internal partial class Backup
 				InsertError(item, E_PATH_NOT_FOUND, string.Empty);
 				return;
 			}
+			if (Holds(item))
+			{
+				return;
+			}
 			Directory.CreateDirectory(destPath);
 			Shadow shadow;
 			if (!_sourceShadow.TryGetValue(item.rootID, out shadow))
@@ -72,13 +77,7 @@ internal partial class Backup
 				manifest.UpdateManifest(item);
 			}
 			DeleteError(item);
-			using (ProgressUpdater progress = new ProgressUpdater(item.path, item.file, item.rootID, item.destinationID, item.fileID))
-			{
-				progress.UpdateExtension(item.bytes);
-				progress.UpdatePendingComplete(item.root, BackupRule.RootFromPath(item.destination), item.bytes, 1);
-				progress.UpdateFilesBackedUp(1);
-				progress.UpdateBytesBackedUp(item.bytes);
-			}
+			Count(item);
 		}
 		catch (Exception e)
 		{
@@ -86,6 +85,36 @@ internal partial class Backup
 			// The exception's HRESULT: 0x80070002 file not found, 0x80070003 path not found,
 			// 0x80070005 access denied, 0x80070070 disk full.
 			InsertError(item, e.HResult, string.Empty);
+		}
+	}
+
+	/// <summary>
+	/// Whether the destination's manifest holds this version of the file (its size and date)
+	/// already, as when the file was queued twice before the first copy was made.
+	/// </summary>
+	internal static bool Holds(MessageItem item)
+	{
+		Manifest manifest = null;
+		try
+		{
+			manifest = ManifestManager.Singleton.Lock(item.destination);
+			return manifest.Holds(item.manifestPathID, item.file, item.bytes, item.Modified);
+		}
+		finally
+		{
+			ManifestManager.Singleton.Unlock(manifest);
+		}
+	}
+
+	// Counts a file that reached its destination.
+	internal static void Count(MessageItem item)
+	{
+		using (ProgressUpdater progress = new ProgressUpdater(item.path, item.file, item.rootID, item.destinationID, item.fileID))
+		{
+			progress.UpdateExtension(item.bytes);
+			progress.UpdatePendingComplete(item.root, BackupRule.RootFromPath(item.destination), item.bytes, 1);
+			progress.UpdateFilesBackedUp(1);
+			progress.UpdateBytesBackedUp(item.bytes);
 		}
 	}
 
@@ -106,12 +135,27 @@ internal partial class Backup
 			}
 			File.Delete(destination);
 			File.Move(temp, destination);
-			StringBuilder hex = new StringBuilder();
-			foreach (byte b in sha.Hash)
-			{
-				hex.Append(b.ToString("X2"));
-			}
-			return hex.ToString();
+			return Hex(sha.Hash);
 		}
+	}
+
+	// The SHA-1 of a file as 40 hex digits.
+	internal static string Hash(string file)
+	{
+		using (SHA1 sha = SHA1.Create())
+		using (FileStream input = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+		{
+			return Hex(sha.ComputeHash(input));
+		}
+	}
+
+	static string Hex(byte[] hash)
+	{
+		StringBuilder hex = new StringBuilder();
+		foreach (byte b in hash)
+		{
+			hex.Append(b.ToString("X2"));
+		}
+		return hex.ToString();
 	}
 }

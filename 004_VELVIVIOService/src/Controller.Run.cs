@@ -9,10 +9,11 @@ partial class Controller
 {
     /// <summary>
     /// Opens the settings and caches the rules, fills the statistics' categories, loads the
-    /// configuration (backups run unless it says paused), opens the WCF host and starts the
-    /// workers. Then it applies the rules clients send, the destinations that came back online and
-    /// the removal of the global rules, until shutdown; it then waits for the workers to end and
-    /// closes what it opened.
+    /// configuration (backups run unless it says paused), opens the WCF host, starts the workers
+    /// and has the source volumes watched and scanned. Then it applies the rules clients send
+    /// (registering their destinations for device events), the destinations that came back
+    /// online and the removal of the global rules, until shutdown; it then waits for the workers
+    /// to end and closes what it opened.
     /// </summary>
     unsafe public void Run()
     {
@@ -40,6 +41,12 @@ partial class Controller
             workers[i].Start(this);
         }
         EventLogger.Singleton.LogInformation("Controller", "Started");
+        // The source volumes are watched from the start, and scanned for what changed while the
+        // service was not running.
+        foreach (string root in Settings.Singleton.GetRoots(true))
+        {
+            FileSystemWatch.EnqueueVolume(new WatchVolume(root, true, false));
+        }
 
         try
         {
@@ -49,6 +56,7 @@ partial class Controller
                 if (1 == signalled)
                 {
                     SetRules();
+                    ZALTAFENWinService.RegisterDestinations();
                 }
                 else if (2 == signalled)
                 {
@@ -76,6 +84,20 @@ partial class Controller
             ManifestManager.CloseAll();
             Settings.Singleton.Dispose();
             EventLogger.Singleton.LogInformation("Controller", "Stopped");
+        }
+    }
+
+    /// <summary>
+    /// Whether rules sent by EnqueueRules wait to be applied.
+    /// </summary>
+    internal static bool RulesPending
+    {
+        get
+        {
+            lock (_queue)
+            {
+                return 0 != _queue.Count;
+            }
         }
     }
 }

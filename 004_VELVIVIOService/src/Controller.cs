@@ -229,6 +229,9 @@ partial class Controller : Throttle
     // Raised when a volume comes back online
     protected event DeviceArrivalNotification DeviceArrivalEvent
     {
+        // The workers subscribe from their own threads at once, so adding and removing take
+        // turns; otherwise one subscription could overwrite another.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         add
         {
             // Delegate.Combine and Remove build new delegates, so a firing already holding the old
@@ -236,6 +239,7 @@ partial class Controller : Throttle
             _OnDeviceArrival = System.Delegate.Combine(_OnDeviceArrival, value) as DeviceArrivalNotification;
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         remove
         {
             _OnDeviceArrival = System.Delegate.Remove(_OnDeviceArrival, value) as DeviceArrivalNotification;
@@ -248,10 +252,12 @@ partial class Controller : Throttle
     // Raised when a device has been "safe removed"
     protected event DeviceRemoveCompleteNotification DeviceRemoveCompleteEvent
     {
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         add
         {
             _OnDeviceRemoveComplete = (DeviceRemoveCompleteNotification)System.Delegate.Combine(_OnDeviceRemoveComplete, value);
         }
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         remove
         {
             _OnDeviceRemoveComplete = (DeviceRemoveCompleteNotification)System.Delegate.Remove(_OnDeviceRemoveComplete, value);

@@ -6,10 +6,19 @@ using VELVIVIO;
 /// <summary>
 /// Scanning a queued path: it is walked with its sub-folders, and each file that some user's
 /// rules for its folder take (Settings.GetRulesForSourcePath, Module1.FilterRule) is queued for
-/// tally, a folder's files at a time. BackupManager knows the scanner is active meanwhile.
+/// tally, a folder's files at a time; the users' retrieve folders (where retrieved contents go)
+/// are left out. BackupManager knows the scanner is active meanwhile.
 /// </summary>
 partial class FileSystemScan
 {
+	protected string[] _retrieveFolders;
+
+	// Read again on next use.
+	partial void RetrieveFoldersChanged()
+	{
+		_retrieveFolders = null;
+	}
+
 	partial void Scan(string path)
 	{
 		ThrottleLevel = BackupManager.Singleton.Throttle;
@@ -34,6 +43,10 @@ partial class FileSystemScan
 		Dictionary<int, List<BackupRule>> rules = new Dictionary<int, List<BackupRule>>();
 		List<MessageItem> items = new List<MessageItem>();
 
+		if (Module1.InRetrieveFolders(path, ref _retrieveFolders))
+		{
+			return;
+		}
 		Settings.Singleton.GetRulesForSourcePath(path, ref rules);
 		foreach (FileInfo file in folder.GetFiles())
 		{

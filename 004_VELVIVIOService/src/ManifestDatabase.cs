@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
 using System.IO;
@@ -43,6 +44,7 @@ partial class Manifest
     {
         ManifestManager.Singleton.Close(destination);
         File.Delete(DataFile(destination));
+        File.Delete(DataFile(destination) + "-journal");
     }
 
     /// <summary>
@@ -237,5 +239,63 @@ partial class Manifest
     public void Schedule(long fileID, long due)
     {
         Execute("INSERT OR REPLACE INTO [Schedule] ([File_ID], [Due], [Count]) VALUES (@FileID, @Due, COALESCE((SELECT [Count] FROM [Schedule] WHERE [File_ID] = @FileID), 0) + 1)", "@FileID", fileID, "@Due", due);
+    }
+
+    /// <summary>
+    /// Whether the newest instance of a file has this size and date (to the second) and is not
+    /// marked deleted.
+    /// </summary>
+    public bool Holds(long pathID, string file, long bytes, DateTime modified)
+    {
+        using (SQLiteCommand command = _connection.CreateCommand())
+        {
+            command.CommandText = "SELECT [Bytes], [Modified], [Deleted] FROM [Files] WHERE [Directory_ID] = @PathID AND [FileName] = @File ORDER BY [Instance]";
+            command.Parameters.AddWithValue("@PathID", pathID);
+            command.Parameters.AddWithValue("@File", file);
+            using (SQLiteDataReader reader = command.ExecuteReader(CommandBehavior.SingleRow))
+            {
+                return reader.Read() && bytes == reader.GetInt64(0) && Module1.SameSecond(modified, reader.GetDateTime(1)) && !reader.GetBoolean(2);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Marks the newest instance of a file deleted; its row and the older ones stay.
+    /// </summary>
+    public void MarkDeleted(long pathID, string file)
+    {
+        Execute("UPDATE [Files] SET [Deleted] = 1 WHERE [Directory_ID] = @PathID AND [FileName] = @File AND [Instance] = 0", "@PathID", pathID, "@File", file);
+    }
+
+    /// <summary>
+    /// The newest instance of every file not marked deleted, as items with their id, folder,
+    /// name, size and dates.
+    /// </summary>
+    public List<MessageItem> CurrentFiles()
+    {
+        List<MessageItem> items = new List<MessageItem>();
+        using (SQLiteCommand command = _connection.CreateCommand())
+        {
+            command.CommandText = "SELECT [File_ID], [Directory_ID], [FileName], [Bytes], [Created], [Modified] FROM [Files] WHERE [Instance] = 0 AND [Deleted] = 0";
+            using (SQLiteDataReader reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    MessageItem item = new MessageItem();
+                    item.fileID = reader.GetInt64(0);
+                    item.pathID = reader.GetInt64(1);
+                    item.file = reader.GetString(2);
+                    item.bytes = reader.GetInt64(3);
+                    item.Created = reader.GetDateTime(4);
+                    item.Modified = reader.GetDateTime(5);
+                    items.Add(item);
+                }
+            }
+        }
+        foreach (MessageItem item in items)
+        {
+            item.path = GetPath(item.pathID);
+        }
+        return items;
     }
 }

@@ -80,4 +80,33 @@ static class Module1
   {
     return ( 0 == includeAttributes || 0 != ( flag & (uint) includeAttributes)) && 0 == ( flag & (uint) excludeAttributes);
   }
+
+  /// <summary>
+  /// Whether two dates fall in the same second.
+  /// </summary>
+  public static bool SameSecond( System.DateTime a, System.DateTime b)
+  {
+    return a.Ticks / System.TimeSpan.TicksPerSecond == b.Ticks / System.TimeSpan.TicksPerSecond;
+  }
+
+  /// <summary>
+  /// Whether a path (ending in its separator) lies in one of the users' retrieve folders, which
+  /// are read from Settings when folders is null.
+  /// </summary>
+  public static bool InRetrieveFolders( string path, ref string[] folders)
+  {
+    if ( null == folders)
+    {
+      Settings.Singleton.Lock();
+      try
+      {
+        folders = Settings.Singleton.GetRetrieveContentsFolders();
+      }
+      finally
+      {
+        Settings.Singleton.Unlock();
+      }
+    }
+    return System.Array.Exists( folders, folder => path.StartsWith( folder, System.StringComparison.OrdinalIgnoreCase));
+  }
 }

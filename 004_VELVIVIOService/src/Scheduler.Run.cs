@@ -7,7 +7,7 @@ using System.Threading;
 /// </summary>
 partial class Scheduler
 {
-    protected const int TickInterval = 60000;
+    internal static int TickInterval = 60000;
 
     public Scheduler(Controller controller)
     {

@@ -7,7 +7,10 @@ using VELVIVIO;
 /// Tallying the queued items against the manifest of their source volume: a file the manifest
 /// lacks is inserted, one whose size or dates differ is updated, a deleted one is removed, and the
 /// source statistics follow. A new or changed file is then queued for backup to each destination
-/// whose rules take it, as is a file that a destination's manifest lacks.
+/// whose rules take it, as is a file that a destination's manifest lacks or holds at another size
+/// or date; while the source and destination are being upgraded (Settings.UpgradeExist) the item
+/// goes to the Upgrade worker instead. A deleted file is marked deleted in the manifest of each
+/// such destination. Files in a user's retrieve folder (where retrieved contents go) are left out.
 /// </summary>
 internal partial class Tally
 {
@@ -62,6 +65,14 @@ internal partial class Tally
 		return null;
 	}
 
+	protected string[] _retrieveFolders;
+
+	// Read again on next use.
+	partial void RetrieveFoldersChanged()
+	{
+		_retrieveFolders = null;
+	}
+
 	protected void TallyItem(MessageItem item)
 	{
 		Manifest manifest = null;
@@ -70,6 +81,10 @@ internal partial class Tally
 		string hash;
 		ItemOp? op;
 
+		if (Module1.InRetrieveFolders(item.path, ref _retrieveFolders))
+		{
+			return;
+		}
 		try
 		{
 			manifest = ManifestManager.Singleton.Lock(item.root);
@@ -112,13 +127,14 @@ internal partial class Tally
 			statistics.Files = ItemOp.delete == op ? -1 : 1;
 			Statistics.Singleton.AddSourceExtension(statistics);
 		}
-		if (ItemOp.delete != item.op)
+		if (ItemOp.delete != item.op || ItemOp.delete == op)
 		{
 			Route(item, null != op);
 		}
 	}
 
-	// Queues the item for backup to each destination that takes it and needs it.
+	// Queues the item for backup to each destination that takes it and needs it, or marks a
+	// deleted one deleted there.
 	protected void Route(MessageItem item, bool changed)
 	{
 		Dictionary<int, List<BackupRule>> userRules = new Dictionary<int, List<BackupRule>>();
@@ -132,7 +148,14 @@ internal partial class Tally
 			{
 				if (-1 != destination.Key && Module1.FilterRule(rules, item.path, item.file, (uint)item.attribs))
 				{
-					AddDestination(item, destination.Key, rules[0].Destination, changed);
+					if (ItemOp.delete == item.op)
+					{
+						MarkDeleted(item, rules[0].Destination);
+					}
+					else
+					{
+						AddDestination(item, destination.Key, rules[0].Destination, changed);
+					}
 					break;
 				}
 			}
@@ -142,6 +165,12 @@ internal partial class Tally
 			BackupManager.Singleton.AddTotalFilesToBackup(1);
 			BackupManager.Singleton.AddTotalBytesToBackup(item.bytes);
 			Statistics.Singleton.AddPairPendingTotal(item.root, BackupRule.RootFromPath(item.destination), item.bytes, 1);
+			if (Upgrading(item))
+			{
+				// The upgrade sends the item on to this and its other destinations.
+				EnqueueForUpgrade(item);
+				break;
+			}
 			EnqueueForBackup(item);
 			item.PopPendingBackup();
 		}
@@ -166,9 +195,37 @@ internal partial class Tally
 		{
 			ManifestManager.Singleton.Unlock(manifest);
 		}
-		if (changed || -1 == fileID)
+		if (changed || -1 == fileID || bytes != item.bytes || !DatesAreEqual(modified, item.Modified))
 		{
 			item.AddPendingBackup(destinationID, destination, rootID, pathID, fileID, bytes, hash);
+		}
+	}
+
+	internal static bool Upgrading(MessageItem item)
+	{
+		Settings.Singleton.Lock();
+		try
+		{
+			return Settings.Singleton.UpgradeExist(item.root, item.destination);
+		}
+		finally
+		{
+			Settings.Singleton.Unlock();
+		}
+	}
+
+	// The newest instance of a deleted file is marked deleted in the destination's manifest.
+	protected void MarkDeleted(MessageItem item, string destination)
+	{
+		Manifest manifest = null;
+		try
+		{
+			manifest = ManifestManager.Singleton.Lock(destination);
+			manifest.MarkDeleted(manifest.DirectoryID(item.path), item.file);
+		}
+		finally
+		{
+			ManifestManager.Singleton.Unlock(manifest);
 		}
 	}
 }

@@ -148,7 +148,7 @@ internal partial class Tally : Throttle
 				// BinarySearch needs the list sorted with the default string comparer;
 				// OnDeviceRemovalComplete keeps that by inserting at ~i. Names must match
 				// RootFromPath's form exactly.
-				int i = _unavailableDestinations.BinarySearch(a.destination);
+				int i = _unavailableDestinations.BinarySearch(BackupRule.RootFromPath(a.destination));
 				if (0 <= i)
 				{
 					isAvailable = false;

@@ -11,10 +11,18 @@ partial class Throttle
     /// </summary>
     protected static unsafe int WaitAny(void*[] events)
     {
+        return WaitAny(events, NativeMethods.INFINITE);
+    }
+
+    /// <summary>
+    /// The same, for at most milliseconds: -1 also when none was signalled in that time.
+    /// </summary>
+    protected static unsafe int WaitAny(void*[] events, uint milliseconds)
+    {
         uint wait;
         fixed (void** handles = events)
         {
-            wait = NativeMethods.WaitForMultipleObjects((uint)events.Length, handles, 0, NativeMethods.INFINITE);
+            wait = NativeMethods.WaitForMultipleObjects((uint)events.Length, handles, 0, milliseconds);
         }
         if (wait >= NativeMethods.WAIT_OBJECT_0 + (uint)events.Length)
         {

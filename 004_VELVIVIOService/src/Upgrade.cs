@@ -2,8 +2,7 @@ using System.Collections.Generic;
 
 /// <summary>
 /// The upgrade worker: files of an older backup store, queued by Tally, are taken over into the
-/// manifests, and an arriving destination may hold such a store. It runs until shutdown; the
-/// upgrade itself belongs to the upgrade work.
+/// manifests, and an arriving destination may hold such a store. It runs until shutdown.
 /// </summary>
 partial class Upgrade : Throttle
 {
@@ -33,12 +32,16 @@ partial class Upgrade : Throttle
     public unsafe void Run()
     {
         MessageItem item;
-        while (1 == WaitAny(new void*[] { _controller.ShutdownEvent, _hEvent }))
+        int signalled;
+        Bundles(false);
+        // While bundles are under way it looks every second whether they are done.
+        while (0 != (signalled = WaitAny(new void*[] { _controller.ShutdownEvent, _hEvent }, 0 == _bundles.Count ? NativeMethods.INFINITE : Poll)))
         {
             while (Take(_queue, _hEvent, out item))
             {
                 UpgradeItem(item);
             }
+            Bundles(-1 == signalled);
         }
     }
 

@@ -12,7 +12,12 @@
 //  - the service control handler and the device notification registrations are kept here:
 //    DeviceChange (and the mount watcher, for a registered mount that goes away or comes back)
 //    calls the registered handler with SERVICE_CONTROL_DEVICEEVENT, the DBT_ event and a
-//    DEV_BROADCAST_HANDLE that names the registration.
+//    DEV_BROADCAST_HANDLE that names the registration. A registered volume that is not a mount
+//    (a destination folder) counts as present while its folder exists, so renaming it away and
+//    back gives a removal and an arrival;
+//  - GetVolumeInformationW only tells whether a volume is there: "uuid:{id}\" while
+//    /dev/disk/by-uuid/{id} exists (a file system with that id is attached), any other while its
+//    folder exists.
 // Named events are not supported (every caller passes a null name).
 using System;
 using System.Collections.Generic;
@@ -347,6 +352,7 @@ unsafe static class NativeMethods
   {
     public ServiceRegistration service;
     public string volume;
+    public bool folder;
     public bool present;
     public IntPtr notify;
   }
@@ -380,7 +386,8 @@ unsafe static class NativeMethods
     DeviceRegistration device = new DeviceRegistration();
     device.service = service;
     device.volume = volume;
-    device.present = IsMounted( volume);
+    device.folder = !IsMounted( volume);
+    device.present = Present( device);
     device.notify = new IntPtr( ToHandle( device));
     lock ( _devices)
     {
@@ -445,6 +452,21 @@ unsafe static class NativeMethods
     return false;
   }
 
+  static bool Present( DeviceRegistration device)
+  {
+    return device.folder ? Directory.Exists( device.volume) : IsMounted( device.volume);
+  }
+
+  /// <summary>
+  /// Nonzero when the volume of a root path is there.
+  /// </summary>
+  public static int GetVolumeInformationW( string lpRootPathName)
+  {
+    if ( lpRootPathName.StartsWith( "uuid:", StringComparison.OrdinalIgnoreCase))
+      return File.Exists( "/dev/disk/by-uuid/" + lpRootPathName.Substring( 5).TrimEnd( '\\', '/')) ? 1 : 0;
+    return Directory.Exists( lpRootPathName) ? 1 : 0;
+  }
+
   static void WatchMounts( object state)
   {
     List<DeviceRegistration> changed = new List<DeviceRegistration>();
@@ -452,7 +474,7 @@ unsafe static class NativeMethods
     {
       foreach ( DeviceRegistration device in _devices)
       {
-        bool present = IsMounted( device.volume);
+        bool present = Present( device);
         if ( present != device.present)
         {
           device.present = present;

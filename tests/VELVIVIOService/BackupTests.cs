@@ -23,7 +23,7 @@ namespace Tests.VELVIVIOService
         /// <summary>
         /// A source tree and a destination folder under the service's data home.
         /// </summary>
-        sealed class Folders
+        internal sealed class Folders
         {
             public readonly string Source, Destination;
 
@@ -49,7 +49,7 @@ namespace Tests.VELVIVIOService
             }
         }
 
-        static BackupRule Rule(int user, Folders folders, params FileExtension[] extensions)
+        internal static BackupRule Rule(int user, Folders folders, params FileExtension[] extensions)
         {
             BackupRule rule = Rules.Rule(user, folders.Source, folders.Destination, extensions);
             rule.IncludeSubPaths = true;

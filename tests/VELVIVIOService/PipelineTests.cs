@@ -66,6 +66,16 @@ namespace Tests.VELVIVIOService
         {
             return Dequeue();
         }
+
+        public void Route(MessageItem item)
+        {
+            EnqueueForBackup(item);
+        }
+
+        public List<string> Unavailable
+        {
+            get { return _unavailableDestinations; }
+        }
     }
 
     class BackupProbe : service::Backup

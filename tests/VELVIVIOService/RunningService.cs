@@ -100,6 +100,10 @@ namespace Tests.VELVIVIOService
 
         public void Start()
         {
+            // Mounts and destination folders are looked at, and the scheduler ticks, more often
+            // than in the service, so the tests need not wait long.
+            service::NativeMethods.MountWatchInterval = 300;
+            service::Scheduler.TickInterval = 1000;
             _service = new TestService();
             _service.CallOnStart();
         }
@@ -107,6 +111,15 @@ namespace Tests.VELVIVIOService
         public void Stop()
         {
             _service.CallOnStop();
+        }
+
+        /// <summary>
+        /// Registers the running service for a volume and delivers its arrival.
+        /// </summary>
+        public int Arrive(string volume)
+        {
+            _service.Register(volume);
+            return service::NativeMethods.DeviceChange(service::NativeMethods.DBT_DEVICEARRIVAL, volume);
         }
 
         /// <summary>
@@ -119,6 +132,20 @@ namespace Tests.VELVIVIOService
             _service.Register(volume);
             return service::NativeMethods.DeviceChange(service::NativeMethods.DBT_DEVICEARRIVAL, volume)
                 + service::NativeMethods.DeviceChange(service::NativeMethods.DBT_DEVICEREMOVECOMPLETE, volume);
+        }
+    }
+
+    /// <summary>
+    /// The log of a service, read while the service writes it.
+    /// </summary>
+    static class Log
+    {
+        public static string Read(RunningService running)
+        {
+            using (StreamReader reader = new StreamReader(new FileStream(Path.Combine(running.DataFolder, "VELVIVIO.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
         }
     }
 

@@ -1212,7 +1212,7 @@ namespace VELVIVIO
 				_deleteRuleForDestinationIDCommand.CommandText = "DELETE FROM Rules WHERE [Destination_ID] = @DestinationID";
 				_deleteRuleForDestinationIDCommand.Prepare();
 			}
-			Int64 destinationID = GetDirectoryID(BackupRule.RootFromPath(destination), false);
+			Int64 destinationID = GetDirectoryID(destination, false);
 			_deleteRuleForDestinationDestinationIDParam.Value = destinationID;
 			lock (_connection)
 			{
@@ -1928,6 +1928,7 @@ namespace VELVIVIO
                 lock (_mapUserID2RetrievePathID)
                 {
                     Tally.SetRetrieveFoldersChanged();
+                    FileSystemScan.SetRetrieveFoldersChanged();
                     Int64 directoryID = GetDirectoryID(path, true);
                     command = _connection.CreateCommand();
                     if (_mapUserID2RetrievePathID.ContainsKey(userID))

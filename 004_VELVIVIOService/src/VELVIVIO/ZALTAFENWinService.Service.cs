@@ -27,8 +27,8 @@ namespace VELVIVIO
 
     /// <summary>
     /// Creates the manual-reset shutdown event every thread watches, registers the control
-    /// handler and the maps of device notifications, and starts the worker that runs the
-    /// Controller.
+    /// handler and the maps of device notifications (with the rules' destinations), and starts
+    /// the worker that runs the Controller.
     /// </summary>
     unsafe
     protected override void OnStart( string[] args)
@@ -40,6 +40,9 @@ namespace VELVIVIO
       _serviceHandle = NativeMethods.RegisterServiceCtrlHandlerExW( ServiceName, _callback, IntPtr.Zero);
       _mapNotifyToDevice = NativeMethods.NewNotifyToDeviceMap();
       _mapDeviceToNotify = NativeMethods.NewDeviceToNotifyMap();
+      _instance = this;
+      Settings.Singleton.CacheRules();
+      RegisterDestinations();
       _worker = new Thread( WorkerThreadFunction);
       _worker.Start();
     }
@@ -115,6 +118,30 @@ namespace VELVIVIO
         return volume.Substring( 4) + "\\";
       }
       return volume;
+    }
+
+    static ZALTAFENWinService _instance;
+
+    /// <summary>
+    /// Here a destination folder plays the part of the volume a backup goes to, so the
+    /// destinations of the cached rules are registered as well, at start and whenever rules were
+    /// set: their going away and coming back reach the Controller as a device's removal and
+    /// arrival.
+    /// </summary>
+    unsafe
+    internal static void RegisterDestinations()
+    {
+      if ( null == _instance)
+      {
+        return;
+      }
+      foreach ( BackupRule rule in Settings.Singleton.GetRules())
+      {
+        if ( !String.IsNullOrEmpty( rule.Destination) && !_instance._mapDeviceToNotify->Map.ContainsKey( rule.Destination))
+        {
+          _instance.RegisterDeviceNotificationW( rule.Destination);
+        }
+      }
     }
 
     /// <summary>

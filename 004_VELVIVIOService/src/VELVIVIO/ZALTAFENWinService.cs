@@ -209,9 +209,10 @@ namespace VELVIVIO
       try
       {
         controller = new Controller( _shutdownEvent);
-        // Arrival handler is attached before Run so devices arriving while the controller works
-        // are delivered to it.
+        // Arrival and removal handlers are attached before Run so devices arriving while the
+        // controller works are delivered to it.
         DeviceArrivalEvent += controller.OnDeviceArrival;
+        DeviceRemoveCompleteEvent += controller.OnDeviceRemovalComplete;
         controller.Run();
       }
       catch ( Exception ex)

@@ -1,0 +1,13 @@
+/// <summary>
+/// What the Upgrade worker asks of the shared state: whether the scanner or the tally is at work.
+/// </summary>
+public partial class BackupManager
+{
+  internal unsafe bool ScanningOrTallying
+  {
+    get
+    {
+      return 0 == NativeMethods.WaitForSingleObject( _hScanningEvent, 0) || 0 == NativeMethods.WaitForSingleObject( _hTallyingEvent, 0);
+    }
+  }
+}
