@@ -50,7 +50,7 @@ internal partial class Backup
 
 	protected void BackupItem(MessageItem item)
 	{
-		string destPath = item.destination + item.path.Substring(item.root.Length);
+		string destPath = CopyFolder(item.destination, item.path, item.root);
 		try
 		{
 			if (!Directory.Exists(item.destination))
@@ -86,6 +86,12 @@ internal partial class Backup
 			// 0x80070005 access denied, 0x80070070 disk full.
 			InsertError(item, e.HResult, string.Empty);
 		}
+	}
+
+	// Where a file's copy lands: the destination, then the file's folder below its root.
+	internal static string CopyFolder(string destination, string path, string root)
+	{
+		return destination + path.Substring(root.Length);
 	}
 
 	/// <summary>

@@ -41,7 +41,7 @@ partial class TallyVerify
             foreach (MessageItem kept in manifest.CurrentFiles())
             {
                 bool source = kept.path.StartsWith(volume, StringComparison.OrdinalIgnoreCase);
-                FileInfo info = new FileInfo(source ? kept.path + kept.file : volume + kept.path.Substring(BackupRule.RootFromPath(kept.path).Length) + kept.file);
+                FileInfo info = new FileInfo(source ? kept.path + kept.file : Backup.CopyFolder(volume, kept.path, BackupRule.RootFromPath(kept.path)) + kept.file);
                 if (info.Exists && info.Length == kept.bytes && Module1.SameSecond(info.LastWriteTime, kept.Modified))
                 {
                     continue;

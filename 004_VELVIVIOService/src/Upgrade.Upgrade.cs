@@ -123,7 +123,7 @@ partial class Upgrade
 
     protected static bool TakeIn(MessageItem item)
     {
-        string copy = item.destination + item.path.Substring(item.root.Length) + item.file;
+        string copy = Backup.CopyFolder(item.destination, item.path, item.root) + item.file;
         try
         {
             string hash = File.Exists(copy) ? Backup.Hash(copy) : null;
