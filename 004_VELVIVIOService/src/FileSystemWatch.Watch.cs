@@ -24,6 +24,9 @@ internal partial class FileSystemWatch
 
     // The watchers of each watched volume; only the watcher's thread uses it.
     protected Dictionary<string, List<FileSystemWatcher>> _watchers = new Dictionary<string, List<FileSystemWatcher>>();
+    // The size and date each file was last handed to tally with: the watcher reports one write
+    // more than once (created and changed), and each would be counted as to back up.
+    protected Dictionary<string, KeyValuePair<long, DateTime>> _tallied = new Dictionary<string, KeyValuePair<long, DateTime>>();
 
     partial void Watch(WatchVolume volume)
     {
@@ -147,6 +150,16 @@ internal partial class FileSystemWatch
             item.bytes = info.Length;
             item.Created = info.CreationTime;
             item.Modified = info.LastWriteTime;
+            KeyValuePair<long, DateTime> last, state = new KeyValuePair<long, DateTime>(item.bytes, item.Modified);
+            if (_tallied.TryGetValue(item.path + item.file, out last) && last.Equals(state))
+            {
+                return;
+            }
+            _tallied[item.path + item.file] = state;
+        }
+        else
+        {
+            _tallied.Remove(item.path + item.file);
         }
         Dictionary<int, List<BackupRule>> rules = new Dictionary<int, List<BackupRule>>();
         Settings.Singleton.GetRulesForSourcePath(item.path, ref rules);

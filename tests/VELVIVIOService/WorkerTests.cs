@@ -143,6 +143,31 @@ namespace Tests.VELVIVIOService
         }
 
         [Fact]
+        public void EachWriteOfAWatchedFileIsCountedOnceAsToBackUp()
+        {
+            using (RunningService running = new RunningService())
+            {
+                BackupTests.Folders folders = new BackupTests.Folders(running);
+                folders.Write("0.doc", 10);
+                IBackupManager client = BackedUp(running, folders, 1);
+                for (int i = 1; i <= 5; ++i)
+                {
+                    folders.Write(i + ".doc", i);
+                }
+                RunningService.Eventually(() => 6 == client.TotalFilesBackedUp);
+                folders.Write("1.doc", 9);
+                RunningService.Eventually(() => 7 == client.TotalFilesBackedUp);
+
+                long bytes = 0, files = 0, bytesComplete = 0, filesComplete = 0;
+                client.BackupPendingTotal(folders.Source, folders.Destination, ref bytes, ref files);
+                client.BackupPendingTotalComplete(folders.Source, folders.Destination, ref bytesComplete, ref filesComplete);
+                Assert.Equal(new[] { 7L, 34L, 7L, 34L }, new[] { client.TotalFilesToBackup, client.TotalBytesToBackup, client.TotalFilesBackedUp, client.TotalBytesBackedUp });
+                Assert.Equal(new[] { 7L, 34L }, new[] { files, bytes });
+                Assert.Equal(new[] { files, bytes }, new[] { filesComplete, bytesComplete });
+            }
+        }
+
+        [Fact]
         public void NewFilesWaitWhileTheDestinationIsAwayAndAreCopiedWhenItArrives()
         {
             using (RunningService running = new RunningService())
