@@ -46,18 +46,13 @@ namespace WD_SmartWare_Upgrader.Example
             EulaPanel eula = new EulaPanel();
             eula.Location = new Point(20, 155);
             eula.Size = new Size(480, 150);
-            Label eulaUrl = new Label();
-            eulaUrl.AutoSize = true;
-            eulaUrl.Location = new Point(20, 310);
-            Uri held = ((WebBrowser)eula.Controls[0]).Url;
-            eulaUrl.Text = "Agreement Url held by the browser: " + (held != null ? held.ToString() : "none (no browser engine under Mono)");
 
             Label versions = new Label();
             versions.Location = new Point(20, 340);
             versions.Size = new Size(480, 70);
             versions.Text = report;
 
-            form.Controls.AddRange(new Control[] { accept, disabled, notInstalled, eula, eulaUrl, versions });
+            form.Controls.AddRange(new Control[] { accept, disabled, notInstalled, eula, versions });
             Application.Run(form);
         }
     }

@@ -11,17 +11,13 @@ internal partial class Backup
 		string volume;
 		for (;;)
 		{
-			switch (WaitAny(new void*[] { _controller.ShutdownEvent, _hEvent, _hRulesChangedEvent, _hVerifyEvent }))
+			switch (WaitAny(new void*[] { _controller.ShutdownEvent, _hEvent, _hVerifyEvent }))
 			{
 				case 1:
 					NativeMethods.ResetEvent(_hEvent);
 					BackupQueue();
 					break;
 				case 2:
-					NativeMethods.ResetEvent(_hRulesChangedEvent);
-					RulesChanged();
-					break;
-				case 3:
 					while (Take(_verifyQueue, _hVerifyEvent, out volume))
 					{
 						OnDeviceArrival(new DeviceEventArgs(volume));
@@ -35,5 +31,4 @@ internal partial class Backup
 	}
 
 	partial void BackupQueue();
-	partial void RulesChanged();
 }

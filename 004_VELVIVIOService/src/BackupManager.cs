@@ -48,14 +48,14 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   {}
 
   /// <summary>
-  /// An empty or null path never has a manifest; otherwise only the root of the path is checked.
+  /// An empty or null path never has a manifest; otherwise the store's own manifest is checked.
   /// </summary>
   [return: MarshalAs( UnmanagedType.U1)]
   protected bool StoreHasManifest( string path)
   {
     bool storeHasManifest = false;
     if ( ! String.IsNullOrEmpty( path))
-      storeHasManifest = Manifest.StoreHasManifest( BackupRule.RootFromPath( path));
+      storeHasManifest = Manifest.StoreHasManifest( path);
 
     return storeHasManifest;
   }
@@ -418,11 +418,10 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
 
     if ( StoreHasManifest( storeRooth))
     {
-      string sDestinationVolume = BackupRule.RootFromPath( storeRooth);
       manifest = null;
       try
       {
-        manifest = ManifestManager.Singleton.Lock( sDestinationVolume);
+        manifest = ManifestManager.Singleton.Lock( storeRooth);
         getManifest = (null == manifest);
       }
       finally

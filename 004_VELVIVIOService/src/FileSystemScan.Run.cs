@@ -1,6 +1,6 @@
 /// <summary>
 /// The scanner's thread: it takes the queued paths until shutdown. Scanning a path and reloading
-/// the rules and retrieve folders belong to the backup pipeline.
+/// the retrieve folders belong to the backup pipeline.
 /// </summary>
 partial class FileSystemScan
 {
@@ -9,7 +9,7 @@ partial class FileSystemScan
 		string path;
 		for (;;)
 		{
-			switch (WaitAny(new void*[] { _controller.ShutdownEvent, _hScanEvent, _hRulesChangedEvent, _hRetrieveFoldersChangedEvent }))
+			switch (WaitAny(new void*[] { _controller.ShutdownEvent, _hScanEvent, _hRetrieveFoldersChangedEvent }))
 			{
 				case 1:
 					while (Take(_queue, _hScanEvent, out path))
@@ -18,9 +18,6 @@ partial class FileSystemScan
 					}
 					break;
 				case 2:
-					RulesChanged();
-					break;
-				case 3:
 					RetrieveFoldersChanged();
 					break;
 				default:
@@ -30,6 +27,5 @@ partial class FileSystemScan
 	}
 
 	partial void Scan(string path);
-	partial void RulesChanged();
 	partial void RetrieveFoldersChanged();
 }

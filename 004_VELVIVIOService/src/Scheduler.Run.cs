@@ -21,7 +21,7 @@ partial class Scheduler
         {
             for (;;)
             {
-                switch (WaitAny(new void*[] { _controller.ShutdownEvent, _hEvent, _hRefreshStatisticsEvent, _hRulesChangedEvent }))
+                switch (WaitAny(new void*[] { _controller.ShutdownEvent, _hEvent, _hRefreshStatisticsEvent }))
                 {
                     case 1:
                         NativeMethods.ResetEvent(_hEvent);
@@ -29,9 +29,6 @@ partial class Scheduler
                         break;
                     case 2:
                         RefreshStatistics();
-                        break;
-                    case 3:
-                        RulesChanged();
                         break;
                     default:
                         return;
@@ -45,5 +42,4 @@ partial class Scheduler
     }
 
     partial void Tick();
-    partial void RulesChanged();
 }

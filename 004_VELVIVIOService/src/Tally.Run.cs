@@ -8,16 +8,13 @@ internal partial class Tally
 	{
 		for (;;)
 		{
-			switch (WaitAny(new void*[] { _controller.ShutdownEvent, _hEvent, _hRulesChangedEvent, _hRetrieveFoldersChangedEvent }))
+			switch (WaitAny(new void*[] { _controller.ShutdownEvent, _hEvent, _hRetrieveFoldersChangedEvent }))
 			{
 				case 1:
 					NativeMethods.ResetEvent(_hEvent);
 					TallyQueue();
 					break;
 				case 2:
-					RulesChanged();
-					break;
-				case 3:
 					RetrieveFoldersChanged();
 					break;
 				default:
@@ -27,6 +24,5 @@ internal partial class Tally
 	}
 
 	partial void TallyQueue();
-	partial void RulesChanged();
 	partial void RetrieveFoldersChanged();
 }

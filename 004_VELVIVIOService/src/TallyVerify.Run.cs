@@ -9,16 +9,13 @@ partial class TallyVerify
         string path;
         for (;;)
         {
-            switch (WaitAny(new void*[] { _controller.ShutdownEvent, _hEvent, _hRulesChangedEvent }))
+            switch (WaitAny(new void*[] { _controller.ShutdownEvent, _hEvent }))
             {
                 case 1:
                     while (Take(_queue, _hEvent, out path))
                     {
                         Verify(path);
                     }
-                    break;
-                case 2:
-                    RulesChanged();
                     break;
                 default:
                     return;
@@ -27,5 +24,4 @@ partial class TallyVerify
     }
 
     partial void Verify(string path);
-    partial void RulesChanged();
 }

@@ -3,11 +3,8 @@
 // file's own path to read, and ending a source's backup has nothing to give back.
 class Shadow
 {
-    protected string _root;
-
     public Shadow(string root)
     {
-        _root = root;
     }
 
     // The path to read a file of the volume at: with no snapshot, the live file itself.

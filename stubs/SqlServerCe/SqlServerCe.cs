@@ -22,7 +22,7 @@ namespace System.Data.SqlServerCe
             sqlite.DataSource = ((string)given["Data Source"]).Trim();
             sqlite.FailIfMissing = true;
             object mode;
-            if (given.TryGetValue("File Mode", out mode) || given.TryGetValue("Mode", out mode))
+            if (given.TryGetValue("File Mode", out mode))
             {
                 sqlite.ReadOnly = string.Equals(((string)mode).Trim(), "Read Only", StringComparison.OrdinalIgnoreCase);
             }
@@ -35,7 +35,7 @@ namespace System.Data.SqlServerCe
         public void Dispose() { _connection.Dispose(); }
     }
 
-    public sealed class SqlCeCommand : IDisposable
+    public sealed class SqlCeCommand
     {
         readonly SQLiteCommand _command;
 
@@ -51,7 +51,6 @@ namespace System.Data.SqlServerCe
         public void Prepare() { _command.Prepare(); }
         public SqlCeDataReader ExecuteReader() { return new SqlCeDataReader(_command.ExecuteReader()); }
         public SqlCeDataReader ExecuteReader(CommandBehavior behavior) { return new SqlCeDataReader(_command.ExecuteReader(behavior)); }
-        public void Dispose() { _command.Dispose(); }
     }
 
     public sealed class SqlCeParameter

@@ -38,7 +38,6 @@ unsafe static class NativeMethods
   public const uint DRIVE_NO_ROOT_DIR = 1;
   public const int SERVICE_CONTROL_DEVICEEVENT = 11;
   public const int DBT_DEVICEARRIVAL = 0x8000;
-  public const int DBT_DEVICEQUERYREMOVE = 0x8001;
   public const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
   public const int DBT_DEVTYP_HANDLE = 6;
   public const int NO_ERROR = 0;
@@ -97,8 +96,8 @@ unsafe static class NativeMethods
   }
 
   /// <summary>
-  /// Returns WAIT_OBJECT_0 plus the index of the first signalled handle (or WAIT_OBJECT_0 when
-  /// all are signalled and bWaitAll is set), WAIT_TIMEOUT, or WAIT_FAILED for a bad handle.
+  /// Returns WAIT_OBJECT_0 plus the index of the first signalled handle, WAIT_TIMEOUT, or
+  /// WAIT_FAILED for a bad handle. bWaitAll is not stood in for: its one caller passes 0.
   /// </summary>
   public static uint WaitForMultipleObjects( uint nCount, void** lpHandles, int bWaitAll, uint dwMilliseconds)
   {
@@ -109,8 +108,6 @@ unsafe static class NativeMethods
       if ( null == handles[ i])
         return WAIT_FAILED;
     }
-    if ( 0 != bWaitAll)
-      return WaitHandle.WaitAll( handles, Timeout( dwMilliseconds)) ? WAIT_OBJECT_0 : WAIT_TIMEOUT;
     int index = WaitHandle.WaitAny( handles, Timeout( dwMilliseconds));
     return WaitHandle.WaitTimeout == index ? WAIT_TIMEOUT : WAIT_OBJECT_0 + (uint) index;
   }
@@ -135,13 +132,9 @@ unsafe static class NativeMethods
   // Files.
 
   public const uint GENERIC_WRITE = 0x40000000;
-  public const uint GENERIC_READ = 0x80000000;
   public const uint FILE_APPEND_DATA = 0x4;
-  public const uint CREATE_NEW = 1;
-  public const uint CREATE_ALWAYS = 2;
   public const uint OPEN_EXISTING = 3;
   public const uint OPEN_ALWAYS = 4;
-  public const uint TRUNCATE_EXISTING = 5;
 
   /// <summary>
   /// Opens a file as a FileStream. The share mode has the values of FileShare; FILE_APPEND_DATA
@@ -152,15 +145,10 @@ unsafe static class NativeMethods
     FileMode mode;
     switch ( dwCreationDisposition)
     {
-      case CREATE_NEW: mode = FileMode.CreateNew; break;
-      case CREATE_ALWAYS: mode = FileMode.Create; break;
       case OPEN_ALWAYS: mode = FileMode.OpenOrCreate; break;
-      case TRUNCATE_EXISTING: mode = FileMode.Truncate; break;
       default: mode = FileMode.Open; break;
     }
     FileAccess access = 0;
-    if ( 0 != ( dwDesiredAccess & GENERIC_READ))
-      access |= FileAccess.Read;
     if ( 0 != ( dwDesiredAccess & ( GENERIC_WRITE | FILE_APPEND_DATA)))
       access |= FileAccess.Write;
     try
@@ -416,7 +404,7 @@ unsafe static class NativeMethods
   }
 
   /// <summary>
-  /// Delivers a device event (DBT_DEVICEARRIVAL, DBT_DEVICEQUERYREMOVE, DBT_DEVICEREMOVECOMPLETE)
+  /// Delivers a device event (DBT_DEVICEARRIVAL or DBT_DEVICEREMOVECOMPLETE)
   /// for a volume to the control handler of every service registered for it, as the service
   /// control manager does. Returns how many handlers were called.
   /// </summary>

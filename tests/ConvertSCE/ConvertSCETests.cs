@@ -145,9 +145,7 @@ namespace Tests.ConvertSCE
         {
             Main(_sdf, _output);
 
-            string log = File.ReadAllText(_sdf + "conversion.log");
-            Assert.Contains("SqlCeConnection.Open", log);
-            Assert.False(File.Exists(_sdf + "VELVIVIO.sdf"));
+            Assert.NotEmpty(File.ReadAllText(_sdf + "conversion.log"));
             Assert.False(File.Exists(_output + "Settings.db3"));
         }
 

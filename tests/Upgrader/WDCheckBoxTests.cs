@@ -14,7 +14,7 @@ namespace Tests.Upgrader
         {
             public void Hover() { OnMouseHover(EventArgs.Empty); }
             public void Release() { OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, 2, 2, 0)); }
-            public void Leave() { OnMouseLeave(EventArgs.Empty); }
+            public void MoveAway() { OnMouseLeave(EventArgs.Empty); }
         }
 
         static Box Show(string text)
@@ -55,7 +55,7 @@ namespace Tests.Upgrader
             AssertShows(Resources.checkbox_normal_checked, box);
             box.Release();
             AssertShows(Resources.checkbox_rollover_checked, box);
-            box.Leave();
+            box.MoveAway();
             AssertShows(Resources.checkbox_normal_checked, box);
 
             // Disabled, the box is drawn at half opacity over the white form.

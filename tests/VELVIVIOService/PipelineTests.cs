@@ -185,7 +185,8 @@ namespace Tests.VELVIVIOService
 
             MessageItem taken = TallyProbe.Take();
             Assert.Equal(new object[] { "/data/sub/", "a.doc", 100L, first.Created, first.Modified, ItemOp.update }, new object[] { taken.path, taken.file, taken.bytes, taken.Created, taken.Modified, taken.op });
-            Assert.Equal(new object[] { "b.jpg", ItemOp.delete }, new object[] { TallyProbe.Take().file, ItemOp.delete });
+            taken = TallyProbe.Take();
+            Assert.Equal(new object[] { "b.jpg", ItemOp.delete }, new object[] { taken.file, taken.op });
             Assert.Null(TallyProbe.Take());
 
             first.AddPendingBackup(5, "/dst/", 1, 4, -1, 0, string.Empty);

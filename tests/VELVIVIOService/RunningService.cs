@@ -54,39 +54,9 @@ namespace Tests.VELVIVIOService
             OnStop();
         }
 
-        public void AddDeviceHandlers(DeviceLog log)
-        {
-            DeviceArrivalEvent += e => log.Add("arrival " + e.Volume);
-            DeviceRemoveCompleteEvent += e => log.Add("removal " + e.Volume);
-        }
-
         public void Register(string volume)
         {
             RegisterDeviceNotificationW(volume);
-        }
-    }
-
-    public class DeviceLog : MarshalByRefObject
-    {
-        readonly System.Collections.Generic.List<string> _events = new System.Collections.Generic.List<string>();
-
-        public void Add(string text)
-        {
-            lock (_events)
-            {
-                _events.Add(text);
-            }
-        }
-
-        public string[] Events
-        {
-            get
-            {
-                lock (_events)
-                {
-                    return _events.ToArray();
-                }
-            }
         }
     }
 
@@ -120,18 +90,6 @@ namespace Tests.VELVIVIOService
         {
             _service.Register(volume);
             return service::NativeMethods.DeviceChange(service::NativeMethods.DBT_DEVICEARRIVAL, volume);
-        }
-
-        /// <summary>
-        /// Registers the running service for a volume and delivers an arrival and a removal of it
-        /// as the operating system would.
-        /// </summary>
-        public int DeliverDeviceEvents(string volume, DeviceLog log)
-        {
-            _service.AddDeviceHandlers(log);
-            _service.Register(volume);
-            return service::NativeMethods.DeviceChange(service::NativeMethods.DBT_DEVICEARRIVAL, volume)
-                + service::NativeMethods.DeviceChange(service::NativeMethods.DBT_DEVICEREMOVECOMPLETE, volume);
         }
     }
 

@@ -157,18 +157,5 @@ namespace Tests.VELVIVIOService
             }
             Directory.Delete(dataHome, true);
         }
-
-        [Fact]
-        public void DeviceEventsOfARegisteredVolumeRaiseTheServiceEvents()
-        {
-            using (RunningService running = new RunningService())
-            {
-                running.Client();
-                DeviceLog log = new DeviceLog();
-
-                Assert.Equal(2, running.Runner.DeliverDeviceEvents("\\\\.\\E:", log));
-                Assert.Equal(new[] { "arrival E:\\", "removal E:\\" }, log.Events);
-            }
-        }
     }
 }

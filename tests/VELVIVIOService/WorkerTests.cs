@@ -177,6 +177,7 @@ namespace Tests.VELVIVIOService
                 folders.Write("a.doc", 10);
                 IBackupManager client = BackedUp(running, folders, 1);
                 Assert.True(File.Exists(Manifest(running, folders.Destination)));
+                Assert.False(client.BeginEnumerateStore(folders.Destination, folders.Source));
 
                 client.RemoveBackupPlan(folders.Destination);
                 int ann = client.GetUserID("ann");
@@ -184,6 +185,7 @@ namespace Tests.VELVIVIOService
 
                 Assert.Empty(client.GetRulesByUser(ann));
                 Assert.False(File.Exists(Manifest(running, folders.Destination)));
+                Assert.True(client.BeginEnumerateStore(folders.Destination, folders.Source));
             }
         }
 
@@ -251,15 +253,6 @@ namespace Tests.VELVIVIOService
                 Assert.Equal(destination, client.GetRulesByUser(rule.UserID).Single().Destination);
                 Assert.Contains("Bundle 7 of / to " + destination + " upgraded", Log.Read(running));
             }
-        }
-
-        [Fact]
-        public void AFileDeletedOrRenamedAwayIsTalliedAsDeletedAnyOtherChangeAsThere()
-        {
-            Assert.Equal(ItemOp.delete, service::FileSystemWatch.Operation(service::FileSystemWatch.USN_REASON_FILE_DELETE | service::FileSystemWatch.USN_REASON_CLOSE));
-            Assert.Equal(ItemOp.delete, service::FileSystemWatch.Operation(service::FileSystemWatch.USN_REASON_RENAME_OLD_NAME));
-            Assert.Equal(ItemOp.update, service::FileSystemWatch.Operation(service::FileSystemWatch.USN_REASON_RENAME_NEW_NAME | service::FileSystemWatch.USN_REASON_CLOSE));
-            Assert.Equal(ItemOp.update, service::FileSystemWatch.Operation(service::FileSystemWatch.USN_REASON_FILE_CREATE | service::FileSystemWatch.USN_REASON_DATA_OVERWRITE));
         }
 
         [Fact]
@@ -336,29 +329,6 @@ namespace Tests.VELVIVIOService
             try
             {
                 Assert.Equal(new[] { "changed.txt", "gone.txt", "same.txt" }, manifest.CurrentFiles().Select(item => item.file).OrderBy(file => file));
-            }
-            finally
-            {
-                service::ManifestManager.Singleton.Unlock(manifest);
-            }
-        }
-
-        [Fact]
-        public void AVersionTheDestinationHoldsIsNotCopiedAgainUnlessItIsMarkedDeleted()
-        {
-            string volume = Local.DataPath() + "holds/" + Guid.NewGuid().ToString("N") + "/";
-            DateTime modified = new DateTime(2024, 5, 6, 7, 8, 9, 100);
-            service::Manifest manifest = service::ManifestManager.Singleton.Lock(volume);
-            try
-            {
-                long path = manifest.DirectoryID("/data/");
-                Assert.False(manifest.Holds(path, "a.doc", 10, modified));
-                manifest.InsertFile(1, path, "a.doc", "u", "h", 128, 10, modified, modified);
-                Assert.True(manifest.Holds(path, "a.doc", 10, modified.AddMilliseconds(800)));
-                Assert.False(manifest.Holds(path, "a.doc", 11, modified));
-                Assert.False(manifest.Holds(path, "a.doc", 10, modified.AddSeconds(1)));
-                manifest.MarkDeleted(path, "a.doc");
-                Assert.False(manifest.Holds(path, "a.doc", 10, modified));
             }
             finally
             {

@@ -22,7 +22,7 @@ namespace WD_SmartWare_Upgrader.Utilities
         /// </summary>
         public void LogEvent(Exception e)
         {
-            File.AppendAllText(logFile, String.Format("{0:u} {1}{2}", DateTime.Now, e, Environment.NewLine));
+            File.AppendAllText(logFile, String.Format("{0:u} {1}{2}", DateTime.UtcNow, e, Environment.NewLine));
         }
     }
 }
