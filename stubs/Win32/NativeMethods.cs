@@ -131,9 +131,7 @@ unsafe static class NativeMethods
 
   // Files.
 
-  public const uint GENERIC_WRITE = 0x40000000;
   public const uint FILE_APPEND_DATA = 0x4;
-  public const uint OPEN_EXISTING = 3;
   public const uint OPEN_ALWAYS = 4;
 
   /// <summary>
@@ -149,7 +147,7 @@ unsafe static class NativeMethods
       default: mode = FileMode.Open; break;
     }
     FileAccess access = 0;
-    if ( 0 != ( dwDesiredAccess & ( GENERIC_WRITE | FILE_APPEND_DATA)))
+    if ( 0 != ( dwDesiredAccess & FILE_APPEND_DATA))
       access |= FileAccess.Write;
     try
     {
