@@ -125,8 +125,9 @@ internal partial class Backup
 	}
 
 	/// <summary>
-	/// Copies source to destination through a temporary file beside it, which then takes the
-	/// copy's name, and returns the SHA-1 of the bytes copied as 40 hex digits.
+	/// Copies source to destination through a temporary file beside it, which keeps the source's
+	/// last-write time (as CopyFile does) and then takes the copy's name, and returns the SHA-1 of
+	/// the bytes copied as 40 hex digits.
 	/// </summary>
 	protected static string Copy(string source, string destination)
 	{
@@ -139,6 +140,7 @@ internal partial class Backup
 			{
 				input.CopyTo(hashing);
 			}
+			File.SetLastWriteTimeUtc(temp, File.GetLastWriteTimeUtc(source));
 			File.Delete(destination);
 			File.Move(temp, destination);
 			return Hex(sha.Hash);

@@ -1,3 +1,4 @@
+using System;
 using System.Data.SQLite;
 
 /// <summary>
@@ -26,5 +27,24 @@ internal partial class Backup
 				item => new object[] { item.fileID, item.pathID, item.rootID, item.file, item.path, item.root, item.hash, item.uid, item.bytes, item.Created.ToFileTime(), item.Modified.ToFileTime(), (int)item.attribs, item.shadowCount, item.initialScan, item.destinationID, item.destination, item.manifestFileID, item.manifestPathID, item.manifestRootID, item.manifestHash, item.manifestBytes });
 		}
 		NativeMethods.SetEvent(_hEvent);
+	}
+
+	// Whether this version of the file (its size and date) waits in the queue for the destination.
+	internal static bool Queued(long destinationID, MessageItem item)
+	{
+		lock (Connect())
+		{
+			OpenQueue();
+			using (SQLiteCommand cmd = _connection.CreateCommand())
+			{
+				cmd.CommandText = "SELECT COUNT(*) FROM [BackupQueue] WHERE [Destination_ID] = @Destination AND [Path] = @Path AND [File] = @File AND [Bytes] = @Bytes AND [Modified] = @Modified";
+				cmd.Parameters.AddWithValue("@Destination", destinationID);
+				cmd.Parameters.AddWithValue("@Path", item.path);
+				cmd.Parameters.AddWithValue("@File", item.file);
+				cmd.Parameters.AddWithValue("@Bytes", item.bytes);
+				cmd.Parameters.AddWithValue("@Modified", item.Modified.ToFileTime());
+				return 0 < Convert.ToInt64(cmd.ExecuteScalar());
+			}
+		}
 	}
 }

@@ -162,12 +162,10 @@ internal partial class Tally
 		}
 		while (item.HasPendingBackup())
 		{
-			BackupManager.Singleton.AddTotalFilesToBackup(1);
-			BackupManager.Singleton.AddTotalBytesToBackup(item.bytes);
-			Statistics.Singleton.AddPairPendingTotal(item.root, BackupRule.RootFromPath(item.destination), item.bytes, 1);
 			if (Upgrading(item))
 			{
 				// The upgrade sends the item on to this and its other destinations.
+				CountToBackup(item);
 				EnqueueForUpgrade(item);
 				break;
 			}
@@ -176,7 +174,16 @@ internal partial class Tally
 		}
 	}
 
-	// The destination's manifest tells where the file goes in it and whether it holds it already.
+	// A file queued for a destination is to back up, and pending from its source to there.
+	protected static void CountToBackup(MessageItem item)
+	{
+		BackupManager.Singleton.AddTotalFilesToBackup(1);
+		BackupManager.Singleton.AddTotalBytesToBackup(item.bytes);
+		Statistics.Singleton.AddPairPendingTotal(item.root, BackupRule.RootFromPath(item.destination), item.bytes, 1);
+	}
+
+	// The destination's manifest tells where the file goes in it and whether it holds it already;
+	// a version that waits in the backup queue for it already is not added again.
 	protected void AddDestination(MessageItem item, long destinationID, string destination, bool changed)
 	{
 		Manifest manifest = null;
@@ -195,7 +202,7 @@ internal partial class Tally
 		{
 			ManifestManager.Singleton.Unlock(manifest);
 		}
-		if (changed || -1 == fileID || bytes != item.bytes || !DatesAreEqual(modified, item.Modified))
+		if ((changed || -1 == fileID || bytes != item.bytes || !DatesAreEqual(modified, item.Modified)) && !Backup.Queued(destinationID, item))
 		{
 			item.AddPendingBackup(destinationID, destination, rootID, pathID, fileID, bytes, hash);
 		}

@@ -175,6 +175,7 @@ internal partial class Tally : Throttle
 		}
 		else
 		{
+			CountToBackup(a);
 			Backup.Enqueue(a);
 		}
 	}

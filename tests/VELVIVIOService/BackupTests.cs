@@ -127,16 +127,22 @@ namespace Tests.VELVIVIOService
                 client.IsBackupPaused = true;
                 string gone = folders.Write("gone.doc", 70);
                 string waits = folders.Write("later/new.doc", 90);
+                folders.Write("later/last/note.txt", 5);
 
-                client.SetRules(new[] { Rule(ann, folders) });
+                client.SetRules(new[] { Rule(ann, folders, new FileExtension("*.txt", false, 0, 0)) });
                 RunningService.Eventually(() => 2 == client.TotalFilesToBackup);
                 Assert.Equal(2, client.TotalFilesToBackup);
                 Assert.False(File.Exists(folders.Copy(waits)));
+                // The changed rule's scan finds the two waiting files again before note.txt, which
+                // it takes now; the waiting ones are not counted again.
+                client.SetRules(new[] { Rule(ann, folders) });
+                RunningService.Eventually(() => 3 <= client.TotalFilesToBackup);
 
                 File.Delete(gone);
                 client.IsBackupPaused = false;
-                RunningService.Eventually(() => 1 == client.TotalFilesBackedUp && 1 == client.Errors(ann, folders.Source, folders.Destination).Rows.Count);
+                RunningService.Eventually(() => 2 == client.TotalFilesBackedUp && 1 == client.Errors(ann, folders.Source, folders.Destination).Rows.Count);
 
+                Assert.Equal(new[] { 3L, 165L, 2L, 95L }, new[] { client.TotalFilesToBackup, client.TotalBytesToBackup, client.TotalFilesBackedUp, client.TotalBytesBackedUp });
                 Assert.Equal(File.ReadAllBytes(waits), File.ReadAllBytes(folders.Copy(waits)));
                 DataRow error = client.Errors(ann, folders.Source, folders.Destination).Rows.Cast<DataRow>().Single();
                 Assert.Equal(unchecked((int)0x80070002), error["Error"]);

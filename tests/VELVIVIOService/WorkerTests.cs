@@ -142,6 +142,16 @@ namespace Tests.VELVIVIOService
             }
         }
 
+        // To back up and backed up, pending and pending complete, all read files and bytes.
+        internal static void Totals(IBackupManager client, BackupTests.Folders folders, long files, long bytes)
+        {
+            long pendingBytes = 0, pendingFiles = 0, completeBytes = 0, completeFiles = 0;
+            client.BackupPendingTotal(folders.Source, folders.Destination, ref pendingBytes, ref pendingFiles);
+            client.BackupPendingTotalComplete(folders.Source, folders.Destination, ref completeBytes, ref completeFiles);
+            Assert.Equal(new[] { files, bytes, files, bytes }, new[] { client.TotalFilesToBackup, client.TotalBytesToBackup, client.TotalFilesBackedUp, client.TotalBytesBackedUp });
+            Assert.Equal(new[] { files, bytes, files, bytes }, new[] { pendingFiles, pendingBytes, completeFiles, completeBytes });
+        }
+
         [Fact]
         public void EachWriteOfAWatchedFileIsCountedOnceAsToBackUp()
         {
@@ -158,12 +168,7 @@ namespace Tests.VELVIVIOService
                 folders.Write("1.doc", 9);
                 RunningService.Eventually(() => 7 == client.TotalFilesBackedUp);
 
-                long bytes = 0, files = 0, bytesComplete = 0, filesComplete = 0;
-                client.BackupPendingTotal(folders.Source, folders.Destination, ref bytes, ref files);
-                client.BackupPendingTotalComplete(folders.Source, folders.Destination, ref bytesComplete, ref filesComplete);
-                Assert.Equal(new[] { 7L, 34L, 7L, 34L }, new[] { client.TotalFilesToBackup, client.TotalBytesToBackup, client.TotalFilesBackedUp, client.TotalBytesBackedUp });
-                Assert.Equal(new[] { 7L, 34L }, new[] { files, bytes });
-                Assert.Equal(new[] { files, bytes }, new[] { filesComplete, bytesComplete });
+                Totals(client, folders, 7, 34);
             }
         }
 
@@ -173,8 +178,9 @@ namespace Tests.VELVIVIOService
             using (RunningService running = new RunningService())
             {
                 BackupTests.Folders folders = new BackupTests.Folders(running);
-                folders.Write("first.doc", 10);
-                BackedUp(running, folders, 1);
+                string first = folders.Write("first.doc", 10);
+                File.SetLastWriteTime(first, DateTime.Now.AddHours(-1));
+                IBackupManager client = BackedUp(running, folders, 1);
                 string manifest = Manifest(running, folders.Destination);
                 string away = folders.Destination.TrimEnd('/') + ".away";
 
@@ -185,11 +191,15 @@ namespace Tests.VELVIVIOService
                 Assert.Equal(E_PATH_NOT_FOUND.ToString(), Query(manifest, "SELECT [ErrorKey] FROM [Errors]"));
 
                 Directory.Move(away, folders.Destination);
-                RunningService.Eventually(() => File.Exists(folders.Copy(waiting)) && string.Empty == Query(manifest, "SELECT [ErrorKey] FROM [Errors]"));
+                RunningService.Eventually(() => File.Exists(folders.Copy(waiting)) && string.Empty == Query(manifest, "SELECT [ErrorKey] FROM [Errors]") && 2 == client.TotalFilesBackedUp);
 
                 Assert.Contains("OnDeviceArrival: " + folders.Destination, Log.Read(running));
                 Assert.Equal(File.ReadAllBytes(waiting), File.ReadAllBytes(folders.Copy(waiting)));
                 Assert.Equal(string.Empty, Query(manifest, "SELECT [ErrorKey] FROM [Errors]"));
+                // The intact copy is left alone, and each file is counted once.
+                Assert.DoesNotContain("files to tally again", Log.Read(running));
+                Assert.Equal(File.GetLastWriteTime(first).ToString("u"), File.GetLastWriteTime(folders.Copy(first)).ToString("u"));
+                Totals(client, folders, 2, 50);
             }
         }
 
