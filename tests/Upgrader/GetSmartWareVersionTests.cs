@@ -119,6 +119,16 @@ namespace Tests.Upgrader
         }
 
         [Fact]
+        public void Compare_RanksAnInstalledProgramWithoutVersionResourceAsOlder()
+        {
+            File.WriteAllText(Path.Combine(Install("pf86", FrontParlor), "WDSmartWare.exe"), "no version resource");
+            ToInstall("1.2.1.6");
+            GetSmartWareVersion version = new GetSmartWareVersion();
+            Assert.Null(version.getInstalledVersionInfo().FileVersion);
+            Assert.Equal(-1, version.compareSmartWareVersions());
+        }
+
+        [Fact]
         public void VersionToInstall_IsEmptyAndLoggedWhenXmlIsMissingOrHasNoVersion()
         {
             Install("pf86", FrontParlor);

@@ -272,6 +272,11 @@ namespace WD_SmartWare_Upgrader.Controls
 				    e.Graphics.DrawString(this.Text, this.Font, forecolor, TextRectangle, format);
 			else
 				e.Graphics.DrawString(this.Text, this.Font, Brushes.Gray, TextRectangle, format);
+
+            ImgAttribute.Dispose();
+            format.Dispose();
+            g.Dispose();
+            bm.Dispose();
         }
         
         /// <summary>
@@ -284,8 +289,8 @@ namespace WD_SmartWare_Upgrader.Controls
             // Adds 4 pixels here, where OnPaint adds 2, giving a small margin on the right.
             int BoxPadding = Properties.Resources.checkbox_normal_unchecked.Width + 4;
             // The measuring width is the control width less the box, raised to MinimumSize and
-            // capped by MaximumSize when that is set.
-            Rectangle Boundaries = new Rectangle(0, 0, Math.Min( (MaximumSize.Width > 0) ? MaximumSize.Width : (this.Width - BoxPadding), Math.Max(this.Width - BoxPadding, MinimumSize.Width)), this.Height);
+            // capped by MaximumSize less the box when that is set.
+            Rectangle Boundaries = new Rectangle(0, 0, Math.Min( (MaximumSize.Width > 0) ? (MaximumSize.Width - BoxPadding) : (this.Width - BoxPadding), Math.Max(this.Width - BoxPadding, MinimumSize.Width)), this.Height);
 
             StringFormat format = new StringFormat();
             format.Alignment = StringAlignment.Near;

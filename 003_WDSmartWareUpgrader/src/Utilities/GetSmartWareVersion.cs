@@ -82,9 +82,9 @@ namespace WD_SmartWare_Upgrader.Utilities
             string envVersion = getVersionToInstall();
             if (String.IsNullOrEmpty(envVersion) || (null == sw))
                 return -1;
-            // A FileVersion without a dotted numeric form throws here. This method does not catch
-            // that.
-            Version swVersion = new Version(sw.FileVersion);
+            // The numeric parts, not the FileVersion string: that may be null (no version resource)
+            // or comma-separated. Without a version resource the parts are 0.0.0.0.
+            Version swVersion = new Version(sw.FileMajorPart, sw.FileMinorPart, sw.FileBuildPart, sw.FilePrivatePart);
             Version newSwVersion = new Version(envVersion);
             if (!areSameMajorMinorBuild(swVersion, newSwVersion))
                 return swVersion.CompareTo(newSwVersion);
