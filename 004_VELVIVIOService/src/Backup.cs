@@ -145,6 +145,7 @@ internal partial class Backup : Throttle, IDisposable
 					cmd.Parameters.AddWithValue("@ID", rowID);
 					cmd.ExecuteNonQuery();
 				}
+				cmd.Dispose();
 			}
 		}
 		return item;

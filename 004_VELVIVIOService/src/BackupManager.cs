@@ -118,6 +118,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
     NativeMethods.CloseHandle( _hScanningEvent);
     NativeMethods.CloseHandle( _hTallyingEvent);
     NativeMethods.CloseHandle( _hBackingUpEvent);
+    NativeMethods.CloseHandle( _hBackupActive);
   }
 
   public void InitializeWCF()
@@ -923,7 +924,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   }
 
   /// <summary>
-  /// Both paths close only the three status event handles; _hBackupActive is never closed here.
+  /// Both paths close the three status event handles and _hBackupActive.
   /// </summary>
   protected virtual void Dispose( [MarshalAs( UnmanagedType.U1)] bool disposing)
   {

@@ -38,10 +38,10 @@ partial class EventLogger : System.IDisposable
     // Access our singleton object
     public static EventLogger Singleton
     {
+        // One thread at a time, so only one EventLogger is built.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         get
         {
-            // The lazy check has no lock, so two threads reading Singleton at once can each build
-            // an EventLogger.
             if (null == _instance)
             {
                 _instance = new EventLogger();

@@ -70,14 +70,15 @@ public class SerializableDictionary
 
 	/// <summary>
 	/// Only "pair" entries are restored, with their values as strings; the "categories" subtree is
-	/// skipped, so per-user sizes written by WriteXml do not come back on read.
+	/// skipped, so per-user sizes written by WriteXml do not come back on read. The reader may
+	/// stand before the document or on its "format" element; both are read to their end.
 	/// </summary>
 	public virtual void ReadXml( XmlReader reader )
 	{
 		string user = null;
-		reader.ReadStartElement( "format" );
+		reader.MoveToContent();
 		bool wasEmpty = reader.IsEmptyElement;
-		reader.Read();
+		reader.ReadStartElement( "format" );
 		if ( !wasEmpty )
 		{
 			string val = null;
@@ -112,10 +113,14 @@ public class SerializableDictionary
 		IEnumerator<KeyValuePair<string, long>> e1 = null;
 		IEnumerator<KeyValuePair<string, Dictionary<string, long>>> e2 = null;
 
-		// Writes the XML declaration, so this output is a whole document and cannot be nested
-		// inside another element.
-		writer.WriteStartDocument();
-		writer.WriteStartElement( "format" );
+		// A new writer gets a whole document with its own "format" element; under the XML
+		// serializer, which has already opened the "format" root element, the pairs go into it.
+		bool document = WriteState.Start == writer.WriteState;
+		if ( document )
+		{
+			writer.WriteStartDocument();
+			writer.WriteStartElement( "format" );
+		}
 		writer.WriteAttributeString( "version", "1.0" );
 
 		e = this.GetEnumerator();
@@ -173,7 +178,8 @@ public class SerializableDictionary
 			}
 		}
 
-		writer.WriteEndElement();
+		if ( document )
+			writer.WriteEndElement();
 	}
 }
 
@@ -435,9 +441,7 @@ public class FileInstance
 	public string checksum
 	{
 		get { return ( _checksum ); }
-		// An "=" is appended on every set: setting "abc" stores "abc=", and reading that value
-		// back and setting it again stores "abc==".
-		set { _checksum = String.Format( "{0}=", value ); }
+		set { _checksum = value; }
 	}
 	public int attributes
 	{

@@ -215,14 +215,18 @@ partial class Statistics : Throttle
                         }
                     }
 
-                    // Every user in the destination map is updated here without calling
-                    // FilterRule. Each gets one row per source and destination, plus one row under
-                    // source -1 for the destination total.
+                    // Every user of this destination in the destination map is updated here
+                    // without calling FilterRule. Each gets one row per source and destination,
+                    // plus one row under source -1 for the destination total.
                     if (-1 != destinationId)
                     {
                         _k = _mapDestinationToRules.GetEnumerator();
                         while (_k.MoveNext())
                         {
+                            if (destinationId != _k.Current.Key)
+                            {
+                                continue;
+                            }
                             _l = _k.Current.Value.GetEnumerator();
                             while (_l.MoveNext())
                             {
@@ -626,12 +630,13 @@ partial class Statistics : Throttle
                 _lastPath = string.Empty;
             }
 
-            // Unlike AddStatistic, this reloads the rules without clearing them or updating
-            // _lastPath, so the next AddStatistic call still sees a changed path.
+            // Unlike AddStatistic, this reloads the rules without the destination map, so it clears
+            // _lastPath: the next AddStatistic call then reloads both for its own path.
             if (0 != string.Compare(_lastPath, err.Path))
             {
                 // re-read the rules
                 Settings.Singleton.GetRulesForSourcePath(err.Path, ref _userRules);
+                _lastPath = string.Empty;
             }
 
 
@@ -749,17 +754,17 @@ partial class Statistics : Throttle
         ds = null;
         r = null;
 
-        // This lazy creation happens outside the shared lock, unlike the access in ErrorStatistic.
-        if (null == _userStatistics)
-        {
-            _userStatistics = new Dictionary<int, DataSet>();
-        }
-
         table = string.Format("Errors+{0}+{1}", SourceID(source), DestinationID(destination));
         t = CreateErrorTable(tableError);
 
         lock (_ExtensionToCategory)
         {
+            // Created under the shared lock, as in ErrorStatistic.
+            if (null == _userStatistics)
+            {
+                _userStatistics = new Dictionary<int, DataSet>();
+            }
+
             if (_userStatistics.ContainsKey(userID))
             {
                 ds = _userStatistics[userID];

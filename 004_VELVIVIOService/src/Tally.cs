@@ -99,6 +99,7 @@ internal partial class Tally : Throttle
 					cmd.Parameters.AddWithValue("@ID", rowID);
 					cmd.ExecuteNonQuery();
 				}
+				cmd.Dispose();
 			}
 		}
 		return item;

@@ -78,6 +78,9 @@ partial class UserStatistics : IDisposable
                 if (_mapCategoryToCommands.ContainsKey(cats[i]))
                 {
                     commands = _mapCategoryToCommands[cats[i]];
+                    foreach (SQLiteCommand command in new SQLiteCommand[] { commands._deleteCommand, commands._updateCommand, commands._insertCommand, commands._insertTotalCommand })
+                        if (null != command)
+                            command.Dispose();
                     commands._deleteCommand = null;
                     commands._updateCommand = null;
                     commands._insertCommand = null;

@@ -98,10 +98,10 @@ class UserStatisticsManager : IDisposable
 
     static public UserStatisticsManager Singleton
     {
+        // One thread at a time, so only one manager is built.
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         get
         {
-            // Not synchronized: two threads that both see null here can each build their own
-            // manager.
             if (null == _instance)
             {
                 _instance = new UserStatisticsManager();
@@ -116,11 +116,20 @@ class UserStatisticsManager : IDisposable
 
         *Files = 0; *Bytes = 0;
 
-        // Reads the dictionary without taking its lock and without locking the entry.
-        if (null != _manifests && _manifests.ContainsKey(userID))
+        // Finds the entry under the dictionary lock and reads it under its own monitor, as Lock
+        // and Close do.
+        if (null != _manifests)
         {
-            manifest = _manifests[userID];
-            manifest.GetStatistic(category, SourceID, DestinationID, Files, Bytes);
+            lock (_manifests)
+            {
+                if (_manifests.ContainsKey(userID))
+                    manifest = _manifests[userID];
+            }
+        }
+        if (null != manifest)
+        {
+            lock (manifest)
+                manifest.GetStatistic(category, SourceID, DestinationID, Files, Bytes);
         }
     }
 

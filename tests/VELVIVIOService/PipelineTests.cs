@@ -4,7 +4,10 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Xml;
+using System.Xml.Serialization;
 using Xunit;
 using BackupRule = service::VELVIVIO.BackupRule;
 using FileExtension = service::VELVIVIO.FileExtension;
@@ -272,6 +275,69 @@ namespace Tests.VELVIVIOService
                 Assert.Equal(new[] { true, false }, totals(unchecked((int)0x80070070), 30));
                 Assert.Equal(new[] { true, false }, totals(unchecked((int)0x80070003), 40));
             }
+        }
+
+        [Fact]
+        public void StatisticsCountAFileForTheUsersOfItsPathAndForThoseOfItsOwnDestination()
+        {
+            Local.DataPath();
+            using (service::VELVIVIO.Settings settings = service::VELVIVIO.Settings.Singleton)
+            {
+                settings.SetBackupRule(Rule(5, "/stats/a/", "/stats-one/"));
+                settings.SetBackupRule(Rule(6, "/stats/a/", "/stats-two/"));
+                settings.SetBackupRule(Rule(7, "/stats/b/", "/stats-one/"));
+                settings.CacheRules();
+                StatisticsProbe statistics = StatisticsProbe.Install();
+                statistics.SetFileExtensionToCategory("*.doc", "Documents");
+                service::Manifest root = service::ManifestManager.Singleton.Lock("/");
+                long sourceID = root.DirectoryID("/");
+                service::ManifestManager.Singleton.Unlock(root);
+                Func<int, long[]> documents = user => statistics.GetStatistics(user, "/stats/a/", "/stats-one/").Select("Category = 'Documents'")
+                    .SelectMany(r => new[] { (long)r["Files"], (long)r["Bytes"] }).ToArray();
+
+                // Backed up to /stats-one/: counted for user 5 only, not for user 6, who backs it up to /stats-two/.
+                statistics.AddStatistic(service::VELVIVIO.StatisticType.Source, sourceID, settings.GetDirectoryID("/stats-one/", false), 1, "/stats/a/", "1.doc", "*.doc", 10, 1);
+                // An error of /stats/b/ between two files of /stats/a/ leaves the rules of /stats/a/ to the second.
+                service::StatisticsItem error = new service::StatisticsItem();
+                error.Path = "/stats/b/";
+                error.File = "3.doc";
+                error.FileID = 3;
+                error.hrError = unchecked((int)0x80070005);
+                statistics.Record(error);
+                statistics.AddStatistic(service::VELVIVIO.StatisticType.Source, sourceID, -1, 2, "/stats/a/", "2.doc", "*.doc", 20, 1);
+
+                // The backed-up row, then the source row.
+                Assert.Equal(new[] { 1L, 10L, 1L, 20L }, documents(5));
+                Assert.Equal(new[] { 0L, 0L, 1L, 20L }, documents(6));
+            }
+        }
+
+        [Fact]
+        public void XmlFormsReadBackWhatTheyWrite()
+        {
+            service::SerializableDictionary dictionary = new service::SerializableDictionary { { "a", "1" }, { "b", "2" } };
+            StringWriter text = new StringWriter();
+            using (XmlWriter writer = XmlWriter.Create(text))
+            {
+                dictionary.WriteXml(writer);
+            }
+            service::SerializableDictionary read = new service::SerializableDictionary();
+            read.ReadXml(XmlReader.Create(new StringReader(text.ToString())));
+            Assert.Equal(new[] { "a=1", "b=2" }, read.Select(p => p.Key + "=" + p.Value).ToArray());
+            XmlSerializer serializer = new XmlSerializer(typeof(service::SerializableDictionary));
+            text = new StringWriter();
+            serializer.Serialize(text, dictionary);
+            read = (service::SerializableDictionary)serializer.Deserialize(new StringReader(text.ToString()));
+            Assert.Equal(new[] { "a=1", "b=2" }, read.Select(p => p.Key + "=" + p.Value).ToArray());
+
+            service::FileInstance instance = new service::FileInstance { checksum = "3q2+7w==" };
+            text = new StringWriter();
+            new XmlSerializer(typeof(service::FileInstance)).Serialize(text, instance);
+            Assert.Equal("3q2+7w==", service::FileInstance.FromString(text.ToString()).checksum);
+
+            service::VELVIVIO.Configuration configuration = new service::VELVIVIO.Configuration();
+            configuration.Version = new Version(2, 1);
+            Assert.Equal("2.1", configuration.VersionText);
         }
     }
 }

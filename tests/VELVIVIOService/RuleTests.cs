@@ -61,6 +61,13 @@ namespace Tests.VELVIVIOService
                 BackupRule[] rules = client.GetRulesByUser(ann);
                 Assert.Equal(new[] { "/home/ann/", "/tmp/" }, rules.Select(r => r.Path).OrderBy(p => p).ToArray());
                 Assert.Equal(second.ID, rules.Single(r => r.Path == "/home/ann/").ID);
+
+                // A rule without a destination and one with it, on the same path, are two rules.
+                client.SetRules(new[] { Rule(ann, "/srv/", null) });
+                RunningService.Eventually(() => 3 == client.GetRulesByUser(ann).Length);
+                client.SetRules(new[] { Rule(ann, "/srv/", "uuid:1\\") });
+                RunningService.Eventually(() => 4 == client.GetRulesByUser(ann).Length);
+                Assert.Equal(new[] { "/home/ann/", "/srv/", "/tmp/" }, client.GetRulesBySourceDestinationUser("/", "uuid:1\\", ann).Select(r => r.Path).OrderBy(p => p).ToArray());
             }
         }
 

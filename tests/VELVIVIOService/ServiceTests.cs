@@ -154,6 +154,14 @@ namespace Tests.VELVIVIOService
                 string xml = File.ReadAllText(Path.Combine(running.DataFolder, "configuration.xml"));
                 Assert.Contains("<Throttle>Idle</Throttle>", xml);
                 Assert.Contains("<Instances>7</Instances>", xml);
+                // The same settings written on one line, with no whitespace between the elements.
+                File.WriteAllText(Path.Combine(running.DataFolder, "configuration.xml"), System.Text.RegularExpressions.Regex.Replace(xml, ">\\s+<", "><"));
+            }
+
+            using (RunningService running = new RunningService(dataHome))
+            {
+                IBackupManager client = running.Client();
+                Assert.Equal(new object[] { ThrottleLevel.Idle, true, 7, Destination }, new object[] { client.Throttle, client.IsBackupPaused, client.Instances, client.DestinationRoot });
             }
             Directory.Delete(dataHome, true);
         }

@@ -23,16 +23,17 @@ namespace VELVIVIO
         {
             string throttleLevel = null;
 
-            // ReadStartElement consumes the Configuration start tag, so IsEmptyElement and the
-            // following Read apply to whatever node comes after it, not to Configuration itself.
-            reader.ReadStartElement("Configuration");
+            // IsEmptyElement is taken from Configuration itself, before ReadStartElement consumes
+            // its start tag.
+            reader.MoveToContent();
             bool isEmpty = reader.IsEmptyElement;
-            reader.Read();
+            reader.ReadStartElement("Configuration");
 
             if (!isEmpty)
             {
-                // Each pass expects the reader on a child element; the loop stops at the first end
-                // tag, which is then consumed by ReadEndElement below.
+                // Each pass expects the reader on a child element (whitespace before the first is
+                // skipped); the loop stops at Configuration's end tag, which is then consumed by
+                // ReadEndElement below.
                 while (reader.NodeType != XmlNodeType.EndElement)
                 {
                     if (string.Equals(reader.Name, "Paused"))
@@ -145,10 +146,9 @@ namespace VELVIVIO
                         }
                     }
                     
-                    // ReadElementContentAsString and Skip already move past the element, so this
-                    // extra Read also passes over the node that follows, such as whitespace
-                    // between elements.
-                    reader.Read();
+                    // ReadElementContentAsString and Skip already move past the element; this
+                    // passes over whitespace that follows, up to the next element or end tag.
+                    reader.MoveToContent();
                 }
 
                 reader.ReadEndElement();
@@ -215,9 +215,9 @@ namespace VELVIVIO
         public System.Version Version
         {
             get { return _version; }
-            // Builds a new Version from the four components so later changes to the caller's
-            // object do not reach this one; a null value throws.
-            set { _version = new System.Version(value.Major, value.Minor, value.Build, value.Revision); }
+            // Keeps a copy of the caller's object, with as many components as it has; a null value
+            // throws.
+            set { _version = (System.Version)value.Clone(); }
         }
 
         [XmlElement("Version")]

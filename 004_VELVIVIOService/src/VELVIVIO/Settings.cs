@@ -682,6 +682,8 @@ namespace VELVIVIO
 		/// </summary>
 		public static Settings Singleton
 		{
+			// One thread at a time, so only one instance is built and opened.
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
 			get
 			{
 				if (null == _instance)
@@ -964,6 +966,8 @@ namespace VELVIVIO
 			ruleForBinding = null;
 			root = null;
 			rules = null;
+			// The connection first, as SetRules (which holds it and then finds rules) takes them.
+			lock (_connection)
 			lock (_ruleCacheSource)
 			{
 				_ruleCacheSource.Clear();
@@ -1117,6 +1121,7 @@ namespace VELVIVIO
                         if (userRuleID.Equals(userID) &&
                             rule.Path.StartsWith(sourceVolume,
                                 true, CultureInfo.InvariantCulture) &&
+                            null != rule.Destination &&
                             rule.Destination.StartsWith(destinationVolume,
                                 true, CultureInfo.InvariantCulture))
                         {
@@ -1361,6 +1366,7 @@ namespace VELVIVIO
 							userRuleID = rule.UserID;
 							if (userRuleID.Equals(userID) &&
 								0 == String.Compare(rule.Path, path, true) &&
+								null != rule.Destination &&
 								rule.Destination.StartsWith(destinationRoot,
 									true, CultureInfo.InvariantCulture))
 							{

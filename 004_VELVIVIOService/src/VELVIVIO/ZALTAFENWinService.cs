@@ -219,6 +219,14 @@ namespace VELVIVIO
       {
         EventLogger.Singleton.LogError( "Service", ex.ToString());
       }
+      finally
+      {
+        if ( null != controller)
+        {
+          DeviceArrivalEvent -= controller.OnDeviceArrival;
+          DeviceRemoveCompleteEvent -= controller.OnDeviceRemovalComplete;
+        }
+      }
     }
 
 
