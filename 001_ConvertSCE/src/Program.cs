@@ -199,8 +199,6 @@ namespace ConvertSCE
       // What follows the root is split into segments below.
       string Residual = Path.Substring( Root.Length );
 
-      StringBuilder ThePath = new StringBuilder( Root );
-
       _getDirectoryIDNameParam.Value = Root;
       _getDirectoryIDParentParam.Value = ParentID;
       object query = _getDirectoryIDCommand.ExecuteScalar();
@@ -224,7 +222,6 @@ namespace ConvertSCE
         // Each segment gets exactly one trailing separator, so the name matches the form already
         // stored and the lookup on the next run finds it instead of inserting a duplicate.
         string sub = string.Format( "{0}{1}", split, split.EndsWith( separators[ 0 ].ToString() ) ? string.Empty : separators[ 0 ].ToString() );
-        ThePath.Append( sub );
         _getDirectoryIDNameParam.Value = sub;
         _getDirectoryIDParentParam.Value = ParentID;
 
@@ -654,11 +651,11 @@ namespace ConvertSCE
 
       using( SqlCeDataReader reader = comm.ExecuteReader() )
       {
-        long rootFolder = -1;
-        long currentRoot = -1;
+        long root = -1;
+        long currentDir = -1;
         long currentDirID = -1;
         long currentRootID = -1;
-        string currentRootFolder = string.Empty;
+        string currentFolder = string.Empty;
 
         while( reader.Read() )
         {
@@ -669,28 +666,28 @@ namespace ConvertSCE
           {
             currentRootID = currentRootFileID;
             //we need to lookup the original root folder as it may come before any child folders in the set!!!
-            rootFolder = -1;
+            root = -1;
           }
 
           long fileDirID = reader.GetInt64( 0 );
           if( fileDirID != currentDirID )
           {
             currentDirID = fileDirID;
-            currentRootFolder = GetPath( source, fileDirID );
-            currentRoot = GetDirectoryID( currentRootFolder, true );
+            currentFolder = GetPath( source, fileDirID );
+            currentDir = GetDirectoryID( currentFolder, true );
             statementCount++;
           }
 
           // The root row id comes from the root part of the current folder's path. That call also
           // creates the root row if no child folder has created it yet.
-          if( -1 == rootFolder )
+          if( -1 == root )
           {
-            rootFolder = GetDirectoryID( VELVIVIO.BackupRule.RootFromPath( currentRootFolder ), true );
+            root = GetDirectoryID( VELVIVIO.BackupRule.RootFromPath( currentFolder ), true );
             statementCount++;
           }
 
-          dirID.Value = currentRoot;
-          rootID.Value = rootFolder;
+          dirID.Value = currentDir;
+          rootID.Value = root;
           fileName.Value = reader.GetString( 1 );
           uid.Value = reader.GetString( 5 );
           extension.Value = reader.GetString( 2 );
@@ -883,20 +880,19 @@ namespace ConvertSCE
       {
         long root = -1;
         long currentDir = -1;
-        long currentRootID = -1;
-        string currentRootDir = string.Empty;
+        long currentDirID = -1;
+        string currentFolder = string.Empty;
 
         while( reader.Read() )
         {
           long fileDirID = reader.GetInt64( 0 );
-          // Despite its name, currentRootID holds the current directory id here. The path is
-          // rebuilt only when the directory changes, which works because rows are ordered by
-          // Directory_ID.
-          if( fileDirID != currentRootID )
+          // The path is rebuilt only when the directory changes, which works because rows are
+          // ordered by Directory_ID.
+          if( fileDirID != currentDirID )
           {
-            currentRootID = fileDirID;
-            currentRootDir = GetPath( source, fileDirID );
-            currentDir = GetDirectoryID( currentRootDir, true );
+            currentDirID = fileDirID;
+            currentFolder = GetPath( source, fileDirID );
+            currentDir = GetDirectoryID( currentFolder, true );
             statementCount++;
           }
 
@@ -904,7 +900,7 @@ namespace ConvertSCE
           // directory's path.
           if( -1 == root )
           {
-            root = GetDirectoryID( VELVIVIO.BackupRule.RootFromPath( currentRootDir ), true );
+            root = GetDirectoryID( VELVIVIO.BackupRule.RootFromPath( currentFolder ), true );
             statementCount++;
           }
 
@@ -915,7 +911,7 @@ namespace ConvertSCE
           extension.Value = reader.GetString( 2 );
           hash.Value = reader.GetString( 3 );
           bytes.Value = reader.GetInt64( 4 );
-          attributes.Value = (int) 0;
+          attributes.Value = 0;
           created.Value = reader.GetDateTime( 6 );
           modified.Value = reader.GetDateTime( 7 );
           deleted.Value = false;
@@ -957,11 +953,11 @@ namespace ConvertSCE
         Dictionary< long, string > sources = new Dictionary< long, string >();
         Dictionary< long, string > dest = new Dictionary< long, string >();
 
-        using( SqlCeConnection ma = new SqlCeConnection( string.Format( "Data Source = {0}VELVIVIO.sdf;", args[ 0 ] ) ) )
+        using( SqlCeConnection catalog = new SqlCeConnection( string.Format( "Data Source = {0}VELVIVIO.sdf;", args[ 0 ] ) ) )
         {
-          ma.Open();
+          catalog.Open();
 
-          SqlCeCommand comm = ma.CreateCommand();
+          SqlCeCommand comm = catalog.CreateCommand();
           // Sources are the top-level directories (parent -1) used by at least one rule. Each
           // becomes its own manifest keyed by its directory id.
           comm.CommandText = "SELECT DISTINCT Directories.Directory_ID, Directories.DirectoryName FROM Rules INNER JOIN Directories ON Rules.Directory_ID = Directories.Directory_ID WHERE (Directories.Parent_Directory_ID = - 1)";
@@ -996,20 +992,20 @@ namespace ConvertSCE
           // static commands for their own connection.
           using( SQLiteConnection settings = CreateSettings( args[ 1 ] ) )
           {
-            MigrateRules( ma, settings );
+            MigrateRules( catalog, settings );
             settings.Close();
           }
 
           foreach( KeyValuePair< long, string > source in sources )
           {
-            using( SQLiteConnection man = CreateManifest( args[ 1 ], source.Value ) )
+            using( SQLiteConnection manifest = CreateManifest( args[ 1 ], source.Value ) )
             {
-              AddSourceFiles( ma, man, source.Key );
-              man.Close();
+              AddSourceFiles( catalog, manifest, source.Key );
+              manifest.Close();
             }
           }
 
-          ma.Close();
+          catalog.Close();
         }
 
         foreach( KeyValuePair< long, string > destination in dest )
@@ -1031,17 +1027,17 @@ namespace ConvertSCE
           // Each destination catalog is a separate .sdf named with the same letters-and-digits
           // filter as CreateManifest. It is opened read-only, with temporary files placed in the
           // source folder.
-          using( SqlCeConnection ma = new SqlCeConnection( string.Format( "Data Source = {0}{1}.sdf;File Mode=Read Only;Temp File Directory={2}", args[ 0 ], safeName.ToString(), args[ 0 ] ) ) )
+          using( SqlCeConnection catalog = new SqlCeConnection( string.Format( "Data Source = {0}{1}.sdf;File Mode=Read Only;Temp File Directory={2}", args[ 0 ], safeName.ToString(), args[ 0 ] ) ) )
           {
-            ma.Open();
+            catalog.Open();
 
-            using( SQLiteConnection man = CreateManifest( args[ 1 ], destination.Value ) )
+            using( SQLiteConnection manifest = CreateManifest( args[ 1 ], destination.Value ) )
             {
-              AddDestinationFiles( ma, man );
-              man.Close();
+              AddDestinationFiles( catalog, manifest );
+              manifest.Close();
             }
 
-            ma.Close();
+            catalog.Close();
           }
         }
       }
