@@ -16,17 +16,17 @@ namespace MiteNia
             {
                 if ((this.m_ConnectionPoint != null))
                 {
-                    int cnt = this.m_aEventSinkHelpers.Count;
+                    int count = this.m_aEventSinkHelpers.Count;
                     int index = 0;
-                    if ((0 < cnt))
+                    if ((0 < count))
                     {
                         do
                         {
-                            MiteNia._IDriveManagerEvents_SinkHelper _SinkHelper = ((MiteNia._IDriveManagerEvents_SinkHelper)(this.m_aEventSinkHelpers[index]));
-                            this.m_ConnectionPoint.Unadvise(_SinkHelper.m_dwCookie);
+                            MiteNia._IDriveManagerEvents_SinkHelper sinkHelper = ((MiteNia._IDriveManagerEvents_SinkHelper)(this.m_aEventSinkHelpers[index]));
+                            this.m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
                             index = (index + 1);
                         }
-                        while ((index < cnt));
+                        while ((index < count));
                     }
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(this.m_ConnectionPoint);
                 }

@@ -16,30 +16,30 @@ namespace MiteNia
         /// </summary>
         private void Init()
         {
-            System.Runtime.InteropServices.ComTypes.IConnectionPoint pConnectionPoint = default(System.Runtime.InteropServices.ComTypes.IConnectionPoint);
-            System.Guid tmp_guid;
+            System.Runtime.InteropServices.ComTypes.IConnectionPoint pConnectionPoint;
+            System.Guid eventsIid;
             // These 16 bytes form the interface ID passed to FindConnectionPoint; the same
             // connection point serves both events.
-            byte[] tmp_guid_bytes = new byte[16];
-            tmp_guid_bytes[0] = ((byte)(216));
-            tmp_guid_bytes[1] = ((byte)(202));
-            tmp_guid_bytes[2] = ((byte)(216));
-            tmp_guid_bytes[3] = ((byte)(110));
-            tmp_guid_bytes[4] = ((byte)(92));
-            tmp_guid_bytes[5] = ((byte)(120));
-            tmp_guid_bytes[6] = ((byte)(45));
-            tmp_guid_bytes[7] = ((byte)(79));
-            tmp_guid_bytes[8] = ((byte)(143));
-            tmp_guid_bytes[9] = ((byte)(103));
-            tmp_guid_bytes[10] = ((byte)(133));
-            tmp_guid_bytes[11] = ((byte)(231));
-            tmp_guid_bytes[12] = ((byte)(11));
-            tmp_guid_bytes[13] = ((byte)(62));
-            tmp_guid_bytes[14] = ((byte)(225));
-            tmp_guid_bytes[15] = ((byte)(194));
-            tmp_guid = new System.Guid(tmp_guid_bytes);
-            this.m_ConnectionPointContainer.FindConnectionPoint(ref tmp_guid, out pConnectionPoint);
-            this.m_ConnectionPoint = ((System.Runtime.InteropServices.ComTypes.IConnectionPoint)(pConnectionPoint));
+            byte[] eventsIidBytes = new byte[16];
+            eventsIidBytes[0] = 216;
+            eventsIidBytes[1] = 202;
+            eventsIidBytes[2] = 216;
+            eventsIidBytes[3] = 110;
+            eventsIidBytes[4] = 92;
+            eventsIidBytes[5] = 120;
+            eventsIidBytes[6] = 45;
+            eventsIidBytes[7] = 79;
+            eventsIidBytes[8] = 143;
+            eventsIidBytes[9] = 103;
+            eventsIidBytes[10] = 133;
+            eventsIidBytes[11] = 231;
+            eventsIidBytes[12] = 11;
+            eventsIidBytes[13] = 62;
+            eventsIidBytes[14] = 225;
+            eventsIidBytes[15] = 194;
+            eventsIid = new System.Guid(eventsIidBytes);
+            this.m_ConnectionPointContainer.FindConnectionPoint(ref eventsIid, out pConnectionPoint);
+            this.m_ConnectionPoint = pConnectionPoint;
             this.m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
 
@@ -58,13 +58,11 @@ namespace MiteNia
                     }
                     // Each handler gets its own sink and its own Advise. A handler added twice
                     // therefore holds two subscriptions and needs two removes.
-                    MiteNia._IDriveManagerEvents_SinkHelper _SinkHelper = new MiteNia._IDriveManagerEvents_SinkHelper();
-                    int tmpCookie = default(int);
-                    this.m_ConnectionPoint.Advise(_SinkHelper, out tmpCookie);
+                    MiteNia._IDriveManagerEvents_SinkHelper sinkHelper = new MiteNia._IDriveManagerEvents_SinkHelper();
                     // The cookie is the only way to Unadvise this sink later.
-                    _SinkHelper.m_dwCookie = tmpCookie;
-                    _SinkHelper.m_ApolloDriveAddedDelegate = ((MiteNia._IDriveManagerEvents_ApolloDriveAddedEventHandler)(System.Delegate.Combine(_SinkHelper.m_ApolloDriveAddedDelegate, value)));
-                    this.m_aEventSinkHelpers.Add(_SinkHelper);
+                    this.m_ConnectionPoint.Advise(sinkHelper, out sinkHelper.m_dwCookie);
+                    sinkHelper.m_ApolloDriveAddedDelegate = ((MiteNia._IDriveManagerEvents_ApolloDriveAddedEventHandler)(System.Delegate.Combine(sinkHelper.m_ApolloDriveAddedDelegate, value)));
+                    this.m_aEventSinkHelpers.Add(sinkHelper);
                 }
                 finally
                 {
@@ -79,24 +77,24 @@ namespace MiteNia
                 {
                     if ((this.m_aEventSinkHelpers != null))
                     {
-                        // cnt is the count before RemoveAt. cnt > 1 means other sinks remain, for
+                        // count is the count before RemoveAt. count > 1 means other sinks remain, for
                         // either event, so the connection point must stay alive.
-                        int cnt = this.m_aEventSinkHelpers.Count;
+                        int count = this.m_aEventSinkHelpers.Count;
                         int index = 0;
-                        if ((0 < cnt))
+                        if ((0 < count))
                         {
                             do
                             {
-                                MiteNia._IDriveManagerEvents_SinkHelper _SinkHelper = ((MiteNia._IDriveManagerEvents_SinkHelper)(this.m_aEventSinkHelpers[index]));
+                                MiteNia._IDriveManagerEvents_SinkHelper sinkHelper = ((MiteNia._IDriveManagerEvents_SinkHelper)(this.m_aEventSinkHelpers[index]));
                                 // Each sink's delegate holds exactly one handler, so Equals
                                 // matches only the exact handler that was added. Only the first
                                 // match is removed. A handler that was never added is ignored.
-                                if (((_SinkHelper.m_ApolloDriveAddedDelegate != null)
-                                            && (Equals(_SinkHelper.m_ApolloDriveAddedDelegate, value) == true)))
+                                if (((sinkHelper.m_ApolloDriveAddedDelegate != null)
+                                            && (Equals(sinkHelper.m_ApolloDriveAddedDelegate, value) == true)))
                                 {
                                     this.m_aEventSinkHelpers.RemoveAt(index);
-                                    this.m_ConnectionPoint.Unadvise(_SinkHelper.m_dwCookie);
-                                    if ((cnt > 1))
+                                    this.m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
+                                    if ((count > 1))
                                     {
                                         break;
                                     }
@@ -109,7 +107,7 @@ namespace MiteNia
                                 }
                                 index = (index + 1);
                             }
-                            while ((index < cnt));
+                            while ((index < count));
                         }
                     }
                 }
@@ -131,12 +129,10 @@ namespace MiteNia
                     {
                         this.Init();
                     }
-                    MiteNia._IDriveManagerEvents_SinkHelper _SinkHelper = new MiteNia._IDriveManagerEvents_SinkHelper();
-                    int tmpCookie = default(int);
-                    this.m_ConnectionPoint.Advise(_SinkHelper, out tmpCookie);
-                    _SinkHelper.m_dwCookie = tmpCookie;
-                    _SinkHelper.m_ApolloDriveRemovedDelegate = ((MiteNia._IDriveManagerEvents_ApolloDriveRemovedEventHandler)(System.Delegate.Combine(_SinkHelper.m_ApolloDriveRemovedDelegate, value)));
-                    this.m_aEventSinkHelpers.Add(_SinkHelper);
+                    MiteNia._IDriveManagerEvents_SinkHelper sinkHelper = new MiteNia._IDriveManagerEvents_SinkHelper();
+                    this.m_ConnectionPoint.Advise(sinkHelper, out sinkHelper.m_dwCookie);
+                    sinkHelper.m_ApolloDriveRemovedDelegate = ((MiteNia._IDriveManagerEvents_ApolloDriveRemovedEventHandler)(System.Delegate.Combine(sinkHelper.m_ApolloDriveRemovedDelegate, value)));
+                    this.m_aEventSinkHelpers.Add(sinkHelper);
                 }
                 finally
                 {
@@ -151,19 +147,19 @@ namespace MiteNia
                 {
                     if ((this.m_aEventSinkHelpers != null))
                     {
-                        int cnt = this.m_aEventSinkHelpers.Count;
+                        int count = this.m_aEventSinkHelpers.Count;
                         int index = 0;
-                        if ((0 < cnt))
+                        if ((0 < count))
                         {
                             do
                             {
-                                MiteNia._IDriveManagerEvents_SinkHelper _SinkHelper = ((MiteNia._IDriveManagerEvents_SinkHelper)(this.m_aEventSinkHelpers[index]));
-                                if (((_SinkHelper.m_ApolloDriveRemovedDelegate != null)
-                                            && (Equals(_SinkHelper.m_ApolloDriveRemovedDelegate, value) == true)))
+                                MiteNia._IDriveManagerEvents_SinkHelper sinkHelper = ((MiteNia._IDriveManagerEvents_SinkHelper)(this.m_aEventSinkHelpers[index]));
+                                if (((sinkHelper.m_ApolloDriveRemovedDelegate != null)
+                                            && (Equals(sinkHelper.m_ApolloDriveRemovedDelegate, value) == true)))
                                 {
                                     this.m_aEventSinkHelpers.RemoveAt(index);
-                                    this.m_ConnectionPoint.Unadvise(_SinkHelper.m_dwCookie);
-                                    if ((cnt > 1))
+                                    this.m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
+                                    if ((count > 1))
                                     {
                                         break;
                                     }
@@ -174,7 +170,7 @@ namespace MiteNia
                                 }
                                 index = (index + 1);
                             }
-                            while ((index < cnt));
+                            while ((index < count));
                         }
                     }
                 }
