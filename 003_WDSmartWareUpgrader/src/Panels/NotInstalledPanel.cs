@@ -52,7 +52,7 @@ namespace WD_SmartWare_Upgrader.Panels
             this.lblSoftwareNotInstalled.Text = "Copyright (C) 2009 Contoso Storage";
 
             this.leftSidePictureWarning.Anchor =  System.Windows.Forms.AnchorStyles.None;
-            this.leftSidePictureWarning.Image = (System.Drawing.Image)(Properties.Resources.warning);
+            this.leftSidePictureWarning.Image = Properties.Resources.warning;
             this.leftSidePictureWarning.Location = new System.Drawing.Point(0, 0);
             this.leftSidePictureWarning.Margin = new System.Windows.Forms.Padding(0);
             this.leftSidePictureWarning.Name = "leftSidePictureWarning";

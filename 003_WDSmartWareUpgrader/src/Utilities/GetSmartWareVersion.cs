@@ -52,12 +52,12 @@ namespace WD_SmartWare_Upgrader.Utilities
                 doc.XmlResolver = null;
                 // A relative name, so the file is looked up in the process's current directory.
                 doc.Load(vcdVersionFile);
-                XmlNode templateNode;
-                XmlNode templateElement = doc.DocumentElement;
-                templateNode = templateElement.SelectSingleNode(versionNodeName) as XmlNode;
-                // If the root has no version child, templateNode is null. The exception is logged
+                XmlNode versionNode;
+                XmlNode rootElement = doc.DocumentElement;
+                versionNode = rootElement.SelectSingleNode(versionNodeName);
+                // If the root has no version child, versionNode is null. The exception is logged
                 // and an empty string is returned.
-                retVersion = templateNode.InnerText;
+                retVersion = versionNode.InnerText;
                 doc.Save(vcdVersionFile);
             }
             catch (Exception e)
@@ -79,13 +79,13 @@ namespace WD_SmartWare_Upgrader.Utilities
         public int compareSmartWareVersions()
         {
             FileVersionInfo sw = getInstalledVersionInfo();
-            string envVersion = getVersionToInstall();
-            if (String.IsNullOrEmpty(envVersion) || (null == sw))
+            string versionToInstall = getVersionToInstall();
+            if (String.IsNullOrEmpty(versionToInstall) || (null == sw))
                 return -1;
             // The numeric parts, not the FileVersion string: that may be null (no version resource)
             // or comma-separated. Without a version resource the parts are 0.0.0.0.
             Version swVersion = new Version(sw.FileMajorPart, sw.FileMinorPart, sw.FileBuildPart, sw.FilePrivatePart);
-            Version newSwVersion = new Version(envVersion);
+            Version newSwVersion = new Version(versionToInstall);
             if (!areSameMajorMinorBuild(swVersion, newSwVersion))
                 return swVersion.CompareTo(newSwVersion);
             else
