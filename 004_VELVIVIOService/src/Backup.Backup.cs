@@ -72,9 +72,9 @@ internal partial class Backup
 			}
 			item.hash = Copy(shadow.FileName(item.path + item.file), destPath + item.file);
 			UpdateTally(item);
-			using (BackupProgressUpdater manifest = new BackupProgressUpdater(item.path, item.file, item.rootID, item.destinationID, item.fileID))
+			using (BackupProgressUpdater updater = new BackupProgressUpdater(item.path, item.file, item.rootID, item.destinationID, item.fileID))
 			{
-				manifest.UpdateManifest(item);
+				updater.UpdateManifest(item);
 			}
 			DeleteError(item);
 			Count(item);
@@ -95,7 +95,7 @@ internal partial class Backup
 	}
 
 	/// <summary>
-	/// Whether the destination's manifest holds this version of the file (its size and date)
+	/// Whether the destination's updater holds this version of the file (its size and date)
 	/// already, as when the file was queued twice before the first copy was made.
 	/// </summary>
 	internal static bool Holds(MessageItem item)

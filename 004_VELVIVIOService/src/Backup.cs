@@ -61,10 +61,10 @@ internal partial class Backup : Throttle, IDisposable
 				reader = cmd.ExecuteReader(CommandBehavior.SingleRow);
 				if (reader.Read())
 				{
-					string str;
-					string str2;
-					string str3;
-					string str4;
+					string uid;
+					string hash;
+					string root;
+					string manifestHash;
 					item = new MessageItem();
 					rowID = reader.GetInt64(0);
 					item.fileID = reader.GetInt64(1);
@@ -74,32 +74,32 @@ internal partial class Backup : Throttle, IDisposable
 					item.path = reader.GetString(5);
 					if (reader.IsDBNull(6))
 					{
-						str3 = string.Empty;
+						root = string.Empty;
 					}
 					else
 					{
-						str3 = reader.GetString(6);
+						root = reader.GetString(6);
 					}
 					// Assigned even when empty; an empty root is then derived from path on read.
-					item.root = str3;
+					item.root = root;
 					if (reader.IsDBNull(7))
 					{
-						str2 = string.Empty;
+						hash = string.Empty;
 					}
 					else
 					{
-						str2 = reader.GetString(7);
+						hash = reader.GetString(7);
 					}
-					item.hash = str2;
+					item.hash = hash;
 					if (reader.IsDBNull(8))
 					{
-						str = string.Empty;
+						uid = string.Empty;
 					}
 					else
 					{
-						str = reader.GetString(8);
+						uid = reader.GetString(8);
 					}
-					item.uid = str;
+					item.uid = uid;
 					item.bytes = reader.GetInt64(9);
 					item.Created = DateTime.FromFileTime(reader.GetInt64(10));
 					item.Modified = DateTime.FromFileTime(reader.GetInt64(11));
@@ -115,13 +115,13 @@ internal partial class Backup : Throttle, IDisposable
 					item.manifestRootID = reader.GetInt64(0x13);
 					if (reader.IsDBNull(20))
 					{
-						str4 = string.Empty;
+						manifestHash = string.Empty;
 					}
 					else
 					{
-						str4 = reader.GetString(20);
+						manifestHash = reader.GetString(20);
 					}
-					item.manifestHash = str4;
+					item.manifestHash = manifestHash;
 					item.manifestBytes = reader.GetInt64(0x15);
 				}
 				else
@@ -296,11 +296,11 @@ internal partial class Backup : Throttle, IDisposable
 	public void OnDeviceArrival(DeviceEventArgs e)
 	{
 		int i;
-		string str;
+		string root;
 		lock (_unavailableDestinations)
 		{
-			str = BackupRule.RootFromPath(e.Volume);
-			i = _unavailableDestinations.BinarySearch(str);
+			root = BackupRule.RootFromPath(e.Volume);
+			i = _unavailableDestinations.BinarySearch(root);
 			if (0 <= i)
 			{
 				_unavailableDestinations.RemoveAt(i);
@@ -313,19 +313,19 @@ internal partial class Backup : Throttle, IDisposable
 	public void OnDeviceRemovalComplete(DeviceEventArgs e)
 	{
 		int i;
-		string str;
+		string root;
 		lock (_unavailableDestinations)
 		{
-			str = BackupRule.RootFromPath(e.Volume);
-			i = _unavailableDestinations.BinarySearch(str);
+			root = BackupRule.RootFromPath(e.Volume);
+			i = _unavailableDestinations.BinarySearch(root);
 			// Listeners fire only when the root is newly marked unavailable, never for a repeated
 			// removal.
 			if (0 > i)
 			{
-				_unavailableDestinations.Insert(~i, str);
+				_unavailableDestinations.Insert(~i, root);
 				// Fired while the lock on _unavailableDestinations is held; a listener that waits
 				// on another thread taking that lock would block.
-				FireDeviceRemoveCompleteNotificationEvent(new DeviceEventArgs(str));
+				FireDeviceRemoveCompleteNotificationEvent(new DeviceEventArgs(root));
 			}
 		}
 	}

@@ -107,13 +107,13 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
     }
   }
 
-  private void _dummyDestructor()
+  private void DisposeManaged()
   {
-    _dummy();
+    CloseEvents();
   }
 
   unsafe
-  private void _dummy()
+  private void CloseEvents()
   {
     NativeMethods.CloseHandle( _hScanningEvent);
     NativeMethods.CloseHandle( _hTallyingEvent);
@@ -367,12 +367,12 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
 
   public virtual BackupRule[] GetRulesByUser( int userID)
   {
-    List<BackupRule> tlist = null;
+    List<BackupRule> rules = null;
 
-    tlist = new List<BackupRule>();
-    tlist.AddRange( Settings.Singleton.GetRules( userID));
+    rules = new List<BackupRule>();
+    rules.AddRange( Settings.Singleton.GetRules( userID));
 
-    BackupRule[] results = tlist.ToArray();
+    BackupRule[] results = rules.ToArray();
 
     return results;
   }
@@ -381,12 +381,12 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
                                                                string destination,
                                                                int userID)
   {
-    List<BackupRule> tlist = null;
+    List<BackupRule> rules = null;
 
-    tlist = new List<BackupRule>();
-    tlist.AddRange( Settings.Singleton.GetRules( source, destination, userID));
+    rules = new List<BackupRule>();
+    rules.AddRange( Settings.Singleton.GetRules( source, destination, userID));
 
-    BackupRule[] results = tlist.ToArray();
+    BackupRule[] results = rules.ToArray();
 
     return results;
   }
@@ -683,11 +683,11 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
                                                            int userID)
   {
     string key;
-    List<BackupRule> tlist = null;
-    int num = 0;
+    List<BackupRule> rules = null;
+    int count = 0;
 
-    tlist = new List<BackupRule>();
-    tlist.AddRange( Settings.Singleton.GetRules( source, destination, userID));
+    rules = new List<BackupRule>();
+    rules.AddRange( Settings.Singleton.GetRules( source, destination, userID));
 
     Monitor.Enter( _mapGetUserID2Rules);
     try
@@ -697,19 +697,19 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
       key = String.Format( "{0}+{1}+{2}", source, destination, userID);
       if ( ! _mapGetUserID2Rules.ContainsKey( key))
       {
-        _mapGetUserID2Rules.Add( key, tlist);
+        _mapGetUserID2Rules.Add( key, rules);
       }
       else
       {
-        _mapGetUserID2Rules[ key] = tlist;
+        _mapGetUserID2Rules[ key] = rules;
       }
-      num = _mapGetUserID2Rules[ key].Count;
+      count = _mapGetUserID2Rules[ key].Count;
     }
     finally
     {
       Monitor.Exit( _mapGetUserID2Rules);
     }
-    return num;
+    return count;
   }
 
   public virtual BackupRule GetRuleBySourceDestinationUser( int index,
@@ -767,11 +767,11 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   public virtual int BeginGetRulesByUser( int userID)
   {
     string key;
-    List<BackupRule> tlist = null;
-    int num = 0;
+    List<BackupRule> rules = null;
+    int count = 0;
 
-    tlist = new List<BackupRule>();
-    tlist.AddRange( Settings.Singleton.GetRules( userID));
+    rules = new List<BackupRule>();
+    rules.AddRange( Settings.Singleton.GetRules( userID));
 
     Monitor.Enter( _mapGetUserID2Rules);
     try
@@ -781,19 +781,19 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
       key = String.Format( "{0}", userID);
       if ( !_mapGetUserID2Rules.ContainsKey( key))
       {
-        _mapGetUserID2Rules.Add( key, tlist);
+        _mapGetUserID2Rules.Add( key, rules);
       }
       else
       {
-        _mapGetUserID2Rules[ key] = tlist;
+        _mapGetUserID2Rules[ key] = rules;
       }
-      num = _mapGetUserID2Rules[ key].Count;
+      count = _mapGetUserID2Rules[ key].Count;
     }
     finally
     {
       Monitor.Exit( _mapGetUserID2Rules);
     }
-    return num;
+    return count;
   }
 
   public virtual BackupRule GetRuleByUser( int index, int userID)
@@ -930,11 +930,11 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   {
     if ( disposing)
     {
-      _dummyDestructor();
+      DisposeManaged();
     }
     else
     {
-      _dummy();
+      CloseEvents();
     }
   }
 

@@ -11,94 +11,94 @@ partial class Controller : Throttle
 
     protected void OnScan(object param)
     {
-        FileSystemScan _instance = null;
+        FileSystemScan worker = null;
         Controller controller = null;
 
         controller = param as Controller;
-        _instance = new FileSystemScan(controller);
+        worker = new FileSystemScan(controller);
         // Each worker sets its own ThrottleLevel from the shared BackupManager setting inside
         // Run's thread, so its thread priority follows that setting.
-        _instance.ThrottleLevel = BackupManager.Singleton.Throttle;
-        _instance.Run();
+        worker.ThrottleLevel = BackupManager.Singleton.Throttle;
+        worker.Run();
     }
 
     protected void OnTally(object param)
     {
-        Tally _instance = null;
+        Tally worker = null;
         Controller controller = null;
 
         controller = param as Controller;
-        _instance = new Tally(controller);
+        worker = new Tally(controller);
         // Handlers are attached before Run, so arrival and removal events raised while the worker
         // runs are delivered to it.
-        controller.DeviceArrivalEvent += new DeviceArrivalNotification(_instance.OnDeviceArrival);
-        controller.DeviceRemoveCompleteEvent += new DeviceRemoveCompleteNotification(_instance.OnDeviceRemovalComplete);
-        _instance.ThrottleLevel = BackupManager.Singleton.Throttle;
-        _instance.Run();
+        controller.DeviceArrivalEvent += new DeviceArrivalNotification(worker.OnDeviceArrival);
+        controller.DeviceRemoveCompleteEvent += new DeviceRemoveCompleteNotification(worker.OnDeviceRemovalComplete);
+        worker.ThrottleLevel = BackupManager.Singleton.Throttle;
+        worker.Run();
     }
 
     protected void OnWatch(object param)
     {
-        FileSystemWatch _instance = null;
+        FileSystemWatch worker = null;
         Controller controller = null;
 
         controller = param as Controller;
-        _instance = new FileSystemWatch(controller);
-        _instance.ThrottleLevel = BackupManager.Singleton.Throttle;
-        _instance.Run();
+        worker = new FileSystemWatch(controller);
+        worker.ThrottleLevel = BackupManager.Singleton.Throttle;
+        worker.Run();
     }
 
     protected void OnBackup(object param)
     {
-        Backup _instance = null;
+        Backup worker = null;
         Controller controller = null;
 
         controller = param as Controller;
-        _instance = new Backup(controller);
+        worker = new Backup(controller);
         // Backup's removal notices are routed back through the controller, which rebroadcasts them
         // to every subscriber of its own removal event.
-        _instance.DeviceRemoveCompleteEvent += new DeviceRemoveCompleteNotification(controller.OnDeviceRemovalComplete);
-        _instance.ThrottleLevel = BackupManager.Singleton.Throttle;
-        _instance.Run();
+        worker.DeviceRemoveCompleteEvent += new DeviceRemoveCompleteNotification(controller.OnDeviceRemovalComplete);
+        worker.ThrottleLevel = BackupManager.Singleton.Throttle;
+        worker.Run();
     }
 
     protected void OnVerify(object param)
     {
-        TallyVerify _instance = null;
+        TallyVerify worker = null;
         Controller controller = null;
 
         controller = param as Controller;
-        _instance = new TallyVerify(controller);
-        controller.DeviceArrivalEvent += new DeviceArrivalNotification(_instance.OnDeviceArrival);
-        _instance.ThrottleLevel = BackupManager.Singleton.Throttle;
-        _instance.Run();
+        worker = new TallyVerify(controller);
+        controller.DeviceArrivalEvent += new DeviceArrivalNotification(worker.OnDeviceArrival);
+        worker.ThrottleLevel = BackupManager.Singleton.Throttle;
+        worker.Run();
     }
 
     protected void OnScheduler(object param)
     {
-        Scheduler _instance = null;
+        Scheduler worker = null;
         Controller controller = null;
 
         controller = param as Controller;
-        _instance = new Scheduler(controller);
-        controller.DeviceRemoveCompleteEvent += new DeviceRemoveCompleteNotification(_instance.OnDeviceRemovalComplete);
+        worker = new Scheduler(controller);
+        controller.DeviceRemoveCompleteEvent += new DeviceRemoveCompleteNotification(worker.OnDeviceRemovalComplete);
         // The scheduler reports arrivals to the controller, which queues them for verification
         // rather than handling them on the scheduler's thread.
-        _instance.DeviceArrivalEvent += new DeviceArrivalNotification(controller.OnDeviceArrival);
-        _instance.ThrottleLevel = BackupManager.Singleton.Throttle;
-        _instance.Run();
+        worker.DeviceArrivalEvent += new DeviceArrivalNotification(controller.OnDeviceArrival);
+        worker.ThrottleLevel = BackupManager.Singleton.Throttle;
+        worker.Run();
     }
 
     protected void OnUpgrade(object param)
     {
-        Upgrade _instance = null;
+        Upgrade worker = null;
         Controller controller = null;
 
         controller = param as Controller;
-        _instance = new Upgrade(controller);
-        controller.DeviceArrivalEvent += new DeviceArrivalNotification(_instance.OnDeviceArrival);
-        _instance.ThrottleLevel = BackupManager.Singleton.Throttle;
-        _instance.Run();
+        worker = new Upgrade(controller);
+        controller.DeviceArrivalEvent += new DeviceArrivalNotification(worker.OnDeviceArrival);
+        worker.ThrottleLevel = BackupManager.Singleton.Throttle;
+        worker.Run();
     }
 
     protected void OnStatistics(object param)

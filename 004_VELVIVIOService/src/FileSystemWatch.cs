@@ -103,27 +103,27 @@ internal partial class FileSystemWatch : Throttle, IDisposable
       _watchVolumes = new List<string>();
     }
 
-    private void _dummyDestructor()
+    private void DisposeManaged()
     {
-      _dummyFinalizer();
+      ReleaseUnmanaged();
     }
 
-    private void _dummyFinalizer()
+    private void ReleaseUnmanaged()
     {}
 
     /// <summary>
     /// The bool carries a one-byte marshalling attribute; both branches end in the same empty
-    /// finalizer, so disposing releases no handles here.
+    /// ReleaseUnmanaged, so disposing releases no handles here.
     /// </summary>
     protected virtual void Dispose( [MarshalAs( UnmanagedType.U1)] bool dispose)
     {
       if ( dispose)
       {
-        _dummyDestructor();
+        DisposeManaged();
       }
       else
       {
-        _dummyFinalizer();
+        ReleaseUnmanaged();
       }
     }
 

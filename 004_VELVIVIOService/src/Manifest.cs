@@ -394,27 +394,27 @@ public class PlanInfo
 		StringReader sr = new StringReader( value );
 
 		XmlSerializer mySerializer = null;
-		XmlTextReader readerw = null;
-		PlanInfo deserializedData1 = null;
+		XmlTextReader reader = null;
+		PlanInfo deserialized = null;
 		try
 		{
-			readerw = new XmlTextReader( sr );
+			reader = new XmlTextReader( sr );
 			// With no resolver, external entities and DTDs referenced by the input are not
 			// fetched.
-			readerw.XmlResolver = null;
+			reader.XmlResolver = null;
 
 			// Create an instance of the XmlSerializer specifying type.
 			mySerializer = new XmlSerializer( typeof( PlanInfo ) );
 
-			deserializedData1 = mySerializer.Deserialize( readerw ) as PlanInfo;
+			deserialized = mySerializer.Deserialize( reader ) as PlanInfo;
 		}
 		finally
 		{
-			if ( readerw != null )
-				readerw.Close();
+			if ( reader != null )
+				reader.Close();
 		}
 
-		return ( deserializedData1 );
+		return ( deserialized );
 	}
 }
 
@@ -481,24 +481,24 @@ public class FileInstance
 		StringReader sr = new StringReader( value );
 
 		XmlSerializer mySerializer = null;
-		XmlTextReader readerw = null;
-		FileInstance deserializedData1 = null;
+		XmlTextReader reader = null;
+		FileInstance deserialized = null;
 		try
 		{
-			readerw = new XmlTextReader( sr );
-			readerw.XmlResolver = null;
+			reader = new XmlTextReader( sr );
+			reader.XmlResolver = null;
 
 			// Create an instance of the XmlSerializer specifying type.
 			mySerializer = new XmlSerializer( typeof( FileInstance ) );
 
-			deserializedData1 = mySerializer.Deserialize( readerw ) as FileInstance;
+			deserialized = mySerializer.Deserialize( reader ) as FileInstance;
 		}
 		finally
 		{
-			if(readerw != null)
-				readerw.Close();
+			if(reader != null)
+				reader.Close();
 		}
 
-		return ( deserializedData1 );
+		return ( deserialized );
 	}
 }

@@ -40,20 +40,20 @@ partial class Statistics : Throttle
     /// </summary>
     protected unsafe void DoWork()
     {
-        StatisticsItem ssItem = null;
+        StatisticsItem item = null;
 
         ThrottleLevel = BackupManager.Singleton.Throttle;
-        ssItem = null;
+        item = null;
         do
         {
-            ssItem = null;
+            item = null;
             lock (_queueStatistics)
             {
                 try
                 {
                     if (_queueStatistics.Count > 0)
                     {
-                        ssItem = _queueStatistics.Dequeue();
+                        item = _queueStatistics.Dequeue();
                     }
                     else
                     {
@@ -70,20 +70,20 @@ partial class Statistics : Throttle
                 }
             }
 
-            if (null != ssItem)
+            if (null != item)
             {
                 // Error items go through the shared lock. Every other kind calls AddStatistic
                 // without that lock, which relies on DoWork being its only caller.
-                if (VELVIVIO.StatisticType.Error == ssItem.Kind)
+                if (VELVIVIO.StatisticType.Error == item.Kind)
                 {
                     lock (_ExtensionToCategory)
                     {
-                        ErrorStatistic(ssItem);
+                        ErrorStatistic(item);
                     }
                 }
                 else
                 {
-                    AddStatistic(ssItem.Kind, ssItem.SourceID, ssItem.DestinationID, ssItem.FileID, ssItem.Path, ssItem.File, ssItem.Extension, ssItem.Bytes, ssItem.Files);
+                    AddStatistic(item.Kind, item.SourceID, item.DestinationID, item.FileID, item.Path, item.File, item.Extension, item.Bytes, item.Files);
                 }
             }
 
@@ -94,7 +94,7 @@ partial class Statistics : Throttle
                 break;
             }
         }
-        while (null != ssItem);
+        while (null != item);
     }
 
 	/// <summary>
@@ -106,19 +106,19 @@ partial class Statistics : Throttle
 		List<string> lstCategory = null;
         UserStatistics manifest = null;
         UserStatistics manifestItem = null;
-        int ic, ie, id;
-        UserStatistics manifest_x = null;
-        IEnumerator<KeyValuePair<int, List<BackupRule>>> _l;
-        IEnumerator<KeyValuePair<long, Dictionary<int, List<BackupRule>>>> _k;
+        int count, i, j;
+        UserStatistics allUsersManifest = null;
+        IEnumerator<KeyValuePair<int, List<BackupRule>>> users;
+        IEnumerator<KeyValuePair<long, Dictionary<int, List<BackupRule>>>> destinations;
         string category;
         long filesSelect, filesSelect2;
         uint flag;
         List<BackupRule> ruleList = null;
-        manifest_x = null;
+        allUsersManifest = null;
         manifest = null;
 		category = null;
-        _k = null;
-        _l = null;
+        destinations = null;
+        users = null;
         manifest = null;
         manifestItem = null;
 		try
@@ -174,14 +174,14 @@ partial class Statistics : Throttle
                     // users whose rules pass FilterRule.
                     if (-1 != sourceId && -1 == destinationId)
                     {
-                        foreach(KeyValuePair<int, List<BackupRule>> _m_current in _userRules)
+                        foreach(KeyValuePair<int, List<BackupRule>> user in _userRules)
                         {
                             // Rule entries keyed -1 are never treated as a user.
-                            if (-1 == _m_current.Key)
+                            if (-1 == user.Key)
                             {
                                 continue;
                             }
-                            ruleList = _m_current.Value;
+                            ruleList = user.Value;
                             if(Module1.FilterRule(ruleList, path, file, flag)
                                 && null != lstCategory)
                             {
@@ -189,11 +189,11 @@ partial class Statistics : Throttle
                             try{
                             
                                 category = null;
-                                manifest = UserStatisticsManager.Singleton.Lock(_m_current.Key);
-                                ic = lstCategory.Count;
-                                for ( ie = 0; ie < ic; ++ie )
+                                manifest = UserStatisticsManager.Singleton.Lock(user.Key);
+                                count = lstCategory.Count;
+                                for ( i = 0; i < count; ++i )
                                 {
-                                    category = lstCategory[ie];
+                                    category = lstCategory[i];
                                     if (0 > bytes || 0 > files)
                                     {
                                         manifest.DeleteStatistic(category, fileID, sourceId, -1);
@@ -220,17 +220,17 @@ partial class Statistics : Throttle
                     // plus one row under source -1 for the destination total.
                     if (-1 != destinationId)
                     {
-                        _k = _mapDestinationToRules.GetEnumerator();
-                        while (_k.MoveNext())
+                        destinations = _mapDestinationToRules.GetEnumerator();
+                        while (destinations.MoveNext())
                         {
-                            if (destinationId != _k.Current.Key)
+                            if (destinationId != destinations.Current.Key)
                             {
                                 continue;
                             }
-                            _l = _k.Current.Value.GetEnumerator();
-                            while (_l.MoveNext())
+                            users = destinations.Current.Value.GetEnumerator();
+                            while (users.MoveNext())
                             {
-                                if (-1 == _l.Current.Key)
+                                if (-1 == users.Current.Key)
                                 {
                                     continue;
                                 }
@@ -241,11 +241,11 @@ partial class Statistics : Throttle
                                     {
                                         
                                         category = null;
-                                        manifestItem = UserStatisticsManager.Singleton.Lock(_l.Current.Key);
-                                        ic = lstCategory.Count;
-                                        for (id = 0; id < ic; ++id)
+                                        manifestItem = UserStatisticsManager.Singleton.Lock(users.Current.Key);
+                                        count = lstCategory.Count;
+                                        for (j = 0; j < count; ++j)
                                         {
-                                            category = lstCategory[id];
+                                            category = lstCategory[j];
                                             if (0 > bytes || 0 > files)
                                             {
                                                 if (-1 != sourceId)
@@ -282,15 +282,15 @@ partial class Statistics : Throttle
                     {
                         if (0 > bytes || 0 > files)            
                         {
-                            manifest_x = null;
+                            allUsersManifest = null;
                             try
                             {
-                                manifest_x = UserStatisticsManager.Singleton.Lock(Int32.MaxValue);
-                                manifest_x.DeleteStatistic(Category.All.ID, fileID, sourceId, destinationId);
+                                allUsersManifest = UserStatisticsManager.Singleton.Lock(Int32.MaxValue);
+                                allUsersManifest.DeleteStatistic(Category.All.ID, fileID, sourceId, destinationId);
                             }
                             finally
                             {
-                                UserStatisticsManager.Singleton.Unlock(manifest_x);
+                                UserStatisticsManager.Singleton.Unlock(allUsersManifest);
                             }
                         }
                     }
@@ -605,14 +605,14 @@ partial class Statistics : Throttle
     {
         DataRow r;
         DataTable t;
-        IEnumerator<KeyValuePair<int, List<BackupRule>>> _m = null;
+        IEnumerator<KeyValuePair<int, List<BackupRule>>> users = null;
         object[] key;
         DataSet ds;
         int userID;
         string table = null;
-        _m = null;
+        users = null;
         uint flag;
-        int ind;
+        int index;
         List<BackupRule> ruleList = null;
         ds = null;
         t = null;
@@ -646,20 +646,20 @@ partial class Statistics : Throttle
 
 
             flag = 128u;
-            for ( _m = _userRules.GetEnumerator(); _m.MoveNext(); )
+            for ( users = _userRules.GetEnumerator(); users.MoveNext(); )
             {
-                if (-1 == _m.Current.Key)
+                if (-1 == users.Current.Key)
                 {
                     continue;
                 }
-                ruleList = _m.Current.Value;
+                ruleList = users.Current.Value;
                 if(Module1.FilterRule(ruleList, err.Path, err.File, flag))
                 {
                     if ( null == _userStatistics )
                     {
                         _userStatistics = new Dictionary<int, DataSet>( );
                     }
-                    userID = _m.Current.Key;
+                    userID = users.Current.Key;
                     if ( !_userStatistics.ContainsKey( userID ) )
                     {
                         _userStatistics.Add(userID, new DataSet());
@@ -667,15 +667,15 @@ partial class Statistics : Throttle
                     ds = _userStatistics[userID];
                     t = null;
 
-                    ind = ds.Tables.IndexOf(table);
-                    if (0 > ind)
+                    index = ds.Tables.IndexOf(table);
+                    if (0 > index)
                     {
                         t = CreateErrorTable(table);
                         ds.Tables.Add(t);
                     }
                     else
                     {
-                        t = ds.Tables[ind];
+                        t = ds.Tables[index];
                     }
 
                     key = new object[2];
@@ -748,7 +748,7 @@ partial class Statistics : Throttle
         DataTable r;
         DataSet ds;
         DataTable t;
-        int ind;
+        int index;
         string table = null;
         t = null;
         ds = null;
@@ -771,10 +771,10 @@ partial class Statistics : Throttle
                 if (null != ds)
                 {
                     r = null;
-                    ind = ds.Tables.IndexOf(table);
-                    if (0 <= ind)
+                    index = ds.Tables.IndexOf(table);
+                    if (0 <= index)
                     {
-                        r = ds.Tables[ind];
+                        r = ds.Tables[index];
                     }
                     if (null != r)
                     {

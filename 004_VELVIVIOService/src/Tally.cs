@@ -192,7 +192,7 @@ internal partial class Tally : Throttle
 	[return: MarshalAs(UnmanagedType.U1)]
 	protected bool DatesAreEqual(DateTime a, DateTime b)
 	{
-		bool bDidCreateMatch = false;
+		bool equal = false;
 		// Example: 10:15:30.9 and 10:15:30.1 are equal; 10:15:59.9 and 10:16:00.0 are not.
 		// DateTime Kind is ignored.
 		if (a.Year == b.Year
@@ -201,9 +201,9 @@ internal partial class Tally : Throttle
 		 && a.Minute == b.Minute
 		 && a.Second == b.Second)
 		{
-			bDidCreateMatch = true;
+			equal = true;
 		}
-		return bDidCreateMatch;
+		return equal;
 	}
 
 	// Enqueue the specified item for tally processing.
@@ -230,11 +230,11 @@ internal partial class Tally : Throttle
 	public void OnDeviceArrival(DeviceEventArgs e)
 	{
 		int i;
-		string str = null;
+		string root = null;
 		lock (_unavailableDestinations)
 		{
-			str = BackupRule.RootFromPath(e.Volume);
-			i = _unavailableDestinations.BinarySearch(str);
+			root = BackupRule.RootFromPath(e.Volume);
+			i = _unavailableDestinations.BinarySearch(root);
 			// A root not in the list is ignored.
 			if (0 <= i)
 			{
@@ -246,15 +246,15 @@ internal partial class Tally : Throttle
 	// A device has been removed; its destination is unavailable.
 	public void OnDeviceRemovalComplete(DeviceEventArgs e)
 	{
-		string str = null;
+		string root = null;
 		lock (_unavailableDestinations)
 		{
-			str = BackupRule.RootFromPath(e.Volume);
-			int i = _unavailableDestinations.BinarySearch(str);
+			root = BackupRule.RootFromPath(e.Volume);
+			int i = _unavailableDestinations.BinarySearch(root);
 			// Inserting at ~i keeps the list sorted; a root already listed is not added twice.
 			if (0 > i)
 			{
-				_unavailableDestinations.Insert(~i, str);
+				_unavailableDestinations.Insert(~i, root);
 			}
 		}
 	}

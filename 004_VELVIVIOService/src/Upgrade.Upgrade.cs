@@ -138,9 +138,9 @@ partial class Upgrade
             EventLogger.Singleton.LogError("Upgrade", string.Format("{0}: {1}", copy, e.Message));
             return false;
         }
-        using (BackupProgressUpdater manifest = new BackupProgressUpdater(item.path, item.file, item.rootID, item.destinationID, item.fileID))
+        using (BackupProgressUpdater updater = new BackupProgressUpdater(item.path, item.file, item.rootID, item.destinationID, item.fileID))
         {
-            manifest.UpdateManifest(item);
+            updater.UpdateManifest(item);
         }
         Backup.Count(item);
         return true;

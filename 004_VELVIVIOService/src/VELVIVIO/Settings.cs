@@ -284,7 +284,7 @@ namespace VELVIVIO
 				_setDirectoryIDCommand.CommandText = "INSERT INTO [Directories] ([DirectoryName], [Parent_Directory_ID], [IsSource]) VALUES (@Name, @Parent, @IsSource)";
 				_setDirectoryIDCommand.Prepare();
 			}
-			Int64 directorId = -1;
+			Int64 directoryID = -1;
 			_setDirectoryIDNameParam.Value = Name;
 			_setDirectoryIDParentParam.Value = Parent;
 			_setDirectoryIDIsSourceParam.Value = isSource;
@@ -298,9 +298,9 @@ namespace VELVIVIO
 			id = _selectIdentityCommand.ExecuteScalar();
 			if (null != id)
 			{
-				directorId = Convert.ToInt32(id);
+				directoryID = Convert.ToInt32(id);
 			}
-			return directorId;
+			return directoryID;
 		}
 
 		/// <summary>
@@ -1067,14 +1067,14 @@ namespace VELVIVIO
 			int i;
 			BackupRule rule;
 			int userRuleID;
-			int ruleListUserID;
+			int count;
 			List<BackupRule> destinationRules = null;
 
 			rule = null;
 			destinationRules = new List<BackupRule>();
 			lock (_ruleCacheSource)
 			{
-				for (i = 0, ruleListUserID = _rules.Count; i < ruleListUserID; ++i)
+				for (i = 0, count = _rules.Count; i < count; ++i)
 				{
 					rule = _rules[i];
 					userRuleID = rule.UserID;

@@ -106,7 +106,7 @@ namespace VELVIVIO
     /// the maps are checked for null because they may never have been created.
     /// </summary>
     unsafe
-    private void _dummy()
+    private void ReleaseResources()
     {
       NativeMethods.CloseHandle( _shutdownEvent);
       _shutdownEvent = null;
@@ -139,7 +139,7 @@ namespace VELVIVIO
       {
         try
         {
-          _dummy();
+          ReleaseResources();
         }
         finally
         {

@@ -34,21 +34,21 @@ namespace VELVIVIOService
         /// </summary>
         public override void UpdateManifest(MessageItem item)
         {
-            Manifest m = null;
-            String d = null;
+            Manifest manifest = null;
+            String uid = null;
             try
             {
-                d = Utility.CreateUID(_file);
-                // If Lock throws, m is still null and Unlock is called with null.
-                m = ManifestManager.Singleton.Lock(item.destination);
+                uid = Utility.CreateUID(_file);
+                // If Lock throws, manifest is still null and Unlock is called with null.
+                manifest = ManifestManager.Singleton.Lock(item.destination);
                 // Incremented before insert so the new row follows the updated instance count for
                 // this path and file.
-                m.IncrementFileInstance(item.manifestPathID, _file);
-                m.InsertFile(item.manifestRootID, item.manifestPathID, _file, d, item.hash, item.attribs, item.bytes, item.Created, item.Modified);
+                manifest.IncrementFileInstance(item.manifestPathID, _file);
+                manifest.InsertFile(item.manifestRootID, item.manifestPathID, _file, uid, item.hash, item.attribs, item.bytes, item.Created, item.Modified);
             }
             finally
             {
-                ManifestManager.Singleton.Unlock(m);
+                ManifestManager.Singleton.Unlock(manifest);
             }
         }
 
