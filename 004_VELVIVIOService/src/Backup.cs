@@ -269,10 +269,7 @@ internal partial class Backup : Throttle, IDisposable
 	// Enqueue the specified item for backup processing.
 	public static void Enqueue(MessageItem item)
 	{
-		MessageItem[] vec = null;
-		vec = new MessageItem[1];
-		vec[0] = item;
-		Enqueue(vec);
+		Enqueue(new MessageItem[] { item });
 	}
 
 	// Enqueue a root directory volume to complete a verification process.

@@ -7,7 +7,7 @@ public partial class BackupManager
   {
     get
     {
-      return 0 == NativeMethods.WaitForSingleObject( _hScanningEvent, 0) || 0 == NativeMethods.WaitForSingleObject( _hTallyingEvent, 0);
+      return NativeMethods.WAIT_OBJECT_0 == NativeMethods.WaitForSingleObject( _hScanningEvent, 0) || NativeMethods.WAIT_OBJECT_0 == NativeMethods.WaitForSingleObject( _hTallyingEvent, 0);
     }
   }
 }

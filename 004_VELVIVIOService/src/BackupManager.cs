@@ -76,8 +76,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
     _hBackupActive = NativeMethods.CreateEventW( null, 1, 0, null);
     _configuration = new Configuration();
     _openEnumHandles = new List<long>();
-    DateTime now = DateTime.Now;
-    _lastEnum = now;
+    _lastEnum = DateTime.Now;
     _mapSetUserID2Rules = new Dictionary<string, List<BackupRule>>();
     _mapGetUserID2Rules = new Dictionary<string, List<BackupRule>>();
     @lock = new object();
@@ -134,16 +133,14 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   /// </summary>
   public override Object InitializeLifetimeService()
   {
-    object lease = null;
-    return lease;
+    return null;
   }
 
   public virtual ThrottleLevel Throttle
   {
     get
     {
-      ThrottleLevel throttle = _configuration.Throttle;
-      return throttle;
+      return _configuration.Throttle;
     }
 
     set
@@ -205,9 +202,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   {
     get
     {
-      long value;
-      value = Interlocked.Read( ref _totalFilesToBackup);
-      return value;
+      return Interlocked.Read( ref _totalFilesToBackup);
     }
   }
 
@@ -215,9 +210,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   {
     get
     {
-      long value;
-      value = Interlocked.Read( ref _totalBytesToBackup);
-      return value;
+      return Interlocked.Read( ref _totalBytesToBackup);
     }
   }
 
@@ -225,9 +218,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   {
     get
     {
-      long value;
-      value = Interlocked.Read( ref _totalFilesBackedUp);
-      return value;
+      return Interlocked.Read( ref _totalFilesBackedUp);
     }
   }
 
@@ -235,9 +226,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   {
     get
     {
-      long value;
-      value = Interlocked.Read( ref _totalBytesBackedUp);
-      return value;
+      return Interlocked.Read( ref _totalBytesBackedUp);
     }
   }
 
@@ -245,8 +234,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   {
     get
     {
-      void* pVoid = _hBackupActive;
-      return pVoid;
+      return _hBackupActive;
     }
   }
         
@@ -263,8 +251,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
     [return: MarshalAs( UnmanagedType.U1)]
     get
     {
-      bool isPaused = _configuration.Paused;
-      return isPaused;
+      return _configuration.Paused;
     }
 
     [param: MarshalAs( UnmanagedType.U1)]
@@ -292,8 +279,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   {
     get
     {
-      int instances = _configuration.Instances;
-      return instances;
+      return _configuration.Instances;
     }
 
     set
@@ -326,8 +312,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   {
     get
     {
-      string destinationRoot = _configuration.DestinationRoot;
-      return destinationRoot;
+      return _configuration.DestinationRoot;
     }
 
     set
@@ -345,8 +330,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   {
     get
     {
-      string machineStore = _configuration.MachineStore;
-      return machineStore;
+      return _configuration.MachineStore;
     }
   }
 
@@ -354,15 +338,13 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   {
     get
     {
-      string machineSerial = _configuration.MachineSerialNumber;
-      return machineSerial;
+      return _configuration.MachineSerialNumber;
     }
   }
 
   public virtual int GetUserID( string userName)
   {
-    int userID = Settings.Singleton.GetUserID( userName);
-    return userID;
+    return Settings.Singleton.GetUserID( userName);
   }
 
   public virtual BackupRule[] GetRulesByUser( int userID)
@@ -372,9 +354,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
     rules = new List<BackupRule>();
     rules.AddRange( Settings.Singleton.GetRules( userID));
 
-    BackupRule[] results = rules.ToArray();
-
-    return results;
+    return rules.ToArray();
   }
 
   public virtual BackupRule[] GetRulesBySourceDestinationUser( string source,
@@ -386,9 +366,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
     rules = new List<BackupRule>();
     rules.AddRange( Settings.Singleton.GetRules( source, destination, userID));
 
-    BackupRule[] results = rules.ToArray();
-
-    return results;
+    return rules.ToArray();
   }
 
   /// <summary>
@@ -511,8 +489,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
   public virtual bool IsUpgrading( string source,
                                    string destination)
   {
-    bool status = Settings.Singleton.UpgradeExist( source, destination);
-    return status;
+    return Settings.Singleton.UpgradeExist( source, destination);
   }
 
   public virtual void RemoveBackupPlan( string destination)
@@ -529,8 +506,7 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
                                    string source, 
                                    string destination)
   {
-    DataTable statistics = Statistics.Singleton.GetErrorStatistics( userID, source, destination);
-    return statistics;
+    return Statistics.Singleton.GetErrorStatistics( userID, source, destination);
   }
 
   public virtual void ErrorTotals( int userID,
@@ -661,16 +637,14 @@ public partial class BackupManager: MarshalByRefObject, IBackupManager, IDisposa
 
   public virtual string[] GetUsers()
   {
-    string[] users = Settings.Singleton.GetUsers();
-    return users;
+    return Settings.Singleton.GetUsers();
   }
 
   public virtual DataTable GetStatistics( int userID,
                                           string source,
                                           string destination)
   {
-    DataTable statistics = Statistics.Singleton.GetStatistics( userID, source, destination);
-    return statistics;
+    return Statistics.Singleton.GetStatistics( userID, source, destination);
   }
 
   /// <summary>

@@ -73,7 +73,7 @@ partial class FileSystemScan
 		}
 		foreach (DirectoryInfo sub in folder.GetDirectories())
 		{
-			if (0 == NativeMethods.WaitForSingleObject(_controller.ShutdownEvent, 0))
+			if (NativeMethods.WAIT_OBJECT_0 == NativeMethods.WaitForSingleObject(_controller.ShutdownEvent, 0))
 			{
 				return;
 			}

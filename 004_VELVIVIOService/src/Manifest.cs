@@ -133,8 +133,7 @@ public class SerializableDictionary
 				writer.WriteStartElement( "pair" );
 				KeyValuePair<string, object> pair = e.Current;
 				writer.WriteAttributeString( "key", pair.Key );
-				KeyValuePair<string, object> pair2 = e.Current;
-				writer.WriteAttributeString( "val", pair2.Value.ToString() );
+				writer.WriteAttributeString( "val", pair.Value.ToString() );
 				writer.WriteEndElement();
 			}
 
@@ -159,15 +158,12 @@ public class SerializableDictionary
 					// carrying its byte count in "size".
 					writer.WriteAttributeString( "val", user.Key );
 					
-					KeyValuePair<string, Dictionary<string, long>> pair = e2.Current;
-					e1 = pair.Value.GetEnumerator();
+					e1 = user.Value.GetEnumerator();
 					while ( e1.MoveNext() )
 					{
 						KeyValuePair<string, long> pair1 = e1.Current;
 						writer.WriteStartElement( CategoryIdToTagName( pair1.Key ) );
-						KeyValuePair<string, long> json = e1.Current;
-						long size = json.Value;
-						writer.WriteAttributeString( "size", size.ToString() );
+						writer.WriteAttributeString( "size", pair1.Value.ToString() );
 						writer.WriteEndElement();
 					}
 

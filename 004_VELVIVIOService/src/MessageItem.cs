@@ -77,8 +77,7 @@ internal class MessageItem
 		{
 			// Ordering and equality use destinationID only, so AddPendingBackup treats two entries
 			// with the same ID as duplicates whatever their other fields.
-			int ret = destinationID.CompareTo(b.destinationID);
-			return ret;
+			return destinationID.CompareTo(b.destinationID);
 		}
 	}
 
@@ -147,8 +146,7 @@ internal class MessageItem
 					, destination
 					).ToUpper();
 			}
-			string ret = _pendingBackupCompare;
-			return ret;
+			return _pendingBackupCompare;
 		}
 	}
 
@@ -167,8 +165,7 @@ internal class MessageItem
 					, (Int32)op
 					).ToUpper();
 			}
-			string ret = _pendingTallyCompare;
-			return ret;
+			return _pendingTallyCompare;
 		}
 	}
 
@@ -184,8 +181,7 @@ internal class MessageItem
 			{
 				_root = BackupRule.RootFromPath(path);
 			}
-			string ret = _root;
-			return ret;
+			return _root;
 		}
 		set
 		{
@@ -469,9 +465,7 @@ internal class MessageItem
 	[return: MarshalAs(UnmanagedType.U1)]
 	public bool HasPendingBackup()
 	{
-		Int32 bRet = (null != pendingBackup && pendingBackup.Count > 0) ? 1 : 0;
-		bool ret = (0 != bRet) ? true : false;
-		return ret;
+		return null != pendingBackup && pendingBackup.Count > 0;
 	}
 
 	// Add a new BackupInfo element to the pendingBackup list.

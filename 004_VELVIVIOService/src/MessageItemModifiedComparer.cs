@@ -10,7 +10,6 @@ internal class MessageItemModifiedComparer : IComparer<MessageItem>
 	{
 		// Compares full DateTime precision, unlike DatesAreEqual's match to the second; a null
 		// item throws.
-		int ret = a.Modified.CompareTo(b.Modified);
-		return ret;
+		return a.Modified.CompareTo(b.Modified);
 	}
 }

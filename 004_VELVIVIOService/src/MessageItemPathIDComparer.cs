@@ -9,7 +9,6 @@ internal class MessageItemPathIDComparer : IComparer<MessageItem>
 	public virtual int Compare(MessageItem a, MessageItem b)
 	{
 		// No null check: a null item throws. Unset items (pathID -1) sort before stored ones.
-		int ret = a.pathID.CompareTo(b.pathID);
-		return ret;
+		return a.pathID.CompareTo(b.pathID);
 	}
 }

@@ -57,7 +57,7 @@ partial class Scheduler : Throttle, IDisposable
                     _removePlanQueue.TrimExcess();
                 }
             }
-            if (0 == NativeMethods.WaitForSingleObject(_controller.ShutdownEvent, 0))
+            if (NativeMethods.WAIT_OBJECT_0 == NativeMethods.WaitForSingleObject(_controller.ShutdownEvent, 0))
                 break;
             if (string.IsNullOrEmpty(path))
                 break;
@@ -73,9 +73,9 @@ partial class Scheduler : Throttle, IDisposable
 
     protected unsafe void OnTick(object stateInfo)
     {
-        // 258 is WAIT_TIMEOUT, meaning the event is not set. A zero timeout makes this a poll, and
+        // WAIT_TIMEOUT means the event is not set. A zero timeout makes this a poll, and
         // the event is set only when it is clear.
-        if (258 == NativeMethods.WaitForSingleObject(_hEvent, 0))
+        if (NativeMethods.WAIT_TIMEOUT == NativeMethods.WaitForSingleObject(_hEvent, 0))
         {
             NativeMethods.SetEvent(_hEvent);
         }
@@ -86,12 +86,12 @@ partial class Scheduler : Throttle, IDisposable
     {
         object[] args = null;
         Delegate[] delegates = null;
-        if (null != (Delegate)_OnDeviceArrival)
+        if (null != _OnDeviceArrival)
         {
             args = new object[] { evt };
             // Each handler is called on its own, so one that throws does not stop the rest. Their
             // exceptions are dropped.
-            delegates = ((Delegate)_OnDeviceArrival).GetInvocationList();
+            delegates = _OnDeviceArrival.GetInvocationList();
             for (int i = 0, j = delegates.Length; i < j; ++i)
             {
                 Delegate d = delegates[i];
@@ -120,11 +120,11 @@ partial class Scheduler : Throttle, IDisposable
     {
         add
         {
-            _OnDeviceArrival = Delegate.Combine((Delegate)_OnDeviceArrival, (Delegate)value) as DeviceArrivalNotification;
+            _OnDeviceArrival = Delegate.Combine(_OnDeviceArrival, value) as DeviceArrivalNotification;
         }
         remove
         {
-            _OnDeviceArrival = Delegate.Remove((Delegate)_OnDeviceArrival, (Delegate)value) as DeviceArrivalNotification;
+            _OnDeviceArrival = Delegate.Remove(_OnDeviceArrival, value) as DeviceArrivalNotification;
         }
     }
 

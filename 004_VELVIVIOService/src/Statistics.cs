@@ -89,7 +89,7 @@ partial class Statistics : Throttle
 
             // A zero-timeout wait that returns 0 means the shutdown event is already signalled, so
             // the loop exits even if items remain queued.
-            if (0u == NativeMethods.WaitForSingleObject(_controller.ShutdownEvent, 0u))
+            if (NativeMethods.WAIT_OBJECT_0 == NativeMethods.WaitForSingleObject(_controller.ShutdownEvent, 0u))
             {
                 break;
             }
@@ -135,7 +135,7 @@ partial class Statistics : Throttle
 
             // A signalled rules-changed event clears the cached path, so the rules are reloaded
             // even for the same path.
-            if (0u == NativeMethods.WaitForSingleObject(_hRulesChangedEvent, 0u))
+            if (NativeMethods.WAIT_OBJECT_0 == NativeMethods.WaitForSingleObject(_hRulesChangedEvent, 0u))
             {
                 _lastPath = string.Empty;
             }
@@ -625,7 +625,7 @@ partial class Statistics : Throttle
                 _userRules = new Dictionary<int, List<BackupRule>>();
             }
             
-            if (0u == NativeMethods.WaitForSingleObject(_hRulesChangedEvent, 0u))
+            if (NativeMethods.WAIT_OBJECT_0 == NativeMethods.WaitForSingleObject(_hRulesChangedEvent, 0u))
             {
                 _lastPath = string.Empty;
             }
@@ -703,8 +703,7 @@ partial class Statistics : Throttle
                         r["DirectoryID"] = err.DirectoryID;
                         r["Error"] = err.hrError;
                         r["Bytes"] = err.Bytes;
-                        DateTime dt = DateTime.Now;
-                        r["Date"] = dt;
+                        r["Date"] = DateTime.Now;
                         t.Rows.Add(r);
 
                         r.AcceptChanges();
@@ -715,8 +714,7 @@ partial class Statistics : Throttle
                         // directory ID.
                         r["Error"] = err.hrError;
                         r["Bytes"] = err.Bytes;
-                        DateTime dt = DateTime.Now;
-                        r["Date"] = dt;
+                        r["Date"] = DateTime.Now;
                         r.AcceptChanges();
                     }
                 }

@@ -34,7 +34,7 @@ internal partial class Tally
 				}
 				unsafe
 				{
-					if (0 == NativeMethods.WaitForSingleObject(_controller.ShutdownEvent, 0))
+					if (NativeMethods.WAIT_OBJECT_0 == NativeMethods.WaitForSingleObject(_controller.ShutdownEvent, 0))
 					{
 						break;
 					}

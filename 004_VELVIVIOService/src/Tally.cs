@@ -209,10 +209,7 @@ internal partial class Tally : Throttle
 	// Enqueue the specified item for tally processing.
 	public static void Enqueue(MessageItem item)
 	{
-		MessageItem[] vec = null;
-		vec = new MessageItem[1];
-		vec[0] = item;
-		Enqueue(vec);
+		Enqueue(new MessageItem[] { item });
 	}
 
 	// Set an event to tell this service that the configured backup sources have changed.

@@ -13,8 +13,6 @@ using VELVIVIO;
 /// </summary>
 partial class TallyVerify
 {
-    const FileAttributes FILE_ATTRIBUTE_NORMAL = (FileAttributes)128;
-
     partial void Verify(string volume)
     {
         try
@@ -72,7 +70,7 @@ partial class TallyVerify
         item.path = kept.path;
         item.file = kept.file;
         item.op = source.Exists ? ItemOp.update : ItemOp.delete;
-        item.attribs = source.Exists ? source.Attributes : FILE_ATTRIBUTE_NORMAL;
+        item.attribs = source.Exists ? source.Attributes : FileAttributes.Normal;
         item.Created = item.Modified = DateTime.Now;
         if (source.Exists)
         {

@@ -206,9 +206,8 @@ namespace VELVIVIO
 
         public virtual XmlSchema GetSchema()
         {
-            XmlSchema schema = null;
             // Returning null from GetSchema is the usual choice for an IXmlSerializable type.
-            return schema;
+            return null;
         }
 
         [XmlIgnore]

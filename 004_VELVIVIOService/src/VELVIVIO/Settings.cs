@@ -169,8 +169,7 @@ namespace VELVIVIO
 		{
 			get
 			{
-				SQLiteTransaction transaction = _transaction;
-				return transaction;
+				return _transaction;
 			}
 		}
 
@@ -229,8 +228,7 @@ namespace VELVIVIO
 				{
 					_connectionString = string.Format("Data Source = {0}.db3; Default Timeout = 60; Synchronous = Full; Journal Mode = Persist; UseUTF16Encoding = True;", DataFile);
 				}
-				string connectionString = _connectionString;
-				return connectionString;
+				return _connectionString;
 			}
 		}
 
@@ -241,8 +239,7 @@ namespace VELVIVIO
 		{
 			get
 			{
-				string dataFile = string.Format("{0}{1}", Controller.VolumeDataPath, "Settings");
-                return dataFile;
+				return string.Format("{0}{1}", Controller.VolumeDataPath, "Settings");
 			}
 		}
 
@@ -480,8 +477,8 @@ namespace VELVIVIO
 			_insertRuleIncludeParam.Value = rule.Include;
 			_insertRuleIncludeSubPathsParam.Value = rule.IncludeSubPaths;
 			_insertRuleEnabledParam.Value = rule.Enabled;
-			_insertRuleIncludeAttributesParam.Value = (Int32)rule.IncludeAttributes;
-			_insertRuleExcludeAttributesParam.Value = (Int32)rule.ExcludeAttributes;
+			_insertRuleIncludeAttributesParam.Value = rule.IncludeAttributes;
+			_insertRuleExcludeAttributesParam.Value = rule.ExcludeAttributes;
 
 			lock (_connection)
 			{
@@ -595,8 +592,8 @@ namespace VELVIVIO
 				_updateRuleIncludeParam.Value = rule.Include;
 				_updateRuleIncludeSubPathsParam.Value = rule.IncludeSubPaths;
 				_updateRuleEnabledParam.Value = rule.Enabled;
-				_updateRuleIncludeAttributesParam.Value = (Int32)rule.IncludeAttributes;
-				_updateRuleExcludeAttributesParam.Value = (Int32)rule.ExcludeAttributes;
+				_updateRuleIncludeAttributesParam.Value = rule.IncludeAttributes;
+				_updateRuleExcludeAttributesParam.Value = rule.ExcludeAttributes;
 				_updateRuleUserIDParam.Value = rule.UserID;
 				_updateRuleCommand.ExecuteNonQuery();
 
@@ -691,8 +688,7 @@ namespace VELVIVIO
 					_instance = new Settings();
 					_instance.Open();
 				}
-				Settings instance = _instance;
-				return instance;
+				return _instance;
 			}
 		}
 
@@ -1892,9 +1888,7 @@ namespace VELVIVIO
 		/// <param name="due">The time (a time_t value) that the item should be eligible for delivery</param>
 		public void Schedule(MessageItem item, Int64 due)
 		{
-			MessageItem[] items = null;
-			items = new MessageItem[] { item };
-			Schedule(items, due);
+			Schedule(new MessageItem[] { item }, due);
 		}
 		#endregion Priority Management
 
@@ -1974,7 +1968,7 @@ namespace VELVIVIO
             {
                 lock (_mapUserID2RetrievePathID)
                 {
-                    enumerator = (IEnumerator<KeyValuePair<int, Int64>>)_mapUserID2RetrievePathID.GetEnumerator();
+                    enumerator = _mapUserID2RetrievePathID.GetEnumerator();
                     while (enumerator.MoveNext())
                     {
                         KeyValuePair<int, Int64> kvp = enumerator.Current;
