@@ -1,8 +1,7 @@
 /// <summary>
 /// The backup thread: it runs until shutdown, turns to its queue whenever items are enqueued, and
 /// takes the destinations that came back online from its verify queue: each is marked available
-/// again and handed to the Controller, which tells the other workers and rescans it. The
-/// BackupQueue itself and its items belong to the backup pipeline.
+/// again and handed to the Controller, which tells the other workers and rescans it.
 /// </summary>
 internal partial class Backup
 {

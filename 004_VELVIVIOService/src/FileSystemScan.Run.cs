@@ -1,6 +1,5 @@
 /// <summary>
-/// The scanner's thread: it takes the queued paths until shutdown. Scanning a path and reloading
-/// the retrieve folders belong to the backup pipeline.
+/// The scanner's thread: it takes the queued paths until shutdown.
 /// </summary>
 partial class FileSystemScan
 {

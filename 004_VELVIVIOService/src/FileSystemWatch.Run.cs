@@ -1,6 +1,5 @@
 /// <summary>
 /// The watcher's thread: it takes the volumes to watch and the changes found until shutdown.
-/// Watching a volume's changes belongs to the watch work.
 /// </summary>
 internal partial class FileSystemWatch
 {

@@ -2,8 +2,7 @@ using System.Threading;
 
 /// <summary>
 /// The scheduler's thread: a timer ticks its event once a minute, and it runs until shutdown.
-/// What it does on a tick (plans to remove, destinations to check, disk-full notices) belongs to
-/// the scheduler work; a request to refresh the statistics is passed on to RefreshStatistics.
+/// A request to refresh the statistics is passed on to RefreshStatistics.
 /// </summary>
 partial class Scheduler
 {

@@ -1,6 +1,5 @@
 /// <summary>
 /// The tally thread: it runs until shutdown and turns to its queue whenever items are enqueued.
-/// The TallyQueue itself and its items belong to the backup pipeline.
 /// </summary>
 internal partial class Tally
 {

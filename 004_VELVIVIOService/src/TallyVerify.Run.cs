@@ -1,6 +1,5 @@
 /// <summary>
-/// The verifier's thread: it takes the queued volumes until shutdown. Verifying a volume's tally
-/// belongs to the verify work.
+/// The verifier's thread: it takes the queued volumes until shutdown.
 /// </summary>
 partial class TallyVerify
 {

@@ -1,6 +1,6 @@
 // Stand-in for the Win32 and C runtime calls of 004_VELVIVIOService (kernel32, user32, advapi32
 // and msvcrt, which cannot be had under Mono on Linux). It replaces the service's NativeMethods
-// and the same calls the first commit makes under Module1 and EventHandle, which now call this
+// and the same calls the service makes under Module1 and EventHandle, which now call this
 // class. Everything is done with managed means:
 //  - a handle is a GCHandle to a managed object: events are EventWaitHandles, and the waits
 //    really wait on them;
