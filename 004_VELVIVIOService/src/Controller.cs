@@ -270,7 +270,7 @@ partial class Controller : Throttle
         int i;
         Delegate[] invocationList = null;
         object[] paramArray = null;
-        Delegate o = null;
+        Delegate handler = null;
 
         if (null != _OnDeviceArrival)
         {
@@ -281,10 +281,10 @@ partial class Controller : Throttle
             invocationList = _OnDeviceArrival.GetInvocationList();
             for (i = 0; i < invocationList.Length; ++i)
             {
-                o = invocationList[i];
+                handler = invocationList[i];
                 try
                 {
-                    o.DynamicInvoke(paramArray);
+                    handler.DynamicInvoke(paramArray);
                 }
                 catch(Exception) { }
             }
@@ -297,7 +297,7 @@ partial class Controller : Throttle
         int i;
         Delegate[] invocationList = null;
         object[] paramArray = null;
-        Delegate o = null;
+        Delegate handler = null;
 
         if (null != _OnDeviceRemoveComplete)
         {
@@ -308,10 +308,10 @@ partial class Controller : Throttle
             invocationList = _OnDeviceRemoveComplete.GetInvocationList();
             for (i = 0; i < invocationList.Length; ++i)
             {
-                o = invocationList[i];
+                handler = invocationList[i];
                 try
                 {
-                    o.DynamicInvoke(paramArray);
+                    handler.DynamicInvoke(paramArray);
                 }
                 catch (Exception) { }
             }
@@ -464,14 +464,14 @@ partial class Controller : Throttle
             if (null == _dataPath)
             {
                 // Under Mono the common folder is /usr/share; there the data folder follows XDG_DATA_HOME or HOME.
-                string temp = System.Environment.GetFolderPath(null == Type.GetType("Mono.Runtime") ? System.Environment.SpecialFolder.CommonApplicationData : System.Environment.SpecialFolder.LocalApplicationData);
+                string folder = System.Environment.GetFolderPath(null == Type.GetType("Mono.Runtime") ? System.Environment.SpecialFolder.CommonApplicationData : System.Environment.SpecialFolder.LocalApplicationData);
                 // A separator is added only when the folder path lacks one, so the path never
                 // holds a doubled separator.
-                string sep = temp.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()) ? string.Empty : System.IO.Path.DirectorySeparatorChar.ToString();
+                string sep = folder.EndsWith(System.IO.Path.DirectorySeparatorChar.ToString()) ? string.Empty : System.IO.Path.DirectorySeparatorChar.ToString();
 
                 // Built once and cached, e.g. "C:\ProgramData" gives "C:\ProgramData\Example
                 // Vendor\VELVIVIO\".
-                _dataPath = string.Format("{0}{1}{2}{3}", temp, sep, _companyFolder, _dataFolder);
+                _dataPath = string.Format("{0}{1}{2}{3}", folder, sep, _companyFolder, _dataFolder);
             }
 
             return _dataPath;

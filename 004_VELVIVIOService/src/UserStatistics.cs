@@ -45,7 +45,7 @@ partial class UserStatistics : IDisposable
     }
 
     protected int _userID;
-    protected uint Count;
+    protected uint _transactionCount;
     protected Dictionary<string, Commands> _mapCategoryToCommands;
     protected SQLiteConnection _connection;
     protected string _connectionString;
@@ -53,10 +53,10 @@ partial class UserStatistics : IDisposable
 
     protected void IncrementTransactionCount()
     {
-        this.Count++;
+        this._transactionCount++;
         // After more than 20000 writes the transaction is committed. The next write opens a fresh
         // one through the Transaction property, which keeps journal growth bounded.
-        if (Count > 20000)
+        if (_transactionCount > 20000)
         {
             this.CommitTransaction();
         }
@@ -401,7 +401,7 @@ partial class UserStatistics : IDisposable
     public UserStatistics(int UserID)
     {
         this._userID = UserID;
-        this.Count = 0;
+        this._transactionCount = 0;
         _mapCategoryToCommands = new Dictionary<string, Commands>();
     }
 
@@ -411,7 +411,7 @@ partial class UserStatistics : IDisposable
         // nothing and leaves the counter as it is.
         if (null == _transaction)
         {
-            this.Count = 0;
+            this._transactionCount = 0;
             _transaction = _connection.BeginTransaction();
         }
     }

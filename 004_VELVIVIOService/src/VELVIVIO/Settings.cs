@@ -1581,7 +1581,7 @@ namespace VELVIVIO
 			List<Int64> ids = null;
 			int i, l;
 			Int64 id;
-			UpgradeBundle ub;
+			UpgradeBundle bundle;
 			SQLiteCommand command;
 
 			list = new List<UpgradeBundle>();
@@ -1612,10 +1612,10 @@ namespace VELVIVIO
 
 			for (i = 0, l = ids.Count; i < l; ++i)
 			{
-				ub = GetUpgradeBundle(ids[i]);
-				if (null != ub)
+				bundle = GetUpgradeBundle(ids[i]);
+				if (null != bundle)
 				{
-					list.Add(ub);
+					list.Add(bundle);
 				}
 			}
 			return list.ToArray();

@@ -179,7 +179,7 @@ namespace VELVIVIO
       char* pchar = pBuffer;
       // The buffer is a list of NUL-terminated names ended by an empty string, so a leading zero
       // character marks the end.
-      while ( 0 != ((ushort*) pchar)[ 0])
+      while ( 0 != pchar[ 0])
       {
         uint driveType = NativeMethods.GetDriveTypeW( pchar);
         switch ( driveType)
