@@ -51,8 +51,7 @@ internal partial class Backup : Throttle, IDisposable
 			Int64 rowID = -1;
 			OpenQueue();
 			cmd = _connection.CreateCommand();
-			// Column order is fixed by the ordinal reads below; hex ordinals 0x10 to 0x15 are
-			// columns 16 to 21.
+			// Column order is fixed by the ordinal reads below.
 			cmd.CommandText = "SELECT [ID], [File_ID], [Path_ID], [Root_ID], [File], [Path], [Root], [Hash], [GUID], [Bytes], [Created], [Modified], [Attributes], [ShadowCount], [InitialScan], [Destination_ID], [Destination], [Manifest_File_ID], [Manifest_Path_ID], [Manifest_Root_ID], [Manifest_Hash], [Manifest_Bytes] FROM [BackupQueue] ORDER BY [ID]";
 			reader = null;
 			try
@@ -109,10 +108,10 @@ internal partial class Backup : Throttle, IDisposable
 					// destinationID is set before destination, so the first setter creates the
 					// pending entry and destination can seed its Manifest.
 					item.destinationID = reader.GetInt64(15);
-					item.destination = reader.GetString(0x10);
-					item.manifestFileID = reader.GetInt64(0x11);
-					item.manifestPathID = reader.GetInt64(0x12);
-					item.manifestRootID = reader.GetInt64(0x13);
+					item.destination = reader.GetString(16);
+					item.manifestFileID = reader.GetInt64(17);
+					item.manifestPathID = reader.GetInt64(18);
+					item.manifestRootID = reader.GetInt64(19);
 					if (reader.IsDBNull(20))
 					{
 						manifestHash = string.Empty;
@@ -122,7 +121,7 @@ internal partial class Backup : Throttle, IDisposable
 						manifestHash = reader.GetString(20);
 					}
 					item.manifestHash = manifestHash;
-					item.manifestBytes = reader.GetInt64(0x15);
+					item.manifestBytes = reader.GetInt64(21);
 				}
 				else
 				{
